@@ -1,0 +1,8 @@
+namespace HPEngine.Launcher;
+
+public enum Os
+{
+    Windows,
+    Linux,
+    MacOS
+}
