@@ -441,7 +441,7 @@ internal static partial class Program
     // A tool shipped in tools/ next to HP1Setup, else the first one on the PATH.
     private static string? Tool(string name)
     {
-        var exe = name + ".exe";
+        var exe = OperatingSystem.IsWindows() ? name + ".exe" : name;
         var bundled = Path.Combine(AppContext.BaseDirectory, "tools", exe);
         if (File.Exists(bundled)) return bundled;
         return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)

@@ -233,6 +233,8 @@ public static class UEEdition
         Exact,
         /// <summary>Content-verified locale (UK 1.1, RU EA Hit-Parade).</summary>
         Supported,
+        /// <summary>Content verified in part: the data set is checked against its manifest, the rest is not.</summary>
+        Partial,
         /// <summary>No verified content.</summary>
         Unverified,
         /// <summary>Patched or modded content.</summary>
