@@ -410,7 +410,7 @@ public sealed class ActorBuilder(UELevelRuntime rt) {
                 o.Fog = new float[raw * 4];
             }
             // The actor's light list in this view - or the frame data is broken, and say so
-            if (!_core!.TryGet(a.ObjectId, views, ref live)) {
+            if (!_core!.TryGet(a.ObjectId, views, out live)) {
                 throw new InvalidOperationException($"actor {a.Name}: frame {views} has no Core light list (UELevelRuntime.ActorLights)");
             }
             o.In = live.In;

@@ -1,4 +1,3 @@
-using HPEngine.Engine.Rendering;
 using ZALMERA.UEScript;
 
 namespace HPEngine;
@@ -420,7 +419,7 @@ static class GpuSelfTest
         bool hud = r.HudReady();
         Console.WriteLine("selftest-gpu hud: pipeline from blob " + (hud ? "created" : "NOT created"));
 
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
 
         // "B-cut" may be empty only under ZALMERA_DBG, where no texel is cut.
@@ -468,7 +467,7 @@ static class GpuSelfTest
     {
         float ramp = HPEngine.Hud.ScreenEffects.GammaExponent(0.7f);
         r.GammaExponent = ramp;
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var gamma, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var gamma, download: true);
         // r is reused by SceneHudSampling, so the ramp must be back to 1 before returning.
         r.GammaExponent = 1f;
         string stem = png.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? png[..^4] : png;
@@ -507,7 +506,7 @@ static class GpuSelfTest
             new HPEngine.Hud.HudQuad(64, 0, 96, 16, 0, 0, 1, 1, 1, 1, 1, 1,
                 HPEngine.Hud.HudBlend.Opaque, false, "selftest.hud2x1", HPEngine.Hud.HudQuadSource.Tile, -1, false),
         });
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         // Clears the HUD so that nothing after this render draws the test quads.
         r.SetHud(Array.Empty<HPEngine.Hud.HudQuad>());
         string stem = png.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? png[..^4] : png;
@@ -665,7 +664,7 @@ static class GpuSelfTest
         r.SetDrawn(new[] { new DrawnWorld(cut, Array.Empty<ViewSource>(), Array.Empty<int>(), null, null),
             new DrawnWorld(drawn, Array.Empty<ViewSource>(), Array.Empty<int>(), null, null) }, null);
         string tag = mover ? "mirror-mover" : "mirror";
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         int st = Compare(tag, r, 1, rgba, (int panel, float sx, float sy, out string region) =>
         {
@@ -720,7 +719,7 @@ static class GpuSelfTest
         var brush = default(BrushCoords);
         r.SetViews(new[] { new ViewFrame(-1, 3, 1, ref shift,
             new UEVector(1, 0, 0), -300f, false, new[] { new ViewSource(1, 0, 0) }, ref brush, 0) }, _ => -1);
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         int st = Compare("warp", r, 1, rgba, (int panel, float sx, float sy, out string region) =>
         {
@@ -758,7 +757,7 @@ static class GpuSelfTest
             new[] { new ViewSource(0, 0, 0) }, ref brush, 0) }, _ => -1);
         r.SetDrawn(new[] { new DrawnWorld(new[] { 2 }, Array.Empty<ViewSource>(), new[] { 1 }, null, null),
             new DrawnWorld(new[] { 0 }, Array.Empty<ViewSource>(), Array.Empty<int>(), null, null) }, null);
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         int st = Compare("sky", r, 1, rgba, (int panel, float sx, float sy, out string region) =>
         {
@@ -813,7 +812,7 @@ static class GpuSelfTest
         r.SetDrawn(new[] { new DrawnWorld(new[] { 0 }, Array.Empty<ViewSource>(), Array.Empty<int>(), null, null),
             new DrawnWorld(Array.Empty<int>(), Array.Empty<ViewSource>(), new[] { 2 }, null, null),
             new DrawnWorld(new[] { 1 }, Array.Empty<ViewSource>(), Array.Empty<int>(), null, null) }, null);
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         int st = Compare("sky-child", r, 1, rgba, (int panel, float sx, float sy, out string region) =>
         {
@@ -918,7 +917,7 @@ static class GpuSelfTest
         // Every draw except away.
         var away2 = Enumerable.Range(0, s.Draws.Count).Where(i => i != away).ToArray();
         r.SetDrawn(new[] { new DrawnWorld(away2, Array.Empty<ViewSource>(), Array.Empty<int>(), null, null) }, null);
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         return Compare("order", r, 4, rgba, ExpectOrder,
             (panel, sx, sy) => NearRect(RA, false, sx, sy) || NearRect(RFull, false, sx, sy) ||
@@ -1026,7 +1025,7 @@ static class GpuSelfTest
         }
         var r = s.Load(Atlas(LA, LB, LRest), Atlas(new byte[4], new byte[4], new byte[4]), null);
         if (r == null) { Console.Error.WriteLine("GPU: " + SDL.SDL3.SDL_GetError()); return 2; }
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         // "clear" may be empty. The outermost pixel centre, 0.9922, lies within the 3-pixel margin
         // of RFull's 0.95 edge (up to 0.9969), so every pixel outside RFull is skipped.
@@ -1070,7 +1069,7 @@ static class GpuSelfTest
         }
         var r = s.Load(Atlas(LA, LB, LRest), Atlas(new byte[4], new byte[4], new byte[4]), null);
         if (r == null) { Console.Error.WriteLine("GPU: " + SDL.SDL3.SDL_GetError()); return 2; }
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         return Compare("uploads", r, 1, rgba, (int panel, float sx, float sy, out string region) =>
         {
@@ -1116,7 +1115,7 @@ static class GpuSelfTest
         }
         var r = s.Load(Atlas(LA, LB, LRest), Atlas(new byte[4], new byte[4], new byte[4]), null);
         if (r == null) { Console.Error.WriteLine("GPU: " + SDL.SDL3.SDL_GetError()); return 2; }
-        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+        r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
         Png.Write(png, r.Width, r.Height, rgba);
         // ZT shares RB on panel 4 with ZA, and those pixels are named ZA. Listing ZT would leave
         // it with no pixels and refuse the scene.
@@ -1276,7 +1275,7 @@ static class GpuSelfTest
         foreach (bool en in new[] { false, true })
         {
             r.EnhancedVisuals = en;
-            r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, withHud: true);
+            r.RenderOffscreen(new Camera { Fov = 90f }, out var rgba, download: true);
             string p = stem + (en ? ".sampler-enhanced.png" : ".sampler-original.png");
             Png.Write(p, r.Width, r.Height, rgba);
             int n = 0, bad = 0, rmin = 255, rmax = 0;

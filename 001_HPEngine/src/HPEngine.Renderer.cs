@@ -227,7 +227,7 @@ sealed unsafe partial class Renderer
             // separate keys because they expand differently.
             string key = (glyph ? "rtfont|" : "rt|") + path + "|" + rt.Version;
             if (_hudTex.TryGetValue(key, out nint ready)) return ready;
-            byte[] bgra = new byte[rt.USize * rt.VSize * 4];
+            byte[] texels = new byte[rt.USize * rt.VSize * 4];
             for (int s = 0; s < rt.USize * rt.VSize; s++)
             {
                 int value = rt.Indices[s] * 4;
@@ -235,9 +235,9 @@ sealed unsafe partial class Renderer
                 {
                     // Glyph pixels are white with coverage in alpha, taken as the largest RGB
                     // channel. Example: palette entry (64, 128, 32) gives alpha 128.
-                    bgra[s * 4] = bgra[s * 4 + 1] = bgra[s * 4 + 2] = 255;
+                    texels[s * 4] = texels[s * 4 + 1] = texels[s * 4 + 2] = 255;
                     // Keep fractional coverage as alpha.
-                    bgra[s * 4 + 3] = Math.Max(rt.PaletteRGBA[value],
+                    texels[s * 4 + 3] = Math.Max(rt.PaletteRGBA[value],
                         Math.Max(rt.PaletteRGBA[value + 1], rt.PaletteRGBA[value + 2]));
                 }
                 else
@@ -245,15 +245,15 @@ sealed unsafe partial class Renderer
                     // Index 0 always has alpha 0. A masked texture also zeroes its RGB, so
                     // filtered edges take no colour from palette entry 0.
                     bool mask = rt.Indices[s] == 0;
-                    bgra[s * 4] = mask && rt.Masked ? (byte)0 : rt.PaletteRGBA[value];
-                    bgra[s * 4 + 1] = mask && rt.Masked ? (byte)0 : rt.PaletteRGBA[value + 1];
-                    bgra[s * 4 + 2] = mask && rt.Masked ? (byte)0 : rt.PaletteRGBA[value + 2];
-                    bgra[s * 4 + 3] = mask ? (byte)0 : (byte)255;
+                    texels[s * 4] = mask && rt.Masked ? (byte)0 : rt.PaletteRGBA[value];
+                    texels[s * 4 + 1] = mask && rt.Masked ? (byte)0 : rt.PaletteRGBA[value + 1];
+                    texels[s * 4 + 2] = mask && rt.Masked ? (byte)0 : rt.PaletteRGBA[value + 2];
+                    texels[s * 4 + 3] = mask ? (byte)0 : (byte)255;
                 }
             }
             var texture = Tex(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM,
                 rt.USize, rt.VSize, 1, SDL_GPUTextureUsageFlags.SDL_GPU_TEXTUREUSAGE_SAMPLER);
-            UploadLevels(texture, new[] { (rt.USize, rt.VSize, bgra) }, 0, 0);
+            UploadLevels(texture, new[] { (rt.USize, rt.VSize, texels) }, 0, 0);
             _hudTex[key] = (nint)texture;
             return (nint)texture;
         }
@@ -592,7 +592,7 @@ sealed unsafe partial class Renderer
         // device actually reports.
         _dev = SDL_CreateGPUDevice(SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_SPIRV
                                    | SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_DXIL
-                                   | SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_MSL, false, null);
+                                   | SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_MSL, false, (byte*)null);
         if (_dev == null) return false;
         Driver = SDL_GetGPUDeviceDriver(_dev);
         _shaderFmt = Shaders.Pick(SDL_GetGPUShaderFormats(_dev));
@@ -1391,7 +1391,7 @@ sealed unsafe partial class Renderer
             }
             if (b.PanFlags != 0)
             {
-                SurfacePan.Pan(b.PanFlags, 0, 0, levelTime, b.PanSpeedU, b.PanSpeedV, ref u, ref v);
+                SurfacePan.Pan(b.PanFlags, 0, 0, levelTime, b.PanSpeedU, b.PanSpeedV, out u, out v);
                 // Pan offsets in texels become UV units. Example: 32 texels on a 256-wide texture
                 // give 0.125.
                 _uvOff[i * 2] = u / b.TexW;
@@ -1421,7 +1421,7 @@ sealed unsafe partial class Renderer
 
     IReadOnlyList<ViewFrame> _frameViews = Array.Empty<ViewFrame>();
     Func<ViewSource, int> _mirrorKey = _ => -1;
-    SDL_GPUTexture*[] _viewRt = Array.Empty<SDL_GPUTexture*>();
+    SDL_GPUTexture*[] _viewRt = new SDL_GPUTexture*[0];
     readonly HashSet<string> _viewRefusals = new();
     readonly float[] _viewRows = new float[16];
     readonly HashSet<int> _sampledViews = new();
@@ -1541,7 +1541,7 @@ sealed unsafe partial class Renderer
         if (_viewW != w || _viewH != h)
         {
             foreach (var x in _viewRt) if (x != null) SDL_ReleaseGPUTexture(_dev, x);
-            _viewRt = Array.Empty<SDL_GPUTexture*>();
+            _viewRt = new SDL_GPUTexture*[0];
             _viewW = w; _viewH = h;
         }
         // Targets are indexed by view number.

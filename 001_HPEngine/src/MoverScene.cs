@@ -71,10 +71,10 @@ public sealed class MoverScene
             nameById[c.ObjectId] = c.Name;
         Geo = (rt.MoverLightmaps
             ?? throw new InvalidOperationException("MoverScene: Core has no mover lightmaps for this world")).Geo;
-        Atlas = new LightmapAtlas(Geo.Geometry, flip: false);  // Core's V is unflipped too
+        Atlas = new LightmapAtlas(Geo.Geometry, nearBack: false);  // Core's V is unflipped too
         Mesh = WorldMesh.Build(Geo.Geometry, tex, new WorldMesh.Placement(Atlas.Place),
-            1024, Atlas.Height, instanceColor: null, zonePan, fogOf: null, defaultTexture,
-            transientTextures: null, "mover", false, null, null);
+            1024, Atlas.Height, coplanarPieces: null, zonePan, fogOf: null, defaultTexture,
+            warpZones: null, "mover", false, null, null);
         foreach (Batch b in Mesh.Batches)
         {
             // LogOwner lists the distinct names of the movers whose vertices the batch holds. A
@@ -253,9 +253,9 @@ public sealed class MoverScene
             d.Indices.AddRange(cut?.Idx ?? _parts[i].Item2);
             Batch b = Mesh.Batches[i];
             d.UvOffU = d.UvOffV = 0f;
-            if (b.PanFlags != ZALMERA.UEScript.SurfacePan.Flags.None)
+            if (b.PanFlags != 0)
             {
-                ZALMERA.UEScript.SurfacePan.Pan(b.PanFlags, 0, 0, levelTime, b.PanSpeedU, b.PanSpeedV, ref sx, ref sy);
+                ZALMERA.UEScript.SurfacePan.Pan(b.PanFlags, 0, 0, levelTime, b.PanSpeedU, b.PanSpeedV, out sx, out sy);
                 // The pan offset is in texels and becomes UV units when divided by the texture
                 // size. For example, 32 texels on a 256-wide texture gives 0.125.
                 d.UvOffU = sx / b.TexW;

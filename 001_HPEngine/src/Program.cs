@@ -497,7 +497,7 @@ static unsafe class Program
             var wvp = new SdlViewportDevice(r.Window);
             host.Natives.UseViewportDevice(wvp);
             WindowViewport = wvp;
-            wvp.OpenStartup(host.Runtime.Config,
+            SdlViewportDevice.OpenStartup(wvp, host.Runtime.Config,
                 System.Environment.CommandLine,
                 haveSize || OffscreenWindow ? ((int, int)?)(win, hgt) : null);
             Console.WriteLine($"[Viewport] {wvp.SizeX}x{wvp.SizeY}{(wvp.Fullscreen ? " fullscreen" : " window")}");
@@ -608,7 +608,7 @@ static unsafe class Program
             if (timedInput != null)
                 foreach (var (tick, key) in keyAt)
                     // Press on the key's tick, release on the next one.
-                    if (tick == i || tick + 1 == i) timedInput.CauseInput(key, tick == i ? ZALMERA.UEScript.UEInput.InputAction.Pressed : ZALMERA.UEScript.UEInput.InputAction.Released, 0f);
+                    if (tick == i || tick + 1 == i) timedInput.CauseInput(key, tick == i ? ZALMERA.UEScript.UEInput.InputAction.Press : ZALMERA.UEScript.UEInput.InputAction.Release, 0f);
             PrepareStep(win, hgt);
             host.Tick(1, WarmDt);
             AfterTick(r);
@@ -777,7 +777,7 @@ static unsafe class Program
         r.UpdateTiles(Cur.Atlas, level.SurfaceLightmaps);
         var ml = level.MoverLightmaps;
         // Mover tiles are updated only when the level has mover lightmaps.
-        if (ml != null) r.UpdateTiles(Movers.Atlas, ml.Tiles, mover: true);
+        if (ml != null) r.UpdateTiles(Movers.Atlas, ml.Tiles, moverAtlas: true);
     }
 
     // Sprites, particles and decals become pooled ActorDraws; the pool is refilled every draw.
@@ -1376,7 +1376,7 @@ static unsafe class Program
         DigestOut?.Flush();
         double wallNow = sw.Elapsed.TotalSeconds;
         if (PerfTitle || QuitAfter > 0 || Script != null)
-            Console.WriteLine(FormattableString.Invariant(
+            Console.WriteLine(string.Create(CultureInfo.InvariantCulture,
                 $"[Perf] {(threaded ? "core thread" : "single thread")}: {frames} frames, {ticks} ticks in {wallNow:F1} s — " +
                 $"{frames / wallNow:F1} fps, {ticks / wallNow:F1} ticks/s, Core tick {coreMs / Math.Max(1L, ticks):F2} ms, frame {drawMs / Math.Max(1L, frames):F2} ms" +
                 $"; Core presented {fadeFrames} fade frames, {loadScreens} loading screens" +
@@ -1754,7 +1754,7 @@ static unsafe class Program
             var (w, h, px) = HPEngine.Packaging.GameIcon.DecodeLargest(File.ReadAllBytes(path));
             fixed (byte* pp = px)
             {
-                SDL_Surface* s = SDL3.SDL_CreateSurfaceFrom(w, h, SDL_PixelFormat.SDL_PIXELFORMAT_RGBA32, (IntPtr)pp, w * 4);
+                SDL_Surface* s = SDL3.SDL_CreateSurfaceFrom(w, h, SDL3.SDL_PIXELFORMAT_RGBA32, (IntPtr)pp, w * 4);
                 // SDL copies the icon, so the local pixel buffer does not need to outlive this call.
                 if (s == null || !SDL3.SDL_SetWindowIcon(r.Window, s))
                     Console.Error.WriteLine("[Icon] " + path + ": " + SDL3.SDL_GetError());

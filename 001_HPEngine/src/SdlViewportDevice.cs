@@ -34,7 +34,7 @@ public sealed class SdlViewportDevice : IViewportDevice
 	public int SizeX => Pixels().w;
 	public int SizeY => Pixels().h;
 	public int ColorBytes => 4;
-	public unsafe bool Fullscreen => (SDL3.SDL_GetWindowFlags(_w) & SDL_WindowFlags.FULLSCREEN) != 0;
+	public unsafe bool Fullscreen => (SDL3.SDL_GetWindowFlags(_w) & SDL_WindowFlags.SDL_WINDOW_FULLSCREEN) != 0;
 	// the display's desktop mode in pixels, else the window's own size
 	unsafe (int w, int h) Desktop()
 	{
@@ -101,8 +101,27 @@ public sealed class SdlViewportDevice : IViewportDevice
 		// ascending, the limit last
 		return string.Join(" ", c.OrderBy(m => (long)m.w * m.h).ThenBy(m => m.w).Select(m => $"{m.w}x{m.h}"));
 	}
+	/// <summary>The display's fullscreen modes in pixels, listed by <see cref="ModeList"/> against the limit of
+	/// the current mode: the desktop when fullscreen, the usable area when windowed.</summary>
+	public unsafe string DisplayModes
+	{
+		get
+		{
+			var modes = new List<(int w, int h)>();
+			int count;
+			SDL_DisplayMode** list = SDL3.SDL_GetFullscreenDisplayModes(SDL3.SDL_GetDisplayForWindow(_w), &count);
+			if (list != null)
+			{
+				for (int i = 0; i < count; i++)
+					modes.Add(((int)Math.Round(list[i]->w * list[i]->pixel_density), (int)Math.Round(list[i]->h * list[i]->pixel_density)));
+				SDL3.SDL_free(list);
+			}
+			bool full = Fullscreen;
+			return ModeList(modes, full ? Desktop() : WindowMax(), full);
+		}
+	}
 	/// <summary>
-	/// This is raised only after a resize that returns Resized, never on a Fatal outcome.
+	/// This is raised only after a resize that returns Applied, never on a Rejected outcome.
 	/// </summary>
 	public Action<bool>? ModeApplied;
 	// startup sizing: a debug size resizes the viewport directly, otherwise the configured
@@ -123,14 +142,14 @@ public sealed class SdlViewportDevice : IViewportDevice
 		{
 			// fullscreen at the display's own mode
 			if (!SDL3.SDL_SetWindowFullscreenMode(_w, null) || !SDL3.SDL_SetWindowFullscreen(_w, true))
-				return ViewportResizeOutcome.Fatal;
+				return ViewportResizeOutcome.Rejected;
 		}
 		else
 		{
 			// Fullscreen is left first, and the sync lets that switch settle before the limit and
 			// density are read.
 			if (Fullscreen && !SDL3.SDL_SetWindowFullscreen(_w, false))
-				return ViewportResizeOutcome.Fatal;
+				return ViewportResizeOutcome.Rejected;
 			SDL3.SDL_SyncWindow(_w);
 			// resize in logical points so the pixel size lands exactly
 			float density = SDL3.SDL_GetWindowPixelDensity(_w);
@@ -143,7 +162,7 @@ public sealed class SdlViewportDevice : IViewportDevice
 			// Pixels are divided back to points, so 1918 pixels at density 1.5 asks for
 			// round(1278.67)=1279 points.
 			if (!SDL3.SDL_SetWindowSize(_w, (int)MathF.Round(w / density), (int)MathF.Round(h / density)))
-				return ViewportResizeOutcome.Fatal;
+				return ViewportResizeOutcome.Rejected;
 		}
 		SDL3.SDL_SyncWindow(_w);
 		// This polls for up to 3000 ms in 10 ms steps, pumping events so the window flags can
@@ -151,11 +170,11 @@ public sealed class SdlViewportDevice : IViewportDevice
 		for (int i = 0; Fullscreen != fullscreen && i < 3000; i += 10) { SDL3.SDL_PumpEvents(); SDL3.SDL_Delay(10); }
 		if (Fullscreen != fullscreen)
 			// the fullscreen switch did not take within three seconds
-			return ViewportResizeOutcome.Fatal;
+			return ViewportResizeOutcome.Rejected;
 		// True when width, height or fullscreen differs from the snapshot, including sizes SDL
 		// adjusted on its own.
 		if (ModeApplied is var cb && cb != null)
 			cb(SizeX != glState.Item1 || SizeY != glState.Item2 || Fullscreen != glState.Item3);
-		return ViewportResizeOutcome.Resized;
+		return ViewportResizeOutcome.Applied;
 	}
 }

@@ -7,15 +7,15 @@ namespace HPEngine;
 static class Shaders
 {
 	// the backend formats the build produces and ships
-	public const SDL_GPUShaderFormat Supported = SDL_GPUShaderFormat.SPIRV | SDL_GPUShaderFormat.DXIL | SDL_GPUShaderFormat.MSL;
+	public const SDL_GPUShaderFormat Supported = SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_SPIRV | SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_DXIL | SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_MSL;
 
 	// the first built format the device accepts, none if it takes none of them
 	public static SDL_GPUShaderFormat Pick(SDL_GPUShaderFormat device)
 	{
 		// The order sets the preference: a device that accepts several built formats gets SPIR-V,
 		// then DXIL, then MSL.
-		foreach (var c in new[] { SDL_GPUShaderFormat.SPIRV, SDL_GPUShaderFormat.DXIL,
-			SDL_GPUShaderFormat.MSL })
+		foreach (var c in new[] { SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_SPIRV, SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_DXIL,
+			SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_MSL })
 			if ((device & c) != 0) return c;
 		// Zero means none of the shipped formats fits this device, and Load throws if given it.
 		return 0;
@@ -25,9 +25,9 @@ static class Shaders
 	public static byte[] Load(string set, string stage, SDL_GPUShaderFormat fmt)
 	{
 		var ext = fmt switch {
-			SDL_GPUShaderFormat.SPIRV => "spv",
-			SDL_GPUShaderFormat.DXIL => "dxil",
-			SDL_GPUShaderFormat.MSL => "msl",
+			SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_SPIRV => "spv",
+			SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_DXIL => "dxil",
+			SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_MSL => "msl",
 			_ => throw new ArgumentException($"shader format {fmt} is not built"),
 		};
 		// logical resource name the project embeds the blobs under
@@ -43,9 +43,9 @@ static class Shaders
 
 	// display name of a format
 	public static string Name(SDL_GPUShaderFormat fmt) => fmt switch {
-		SDL_GPUShaderFormat.SPIRV => "SPIR-V",
-		SDL_GPUShaderFormat.DXIL => "DXIL",
-		SDL_GPUShaderFormat.MSL => "MSL",
+		SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_SPIRV => "SPIR-V",
+		SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_DXIL => "DXIL",
+		SDL_GPUShaderFormat.SDL_GPU_SHADERFORMAT_MSL => "MSL",
 		var x => x.ToString(),
 	};
 }

@@ -12,7 +12,7 @@ namespace HPEngine
 
         public static unsafe void Show(string bmpPath) // throws
         {
-            if (!SDL_Init(SDL_INIT_VIDEO))
+            if (!SDL_Init(SDL_InitFlags.SDL_INIT_VIDEO))
                 throw new InvalidOperationException($"splash: {SDL_GetError()}");
             // SDL video must be up before a bitmap window can be created.
             SDL_Surface* img = SDL_LoadBMP(bmpPath);
@@ -24,7 +24,7 @@ namespace HPEngine
                 int iw = img->w, ih = img->h;
                 // native size, centered on the primary display
                 _window = SDL_CreateWindow("ZALMERA", iw, ih,
-                                            SDL_WINDOW_HIDDEN | SDL_WINDOW_BORDERLESS | SDL_WINDOW_UTILITY);
+                                            SDL_WindowFlags.SDL_WINDOW_HIDDEN | SDL_WindowFlags.SDL_WINDOW_BORDERLESS | SDL_WindowFlags.SDL_WINDOW_UTILITY);
                 if (_window == null)
                     throw new InvalidOperationException($"splash: {SDL_GetError()}");
                 SDL_Rect bounds;

@@ -83,6 +83,6 @@ public sealed class CoreInputSink : IInputSink
         }
         // The check above means a non-null device is passed on. The command runs without a console
         // object.
-        UEConsoleCommand.Execute(_rt.Config, "ToggleFullscreen", console: null, Viewport);
+        UEConsoleCommand.Execute(_rt.Config, "ToggleFullscreen", input: null, Viewport);
     }
 }
