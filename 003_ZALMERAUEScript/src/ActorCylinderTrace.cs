@@ -6,8 +6,8 @@ namespace ZALMERA.UEScript;
 /// <summary>Cylinder arm of <c>ULevel::ActorLineCheck</c>: vertical-slab and side barrel tests.</summary>
 public static partial class ActorCylinderTrace
 {
-    private static readonly float VerticalA;
-    private static readonly float NormalMin;
+    private static readonly float VerticalA = 1e-8f;
+    private static readonly float NormalMin = 1e-8f;
     private static X87Ext X(float v) => X87Ext.From(v);
     private static bool Lt(X87Ext a, X87Ext b) => a.CompareTo(b) < 0;
 

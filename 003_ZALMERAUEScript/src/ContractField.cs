@@ -7,19 +7,19 @@ namespace ZALMERA.UEScript;
 public sealed class ContractField(
 	ContractFieldKind kind,
 	string producer,
-	string source,
-	string consumerTarget,
+	string original,
+	string consumer,
 	ContractFieldStatus status,
-	string consumerNow)
+	string consumerLocation)
 {
 	/// <summary>
 	/// Shorthand for a field with no consumer yet: status Unconsumed and consumer "—".
 	/// </summary>
-	public ContractField(ContractFieldKind kind, string producer, string source, string consumerTarget)
-		: this(kind, producer, source, consumerTarget, ContractFieldStatus.Unconsumed, "—") { }
+	public ContractField(ContractFieldKind kind, string producer, string original, string consumer)
+		: this(kind, producer, original, consumer, ContractFieldStatus.Unconsumed, "—") { }
 
 	public readonly ContractFieldKind Kind = kind;
-	public readonly string Producer = producer, Source = source;
-	public readonly string ConsumerTarget = consumerTarget, ConsumerNow = consumerNow;
+	public readonly string Producer = producer, Source = original;
+	public readonly string ConsumerTarget = consumer, ConsumerNow = consumerLocation;
 	public readonly ContractFieldStatus Status = status;
 }

@@ -75,6 +75,106 @@ public sealed class MoverMode3Lightmaps
     }
 
     /// <summary>
+    /// Relights the faces of every bDynamicLightMover at its current pose: the lights permeating
+    /// the mover's leaf and the dynamic lights the frame linked to its tracker surfaces, on top of
+    /// its zone's ambient, with no shadow masks. A mover whose pose and lights are unchanged since
+    /// its last tiles (same key) emits nothing.
+    /// </summary>
+    public IEnumerable<LevelSurfLightmapRuntime.Tile> Update(WorldFrame frame, SurfLightmap.FrameFx fx,
+        IReadOnlyDictionary<int, int[]> surfDyn)
+    {
+        _out.Clear();
+        var actors = frame?.Actors;
+        if (actors == null || _movers.Count == 0) return _out;
+        _byExport.Clear();
+        _indexOfId.Clear();
+        for (int i = 0; i < actors.Count; i++)
+        {
+            if (actors[i].Destroyed) continue;
+            if (actors[i].ExportIndex > 0) _byExport[actors[i].ExportIndex] = i;
+            _indexOfId[actors[i].ObjectId] = i;
+        }
+        StaticGeometry level = _rt.LatestWorldStatic?.Geometry;
+        bool noDynamicLights = fx?.NoDynamicLights ?? false;
+        var accepted = new List<LevelSurfLightmap.Entry>();
+        var listed = new List<MoverMode3.LightIn?>();
+        int missing = 0;
+        foreach (Entry e in _movers)
+        {
+            if (!_indexOfId.TryGetValue(e.Actor.ObjectId, out int mi)) continue;
+            ActorSnapshot me = actors[mi];
+            // The leaf's static lights first, in chain order, then the linked dynamic lights.
+            _leaf.Clear();
+            _byId.Clear();
+            _order.Clear();
+            if (level?.LeafPermeating != null && level.LightExports != null
+                && me.Leaf >= 0 && me.Leaf < level.LeafPermeating.Length && level.LeafPermeating[me.Leaf] >= 0)
+                for (int k = level.LeafPermeating[me.Leaf]; k < level.LightExports.Length && level.LightExports[k] != 0; k++)
+                    if (_byExport.TryGetValue(level.LightExports[k], out int li) && _byId.TryAdd(actors[li].ObjectId, default))
+                    {
+                        _leaf.Add(MoverMode3.FromSnapshot(actors[li]));
+                        _order.Add(actors[li].ObjectId);
+                    }
+            int dynamicCount = 0;
+            if (surfDyn != null)
+                foreach (Face f in e.Faces)
+                    if (f.TrackerSurf >= 0 && surfDyn.TryGetValue(f.TrackerSurf, out int[] ids) && ids != null)
+                        foreach (int id in ids)
+                            if (_indexOfId.TryGetValue(id, out int li) && _byId.TryAdd(id, default))
+                            {
+                                _byId[id] = MoverMode3.FromSnapshot(actors[li]);
+                                _order.Add(id);
+                                dynamicCount++;
+                            }
+            _all.Clear();
+            _all.AddRange(_leaf);
+            for (int k = _leaf.Count; k < _order.Count; k++) _all.Add(_byId[_order[k]]);
+            ulong key = KeyOf(in me, fx, frame.Tick);
+            if (key == e.Key && e.Key != 0) continue;
+            e.Key = key;
+            listed.Clear();
+            foreach (MoverMode3.LightIn l in _all) listed.Add(l);
+            bool framed = LevelSurfLightmap.Classify(listed, accepted, ref missing, noDynamicLights) && fx != null;
+            (int h, int s, int b) = _rt.ZoneAmbientHSB(me.ZoneNumber);
+            UEVector seed = SurfLightmap.AmbientSeed(h, s, b);
+            BrushCoords toWorld = UELevelRuntime.BrushToWorld(e.Actor);
+            foreach (Face f in e.Faces)
+            {
+                var surface = new SurfLightmap.Surface
+                {
+                    B = toWorld.TransformPoint(f.B), U = toWorld.TransformVector(f.U),
+                    V = toWorld.TransformVector(f.V), N = toWorld.TransformVector(f.N),
+                };
+                SurfLightmap.Basis basis = SurfLightmap.ComputeBasis(in surface, in f.Map);
+                int px = f.Map.Width * f.Map.Height;
+                var acc = new UEVector[px];
+                LevelSurfLightmap.FillStatic(acc, in surface, in f.Map, in basis, seed, listed, accepted, _ => null, fx);
+                if (framed)
+                {
+                    var frameAcc = new UEVector[px];
+                    LevelSurfLightmap.FillFrame(frameAcc, acc, in surface, in f.Map, in basis, listed, accepted, _ => null, fx);
+                    acc = frameAcc;
+                }
+                var rgb = new byte[px * 3];
+                for (int i = 0; i < px; i++)
+                {
+                    rgb[i * 3] = SurfLightmap.EncodeChan(acc[i].x);
+                    rgb[i * 3 + 1] = SurfLightmap.EncodeChan(acc[i].y);
+                    rgb[i * 3 + 2] = SurfLightmap.EncodeChan(acc[i].z);
+                }
+                _out.Add(new LevelSurfLightmapRuntime.Tile
+                {
+                    LightMap = f.LightMap, Zone = f.Zone, Width = f.Map.Width, Height = f.Map.Height,
+                    Rgb = rgb, Frame = framed,
+                });
+                TilesBuilt++;
+            }
+            DynamicApplied += dynamicCount;
+        }
+        return _out;
+    }
+
+    /// <summary>
     /// FNV-1a style hash (64-bit offset basis and prime), mixed per 32-bit word instead of per
     /// byte. Floats go in by bit pattern, so 0.0 and -0.0 give different keys.
     /// </summary>

@@ -137,6 +137,7 @@ namespace ZALMERA.UEScript
         public static readonly int bTrailerPrePivot= UEPropKeys.Id("bTrailerPrePivot");
         public static readonly int bTrailerSameRotation= UEPropKeys.Id("bTrailerSameRotation");
         public static readonly int bTurnChange= UEPropKeys.Id("bTurnChange");
+        public static readonly int Bump= UEPropKeys.Id("Bump");
         public static readonly int bUnlit= UEPropKeys.Id("bUnlit");
         public static readonly int Buoyancy= UEPropKeys.Id("Buoyancy");
         public static readonly int bUpdate= UEPropKeys.Id("bUpdate");
@@ -171,12 +172,14 @@ namespace ZALMERA.UEScript
         public static readonly int DrawScale= UEPropKeys.Id("DrawScale");
         public static readonly int DrawType= UEPropKeys.Id("DrawType");
         public static readonly int EndControlPoint= UEPropKeys.Id("EndControlPoint");
+        public static readonly int EndedRotation= UEPropKeys.Id("EndedRotation");
         public static readonly int Enemy= UEPropKeys.Id("Enemy");
         public static readonly int ExportIndex= UEPropKeys.Id("ExportIndex");
         public static readonly int EyeHeight= UEPropKeys.Id("EyeHeight");
         public static readonly int FaceTarget= UEPropKeys.Id("FaceTarget");
         public static readonly int FadeoutTime= UEPropKeys.Id("FadeoutTime");
         public static readonly int FadeRate= UEPropKeys.Id("FadeRate");
+        public static readonly int FellOutOfWorld= UEPropKeys.Id("FellOutOfWorld");
         public static readonly int FirstChildWindow= UEPropKeys.Id("FirstChildWindow");
         public static readonly int firstPath= UEPropKeys.Id("firstPath");
         public static readonly int FlashCount= UEPropKeys.Id("FlashCount");
@@ -200,6 +203,7 @@ namespace ZALMERA.UEScript
         public static readonly int HeadRegion= UEPropKeys.Id("HeadRegion");
         public static readonly int Health= UEPropKeys.Id("Health");
         public static readonly int HearingThreshold= UEPropKeys.Id("HearingThreshold");
+        public static readonly int HitWall= UEPropKeys.Id("HitWall");
         public static readonly int iLeaf= UEPropKeys.Id("iLeaf");
         public static readonly int InstantFog= UEPropKeys.Id("InstantFog");
         public static readonly int Instigator= UEPropKeys.Id("Instigator");
@@ -303,6 +307,7 @@ namespace ZALMERA.UEScript
         public static readonly int PlayerReplicationInfo= UEPropKeys.Id("PlayerReplicationInfo");
         public static readonly int Points= UEPropKeys.Id("Points");
         public static readonly int Pos= UEPropKeys.Id("Pos");
+        public static readonly int PostTouch= UEPropKeys.Id("PostTouch");
         public static readonly int PrePivot= UEPropKeys.Id("PrePivot");
         public static readonly int Prev= UEPropKeys.Id("Prev");
         public static readonly int PrevKeyNum= UEPropKeys.Id("PrevKeyNum");

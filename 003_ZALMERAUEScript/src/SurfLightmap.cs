@@ -81,7 +81,7 @@ namespace ZALMERA.UEScript
         private static readonly float[] _rsqrtMant = BuildRsqrtMant();
         private static readonly float SlowWaveScale;
         private static readonly float FastWaveScale;
-        private static readonly float PhaseToRad;
+        private static readonly float PhaseToRad = (float)(2.0 * Math.PI / 65536.0);
         private static readonly float InvTwoPi = (float)(1.0 / (2.0 * Math.PI));
         private static readonly double EightPi = 8.0 * Math.PI;
         private static readonly float HalfPi = (float)(Math.PI / 2.0);
@@ -89,8 +89,8 @@ namespace ZALMERA.UEScript
         private static readonly float ThreePiF = (float)(3.0 * Math.PI);
         private static readonly float SearchlightFalloff;
         private static readonly float RotorFalloff;
-        private static readonly float ShellCenter;
-        private static readonly float ShockGain;
+        private static readonly float ShellCenter = 0.5f;
+        private static readonly float ShockGain = 0.5f;
         private static readonly float DiscoFalloff;
 
         private static bool BuildFalloffTables()

@@ -1,6 +1,5 @@
 using ZALMERA.Core;
 using UELib.Core;
-using X87 = ZALMERA.Core.X87Ext;
 
 namespace ZALMERA.UEScript;
 
@@ -87,9 +86,9 @@ public static class SurfacePan
     public static void Pan(int polyFlags, int basePanU, int basePanV, float timeSeconds,
         float texUPanSpeed, float texVPanSpeed, out float panU, out float panV)
     {
-        static X87 R(X87 v)
+        static X87Ext R(X87Ext v)
         {
-            return X87.Round24(v);
+            return X87Ext.Round24(v);
         }
 
         // Base pans wrap to signed 16 bits, so 65535 becomes -1.
@@ -115,23 +114,23 @@ public static class SurfacePan
 
         // Each R rounds to a 24-bit mantissa at a fixed point. Moving or dropping one changes the
         // last bits of the result.
-        X87 ts = X87.From(timeSeconds);
-        X87 sin = X87.From(UEX87Transcendental.Fsin(ts).ToDouble());
-        X87 t23 = R(ts * X87.From(2.3f));
-        X87 four = X87.From(4.0);
-        X87 eight = X87.From(8.0);
-        panU = (float)R(R(R(UEX87Transcendental.Fcos(t23) * four) + R(sin * eight)) + X87.From(panU))
+        X87Ext ts = X87Ext.From(timeSeconds);
+        X87Ext sin = X87Ext.From(UEX87Transcendental.Fsin(ts).ToDouble());
+        X87Ext t23 = R(ts * X87Ext.From(2.3f));
+        X87Ext four = X87Ext.From(4.0);
+        X87Ext eight = X87Ext.From(8.0);
+        panU = (float)R(R(R(UEX87Transcendental.Fcos(t23) * four) + R(sin * eight)) + X87Ext.From(panU))
             .ToFloat();
-        X87 cos = X87.From(UEX87Transcendental.Fcos(ts).ToDouble());
-        panV = (float)R(R(R(UEX87Transcendental.Fsin(t23) * four) + R(cos * eight)) + X87.From(panV))
+        X87Ext cos = X87Ext.From(UEX87Transcendental.Fcos(ts).ToDouble());
+        panV = (float)R(R(R(UEX87Transcendental.Fsin(t23) * four) + R(cos * eight)) + X87Ext.From(panV))
             .ToFloat();
     }
 
     /// <summary><c>Round24(Round24(speed*time)*8960.0)</c> rounded to even, and INT::MIN past the int range.</summary>
     private static int AutoTexels(float speed, float time)
     {
-        float whole = (float)X87.Round24(
-            X87.Round24((double)speed * time) * 8960.0);
+        float whole = (float)X87Ext.Round24(
+            X87Ext.Round24((double)speed * time) * 8960.0);
         if (float.IsNaN(whole) || float.IsInfinity(whole))
         {
             return int.MinValue;

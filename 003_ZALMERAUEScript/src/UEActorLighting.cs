@@ -394,6 +394,61 @@ public sealed class UEActorLighting {
         return count;
     }
 
+    /// <summary>
+    /// Starts a light frame: advances the frame counter that staggers the visibility traces, reads
+    /// the view's lighting gate, sets the fade step from the viewport time since the last frame
+    /// (a full step on the first), the level ambient from zone 0, and rebuilds the light pool from
+    /// the frame's live actors with a light type. A light's colour is its HSV colour times the
+    /// level brightness and its per-frame type multiplier, negated for a dark light; its inner
+    /// radius is RadiusInner/256 of its world radius.
+    /// </summary>
+    public void BeginFrame(UELevelRuntime rt, IReadOnlyList<ActorSnapshot> actors, double viewportSeconds,
+        float levelBrightness) {
+        _lightFrame++;
+        _viewLit = ViewLit(rt);
+        if (!_fadeSeeded) {
+            _fadeRate = 255;
+            _fadeSeeded = true;
+        } else {
+            // A light fades fully in or out over a quarter of a second.
+            double step = (viewportSeconds - _lastViewportSeconds) * 4.0 * 255.0;
+            _fadeRate = step >= 255.0 ? 255 : step <= 1.0 || double.IsNaN(step) ? 1 : (int)step;
+        }
+        _lastViewportSeconds = viewportSeconds;
+        LevelAmbient = FGetHSV(rt.ZoneAmbientHSB(0).Item1, rt.ZoneAmbientHSB(0).Item2, rt.ZoneAmbientHSB(0).Item3);
+        _lights.Clear();
+        if (actors == null) {
+            return;
+        }
+        foreach (ActorSnapshot a in actors) {
+            LightState l = a.Light;
+            if (a.Destroyed || l.Type == 0) {
+                continue;
+            }
+            UEVector c = SurfLightmap.FGetHSV(l.Hue, l.Saturation, l.Brightness);
+            float k = levelBrightness * l.Scale * (l.Dark ? -1f : 1f);
+            _lights.Add(new Source {
+                Position = a.Location,
+                Radius = l.WorldRadius,
+                RadiusInner = l.WorldRadius * l.RadiusInner * (1f / 256f),
+                R = c.x * k,
+                G = c.y * k,
+                B = c.z * k,
+                ObjectId = a.ObjectId,
+                ExportIndex = a.ExportIndex,
+                Brightness = l.Brightness,
+                Ambient = l.Source == 2,
+                NonIncidence = l.Effect == 13,
+                Static = l.Static,
+                NoDelete = l.NoDelete,
+                DynamicLight = l.DynamicLight,
+                SpecialLit = l.SpecialLit,
+                Movable = l.Movable,
+                Dark = l.Dark
+            });
+        }
+    }
+
     public static Func<UEVector, UEVector, bool> BspLineClear(UELevelRuntime rt, UEInterpreter interp) {
         return (from, to) => !rt.SingleLineCheck(interp, null, null, from, to, default(UEVector), 4).Blocked;
     }
@@ -794,6 +849,39 @@ public sealed class UEActorLights {
             CollectPostOrder(child, post);
         }
         post.Add(node);
+    }
+
+    /// <summary>
+    /// Gathers, for every actor the frame draws and every view it is drawn in, the lights that
+    /// reach it: starts the light frame and the fog frame, collects the view tree in pre-order
+    /// (view v is node v + 1, the master -1), and builds one set per (actor, view).
+    /// </summary>
+    public void Update(UELevelRuntime rt, UEInterpreter interp, WorldFrame frame, UESceneNode master,
+        double viewportSeconds, float levelBrightness) {
+        UECoreOwner.Check("UEActorLights.Update");
+        Clear();
+        _frames.Clear();
+        _rt = rt;
+        if (frame == null || master == null) {
+            return;
+        }
+        _viewerId = frame.LocalPlayerId;
+        _lineClear = UEActorLighting.BspLineClear(rt, interp);
+        Lighting.BeginFrame(rt, frame.Actors, viewportSeconds, levelBrightness);
+        Fog.Begin(master, frame.Actors, levelBrightness);
+        CollectFrames(master);
+        foreach (ActorSnapshot a in frame.Actors) {
+            if (a.Destroyed || !frame.ActorViews.SetOf.TryGetValue(a.ObjectId, out int set)) {
+                continue;
+            }
+            foreach (int view in frame.ActorViews.Sets[set]) {
+                int at = view + 1;
+                if (at < 0 || at >= _frames.Count) {
+                    continue;
+                }
+                Add(rt, in a, view, _frames[at], viewportSeconds);
+            }
+        }
     }
 
     public UEActorLights(StaticGeometry g, HashSet<int> fogZones) {

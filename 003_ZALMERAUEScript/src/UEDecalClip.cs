@@ -33,6 +33,77 @@ public static class UEDecalClip
     }
 
     /// <summary>
+    /// Clips a decal quad (corners relative to the surface base, in the order the attach writes
+    /// them) against a drawn polygon given in world space: every polygon edge, together with the
+    /// view origin, bounds a plane the piece must stay inside. Each surviving point carries U and
+    /// V, its distances from corner 0 along the edges to corners 1 and 3. Fills
+    /// <paramref name="clip"/> and returns its count; 0 means the decal misses the polygon.
+    /// </summary>
+    public static int Clip(UEVector normal, UEVector basePoint, UEVector v0, UEVector v1, UEVector v2, UEVector v3,
+        float drawScale, UEVector viewOrigin, List<UEVector> saved, List<Point> clip)
+    {
+        clip.Clear();
+        if (saved == null || saved.Count < 3) return 0;
+        var r = new LocalVerts
+        {
+            v0 = basePoint + v0, v1 = basePoint + v1, v2 = basePoint + v2, v3 = basePoint + v3,
+        };
+        var pts = new List<UEVector>(MaxPoints);
+        for (int i = 0; i < 4; i++) pts.Add(Local(i, ref r));
+        var next = new List<UEVector>(MaxPoints);
+
+        // The polygon's centre decides which side of each edge plane is inside.
+        UEVector centre = UEVector.zero;
+        foreach (var p in saved) centre += p;
+        centre = centre * (1f / saved.Count);
+
+        for (int e = 0; e < saved.Count && pts.Count > 0; e++)
+        {
+            UEVector a = saved[e], b = saved[(e + 1) % saved.Count];
+            // The plane through the eye and the edge; when the eye lies in the surface's plane,
+            // the plane through the edge along the surface normal.
+            UEVector n = Cross(a - viewOrigin, b - viewOrigin);
+            UEVector o = viewOrigin;
+            if (Dot(n, n) == 0f || Dot(n, centre - o) == 0f) { n = Cross(b - a, normal); o = a; }
+            float sc = Dot(n, centre - o);
+            if (sc == 0f || float.IsNaN(sc)) continue;   // a degenerate edge bounds nothing
+            if (sc < 0f) n = -n;
+
+            next.Clear();
+            for (int i = 0; i < pts.Count; i++)
+            {
+                UEVector p = pts[i], q = pts[(i + 1) % pts.Count];
+                float dp = Dot(n, p - o), dq = Dot(n, q - o);
+                bool pin = Le(0f, dp), qin = Le(0f, dq);
+                if (pin && next.Count < MaxPoints) next.Add(p);
+                if (pin != qin && next.Count < MaxPoints)
+                {
+                    float t = dp / (dp - dq);
+                    next.Add(p + (q - p) * t);
+                }
+            }
+            (pts, next) = (next, pts);
+            if (pts.Count < 3) pts.Clear();
+        }
+        if (pts.Count < 3) return 0;
+
+        UEVector eu = r.v1 - r.v0, ev = r.v3 - r.v0;
+        float lu = (float)Math.Sqrt(Dot(eu, eu)), lv = (float)Math.Sqrt(Dot(ev, ev));
+        if (!Lt(0f, lu) || !Lt(0f, lv)) return 0;
+        foreach (var p in pts)
+        {
+            UEVector d = p - r.v0;
+            clip.Add(new Point(p, Dot(d, eu) / lu, Dot(d, ev) / lv));
+        }
+        return clip.Count;
+    }
+
+    private static float Dot(UEVector a, UEVector b) => a.x * b.x + a.y * b.y + a.z * b.z;
+
+    private static UEVector Cross(UEVector a, UEVector b)
+        => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+
+    /// <summary>
     /// Any index other than 0–2 yields v3.
     /// </summary>
     private static UEVector Local(int i, ref LocalVerts r) =>

@@ -34,8 +34,8 @@ namespace ZALMERA.UEScript
         /// </summary>
         public Func<double> WallSeconds = () => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
         internal int _currentTick = -1;
-        private readonly IniFile _ini;
-        private readonly IniFile _userIni;
+        private readonly UEIniFile _ini;
+        private readonly UEIniFile _userIni;
         private readonly UEIniFile _iniCore;
         /// <summary>
         /// This cache is static, so every instance shares it. An entry is reused only while the
@@ -266,11 +266,11 @@ namespace ZALMERA.UEScript
             : base(seed)
         {
             _journal = journal;
-            _ini = new IniFile(defaultIni);
+            _ini = new UEIniFile(defaultIni);
             _iniCore = new UEIniFile(defaultIni);
             string userIniPath = Path.Combine(UELevelRuntime.SystemDirOfDefaultIni(defaultIni), "DefUser.ini");
             // DefUser.ini is optional. _userIni stays null when the file is absent.
-            _userIni = File.Exists(userIniPath) ? new IniFile(userIniPath) : null;
+            _userIni = File.Exists(userIniPath) ? new UEIniFile(userIniPath) : null;
             _skeletalMeshes = skeletalMeshes;
             _systemDir = UELevelRuntime.SystemDirOfDefaultIni(defaultIni);
             // Both viewport sizes are required in Default.ini. A missing key throws
@@ -369,7 +369,7 @@ namespace ZALMERA.UEScript
                     return loaded;
                 }
 
-                var loadedSound = UESoundCatalog.Shared.Load(path, requireAudio: true);
+                var loadedSound = UESoundCatalog.Shared.Load(path, mayFail: false);
                 _journal.Add("dynamic_load class=Sound path=" + path + " found=" +
                     (loadedSound != null ? "true" : "false") +
                     (loadedSound != null ? $" duration={loadedSound.Duration:R}" : ""));
@@ -851,7 +851,7 @@ namespace ZALMERA.UEScript
         {
             string arrayPath = (args.Length > 0 ? args[0] : null)?.ToString() ?? "";
             int index = args.Length > 1 ? UEInterpreter.ToInt(args[1]) : 0;
-            UERegistry.CacheDrivers(); // all drivers — cheap after the first call
+            UERegistry.CacheDrivers(false); // all drivers — cheap after the first call
             var reg = ZALMERA.Core.UEClassRegistry.Shared;
             // Per-path snapshot, valid while the registry and both generations are unchanged.
             if (_nextIntCache.TryGetValue(arrayPath, out var snap)

@@ -252,9 +252,9 @@ namespace ZALMERA.UEScript
                     if (meshProp is UEResourceRef meshRef)
                     {
                         if (meshRef.Class.Equals("SkeletalMesh", StringComparison.OrdinalIgnoreCase))
-                            Hp1Trace.AssetPhase(() => MeshCatalog.GetSkeletalM3d(meshRef), "warm.m3d");
+                            Hp1Trace.AssetPhase(() => MeshCatalog.Get(meshRef), "warm.m3d");
                         else if (meshRef.Class.Equals("LodMesh", StringComparison.OrdinalIgnoreCase))
-                            Hp1Trace.AssetPhase(() => MeshCatalog.GetLodMesh(meshRef), "warm.lod");
+                            Hp1Trace.AssetPhase(() => MeshCatalog.GetVertexMesh(meshRef.Name, meshRef.ObjectPath), "warm.lod");
                     }
                 }
 

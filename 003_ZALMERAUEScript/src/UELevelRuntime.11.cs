@@ -18,7 +18,7 @@ public sealed partial class UELevelRuntime
     /// (when not a test), drops the actors standing on it, writes the location,
     /// re-adds the hash node and updates the zone.
     /// </summary>
-    public bool FarMove(UEInterpreter interp, UEObject actor, UEVector newLoc, bool bTest, bool bNoCheck)
+    public bool FarMove(UEInterpreter interp, UEObject actor, UEVector newLoc, bool bTest = false, bool bNoCheck = false)
     {
         if (UEInterpreter.ToBool(actor.GetProp(PK.bStatic)) || !UEInterpreter.ToBool(actor.GetProp(PK.bMovable))) return false;
         // The actor stays out of the hash while FindSpot and the encroachment test run. The
@@ -37,7 +37,7 @@ public sealed partial class UELevelRuntime
                 var adjusted = newLoc;
                 // A failed FindSpot returns false with Location untouched. A successful one may
                 // shift the destination, and every later step uses the shifted point.
-                if (!FindSpot(GetCylinderExtent(actor), ref adjusted))
+                if (!FindSpot(GetCylinderExtent(actor), ref adjusted, true))
                 {
                     Log($"far_move_findspot_fail actor={actor.GetProp(PK.Name)} " +
                         $"class={actor.Class?.Name} location={newLoc}");
@@ -57,7 +57,7 @@ public sealed partial class UELevelRuntime
             if (!bTest && UEInterpreter.ToInt(actor.GetProp(PK.StandingCount)) != 0)
                 foreach (var other in Actors.ToArray())
                     if (other != null && ReferenceEquals(other.GetProp(PK.Base) as UEObject, actor))
-                        SetBase(interp, other, null);
+                        SetBase(interp, other, null, true);
             if (!bTest)
             {
                 // bJustTeleported is set only for a real move, never for a test.

@@ -14,7 +14,6 @@ using UELib.Core;
 using UELib.Flags;
 
 using ZALMERA.Core;
-using X87 = ZALMERA.Core.X87Ext;
 
 namespace ZALMERA.UEScript
 {
@@ -270,8 +269,8 @@ namespace ZALMERA.UEScript
 
         internal static (float Speed, bool Above, bool CapBelow) FallingHorizontalSpeed(float vx, float vy, float groundSpeed)
         {
-            X87 speed = UEVector.Size64Ext(vx, vy, 0f);
-            return (speed.ToFloat(), (X87.Fcom(speed, X87.From(10f)) & 1) != 0, (X87.Fcom(speed, X87.From(groundSpeed)) & 1) == 0);
+            X87Ext speed = UEVector.Size64Ext(vx, vy, 0f);
+            return (speed.ToFloat(), (X87Ext.Fcom(speed, X87Ext.From(10f)) & 1) != 0, (X87Ext.Fcom(speed, X87Ext.From(groundSpeed)) & 1) == 0);
         }
 
         internal static bool FallingCapDropped(float airControl)
@@ -282,9 +281,9 @@ namespace ZALMERA.UEScript
 
         internal static float FallingLowSpeedBudget(float vx, float vy, float budget, float dt)
         {
-            Func<X87, X87> round = X87.Round64;
-            X87 speed = UEVector.Size64Ext(vx, vy, 0f);
-            return round(X87.Div64(round(X87.From(10f) - speed), X87.From(dt)) + X87.From(budget)).ToFloat();
+            Func<X87Ext, X87Ext> round = X87Ext.Round64;
+            X87Ext speed = UEVector.Size64Ext(vx, vy, 0f);
+            return round(X87Ext.Div64(round(X87Ext.From(10f) - speed), X87Ext.From(dt)) + X87Ext.From(budget)).ToFloat();
         }
 
         internal static (float X, float Y) FallingHorizontalCap(float vx, float vy, float cap)
@@ -298,8 +297,8 @@ namespace ZALMERA.UEScript
 
         internal static bool RegisterGreater(UEVector v, float limit)
         {
-            X87 lim = X87.From(limit);
-            return (X87.Fcom(lim * lim, UEVector.SizeSquared64(v.x, v.y, v.z)) & 1) != 0;
+            X87Ext lim = X87Ext.From(limit);
+            return (X87Ext.Fcom(lim * lim, UEVector.SizeSquared64(v.x, v.y, v.z)) & 1) != 0;
         }
 
         public void PhysFalling(UEInterpreter interp, UEObject actor, float dt, int iteration = 0)
@@ -411,7 +410,7 @@ namespace ZALMERA.UEScript
                     // The unmoved part of delta, (1 - Time) * delta, goes back to remainingTime
                     // before the hand-off. Example: Time 0.25, delta 0.1 and remaining 0.2 give
                     // 0.275.
-                    remainingTime = X87.Round64(X87.Round64(X87.Round64(X87.From(1f) - X87.From(changedLocation.Time)) * X87.From(delta)) + X87.From(remainingTime)).ToFloat();
+                    remainingTime = X87Ext.Round64(X87Ext.Round64(X87Ext.Round64(X87Ext.From(1f) - X87Ext.From(changedLocation.Time)) * X87Ext.From(delta)) + X87Ext.From(remainingTime)).ToFloat();
                     StartSwimming(interp, actor, oldVelocity, delta, remainingTime, iteration);
                     return;
                 }
@@ -554,7 +553,7 @@ namespace ZALMERA.UEScript
                         $"processLanded Carcass slide reached (Engine.dll.c:34122) actor={actor.GetProp(PK.Name)} without FrandHook — wire the shared appFrand stream");
                     // Each slide has a 20% chance to add a landing, so repeated slides end once
                     // the count reaches 5.
-                    if (FrandHook().CompareTo(X87.From(0.2f)) < 0) actor.Props["numLandings"] = UEInterpreter.ToInt(actor.GetProp(PK.numLandings)) + 1;
+                    if (FrandHook().CompareTo(X87Ext.From(0.2f)) < 0) actor.Props["numLandings"] = UEInterpreter.ToInt(actor.GetProp(PK.numLandings)) + 1;
                     // The horizontal push follows the floor normal; Landed is not called.
                     actor.Props["Velocity"] = new UEVector(normal.x * 120f, normal.y * 120f, 70f);
                     return;

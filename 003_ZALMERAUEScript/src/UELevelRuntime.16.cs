@@ -169,10 +169,10 @@ namespace ZALMERA.UEScript
             // handler may already have changed it.
             if (!SwWater(actor, "Region"))
             {
-                if (UEInterpreter.ToInt(actor.GetProp(PK.Physics)) == UEPhysics.Swimming)
+                if (UEInterpreter.ToInt(actor.GetProp(PK.Physics)) == (int)EPhysics.PHYS_Swimming)
                 {
                     // PhysSwimming: SetPhysics(PHYS_Falling) before the exit-jump Velocity.Z scale
-                    SetPhysics(interp, actor, UEPhysics.Falling);
+                    SetPhysics(interp, actor, (int)EPhysics.PHYS_Falling, null);
                 }
                 UEVector exitVelocity = UEInterpreter.AsVector3(actor.GetProp(PK.Velocity));
                 // When 0 < Velocity.Z < 160, this sets an exit boost of 0.4 * horizontal speed +
@@ -194,12 +194,12 @@ namespace ZALMERA.UEScript
             if (remaining > 0.01f)
             {
                 int physics = UEInterpreter.ToInt(actor.GetProp(PK.Physics));
-                if (physics == UEPhysics.Falling)
+                if (physics == (int)EPhysics.PHYS_Falling)
                 {
                     PhysFalling(interp, actor, remaining, iterations);
                     return;
                 }
-                if (physics == UEPhysics.Flying)
+                if (physics == (int)EPhysics.PHYS_Flying)
                 {
                     PhysFlying(interp, actor, remaining);
                 }
@@ -285,7 +285,7 @@ namespace ZALMERA.UEScript
             // ZoneNumber 0 means the pawn is outside the level. A null Region skips this check.
             if (zone != null && UEInterpreter.ToInt(zone.GetProp(PK.ZoneNumber)) == 0)
             {
-                FellOutOfWorld(interp, actor);
+                FellOutOfWorld(interp, actor, false);
                 return;
             }
             UEVector old = UEInterpreter.AsVector3(actor.GetProp(PK.Location));

@@ -67,7 +67,7 @@ public sealed partial class UELevelRuntime
 	{
 		// Passes the pawn's current rotation and reuses rec, so rec holds only the latest hit. The
 		// returned ReachHit is a copy taken straight after this move.
-		MoveActor(interp, pawn, delta, UEInterpreter.AsRotator(pawn.GetProp(PK.Rotation)), colliding: true, stopAtFloorHit: true, sweepStayingFlush: false, centerOnObstacleHit: false, rec);
+		MoveActor(interp, pawn, delta, UEInterpreter.AsRotator(pawn.GetProp(PK.Rotation)), bTest: true, bIgnorePawns: true, bIgnoreBases: false, bNoFail: false, rec);
 		return new ReachHit(rec.Time, rec.Normal, rec.Actor);
 	}
 
@@ -135,7 +135,7 @@ public sealed partial class UELevelRuntime
 			// back at its entry.
 			if (hit.Time < 1f && hit.Normal.z < 0.7f)
 			{
-				FarMove(interp, pawn, entryLoc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+				FarMove(interp, pawn, entryLoc, bTest: true, bNoCheck: true);
 				return 0;
 			}
 		}
@@ -145,7 +145,7 @@ public sealed partial class UELevelRuntime
 		hit = ReachMoveActor(interp, pawn, new UEVector(0f, 0f, (stepHeight + 2f) * down), rec);
 		if (hit.Time == 1f)
 		{
-			FarMove(interp, pawn, bRestoreToEntry ? entryLoc : afterLoc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+			FarMove(interp, pawn, bRestoreToEntry ? entryLoc : afterLoc, bTest: true, bNoCheck: true);
 			return -1;
 		}
 		// The probe has already moved the pawn onto the floor, so the progress test measures the
@@ -156,13 +156,13 @@ public sealed partial class UELevelRuntime
 			{
 				if (bRestoreToEntry)
 				{
-					FarMove(interp, pawn, entryLoc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+					FarMove(interp, pawn, entryLoc, bTest: true, bNoCheck: true);
 				}
 				return 0;
 			}
 			return 1;
 		}
-		FarMove(interp, pawn, entryLoc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+		FarMove(interp, pawn, entryLoc, bTest: true, bNoCheck: true);
 		return -1;
 	}
 
@@ -194,7 +194,7 @@ public sealed partial class UELevelRuntime
 		}
 		if (bRestoreOnFail)
 		{
-			FarMove(interp, pawn, loc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+			FarMove(interp, pawn, loc, bTest: true, bNoCheck: true);
 		}
 		return 0;
 	}
@@ -240,7 +240,7 @@ public sealed partial class UELevelRuntime
 		}
 		if (bRestoreOnFail)
 		{
-			FarMove(interp, pawn, loc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+			FarMove(interp, pawn, loc, bTest: true, bNoCheck: true);
 		}
 		return 0;
 	}
@@ -332,10 +332,10 @@ public sealed partial class UELevelRuntime
 		}
 		// When the pawn can be placed at dest, the adjusted spot becomes the goal and the pawn
 		// goes straight back.
-		if (FarMove(interp, self, dest, keepEngineVisibilityFields: true, includeSetLocationCall: false))
+		if (FarMove(interp, self, dest, bTest: true, bNoCheck: false))
 		{
 			dest = UEInterpreter.AsVector3(self.GetProp(PK.Location));
-			FarMove(interp, self, loc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+			FarMove(interp, self, loc, bTest: true, bNoCheck: true);
 		}
 		return Reachable(interp, self, dest, ReachDefaultTolerance, null);
 	}
@@ -411,10 +411,10 @@ public sealed partial class UELevelRuntime
 			}
 		}
 		UEVector reachDest = dest;
-		if (FarMove(interp, self, dest, keepEngineVisibilityFields: true, includeSetLocationCall: false))
+		if (FarMove(interp, self, dest, bTest: true, bNoCheck: false))
 		{
 			reachDest = UEInterpreter.AsVector3(self.GetProp(PK.Location));
-			FarMove(interp, self, loc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+			FarMove(interp, self, loc, bTest: true, bNoCheck: true);
 		}
 		// These targets are passed on so that bumping into them counts as success (result 5).
 		UEObject collisionIgnoreActor = ((isPawn || UEInterpreter.ToBool(target.GetProp(PK.bBlockActors)) || UEInterpreter.ClassIsA(target.Class, "WarpZoneMarker")) ? target : null);
@@ -618,7 +618,7 @@ public sealed partial class UELevelRuntime
 					UEVector vector = SafeNormal(flat) * UEInterpreter.AsFloat(self.GetProp(PK.GroundSpeed));
 					if (moveResult == -1)
 					{
-						state = FindBestJump(interp, self, dest, vector, bMultiJump: false);
+						state = FindBestJump(interp, self, dest, vector, bRestoreToEntry: false);
 					}
 					else if (moveResult == 0)
 					{
@@ -795,7 +795,7 @@ public sealed partial class UELevelRuntime
 		{
 			success = ZoneOf(self, "Region") == target.GetProp(PK.markedWarpZone) as UEObject;
 		}
-		FarMove(interp, self, savedLoc, keepEngineVisibilityFields: true, lateKeepEngineVisibility: true);
+		FarMove(interp, self, savedLoc, bTest: true, bNoCheck: true);
 		self.Props["Velocity"] = savedVel;
 		if (!success)
 		{

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ZALMERA.Core;
-using ZALMERA.SkeletalMesh;
 using UELib.Core;
 
 namespace ZALMERA.UEScript
@@ -690,9 +689,26 @@ namespace ZALMERA.UEScript
                     // The lambda captures this per-iteration copy. The for-loop variable cur is
                     // shared across iterations.
                     var listener = cur;
-                    UELifecycle.Guard(() => UELifecycle.CallEvent(interp, listener, "HearNoise",
+                    UELifecycle.Guard(() => UELifecycle.CallEventArgs(interp, listener, "HearNoise",
                         noisePawn, loudness, noiseLoc), "HearNoise");
                 }
+            }
+
+            // A slot already holds this noise when it was made within the last 0.2 s, less than
+            // 50 units away, and at least 0.9 times as loud.
+            bool NoiseSlotHeardFirstMatch(string timeKey, string spotKey, string loudnessKey)
+                => nowMinus02.CompareTo(X87(UEInterpreter.AsFloat(noisePawn.GetProp(timeKey)))) < 0
+                   && DistSq87(UEInterpreter.AsVector3(noisePawn.GetProp(spotKey)), noiseLoc).CompareTo(X87(2500.0f)) < 0
+                   && X87(UEInterpreter.AsFloat(noisePawn.GetProp(loudnessKey))).CompareTo(R64(X87(0.9f) * X87(loudness))) >= 0;
+
+            // A slot may be overwritten by a noise at least as loud as the one it holds.
+            bool NoiseHearingPasses(float slotLoudness) => slotLoudness <= loudness;
+
+            void RecordHeardNoise(string slot)
+            {
+                noisePawn.Props[slot + "time"] = noiseTime;
+                noisePawn.Props[slot + "spot"] = noiseLoc;
+                noisePawn.Props[slot + "loudness"] = loudness;
             }
         }
 

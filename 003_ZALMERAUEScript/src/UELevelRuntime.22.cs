@@ -3,9 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Numerics;
-using ZALMERA.Assets;
 using ZALMERA.Core;
-using UEShipping;
 using UELib;
 
 namespace ZALMERA.UEScript

@@ -113,7 +113,7 @@ public sealed partial class UELevelRuntime
             w.RendMap = rendMap;
             if (spanBased != null) w.SpanBased = spanBased;
             var occ = new UEOcclusion();
-            var master = UESceneNode.CreateMaster(800, 600, eye, rot, cameraFov: 90f, rendMap);
+            var master = UESceneNode.CreateMaster(800, 600, eye, rot, fovAngle: 90f, rendMap);
             master.Level = w.Level;
             // Only the low byte of the region's zone number is kept.
             master.Zone = Bsp.FindRegion(master.Coords.Origin).ZoneNumber & 255;
@@ -555,7 +555,7 @@ public sealed partial class UELevelRuntime
                         probed++;
                         // Landing on the LevelInfo counts as having no base, so it is cleared.
                         if (actor.GetProp(PK.Base) == levelInfo)
-                            SetBase(interp, actor, null, checkExistence: false);
+                            SetBase(interp, actor, null, notify: false);
                     }
                 }
             }
@@ -571,7 +571,7 @@ public sealed partial class UELevelRuntime
                 if (other != null && !other.Destroyed &&
                     string.Equals(other.GetProp(PK.Tag)?.ToString(), tag, StringComparison.OrdinalIgnoreCase))
                 {
-                    SetBase(interp, actor, other, checkExistence: false);
+                    SetBase(interp, actor, other, notify: false);
                     return 1;
                 }
             return 0;
@@ -669,7 +669,7 @@ public sealed partial class UELevelRuntime
             var klass = UEClassRegistry.Shared.Find(cls)
                         ?? throw new InvalidDataException("SpawnGameInfo: game class not found: " + name);
             Log($"init_game_info class={klass.Name} requested={name}");
-            var game = SpawnActor(interp, null, klass);
+            var game = SpawnActor(interp, null, klass, null, null, UEVector.zero, new UERotator(0, 0, 0));
             if (game == null) throw new InvalidOperationException("SpawnGameInfo: GameInfo spawn failed (Info->Game==NULL)");
             levelInfo.Props["Game"] = game;
             Log($"init_game_info spawned={game.GetProp(PK.Name)}");

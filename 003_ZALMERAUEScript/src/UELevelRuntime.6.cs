@@ -400,7 +400,7 @@ namespace ZALMERA.UEScript
                 _meshBounds = new(systemDir);
             }
         }
-        private (int Index, int NumChildren) BoneLookupOf(UEResourceRef meshRef, UEObject? actor, string boneName)
+        private (int index, int span) BoneLookupOf(UEResourceRef meshRef, UEObject? actor, string boneName)
         {
             if (BoneLookupHook is not null) return BoneLookupHook(meshRef, boneName);
             var bones = RefSkeletonOf(meshRef, actor);

@@ -290,7 +290,7 @@ namespace ZALMERA.UEScript
                 }
                 else if (Array.IndexOf(o.TouchList(), self) >= 0)
                 {
-                    UELifecycle.EndTouch(interp, self, o, destroying: true);
+                    UELifecycle.EndTouch(interp, self, o, noNotifySelf: true);
                     if (self.Destroyed) return true;
                 }
             }

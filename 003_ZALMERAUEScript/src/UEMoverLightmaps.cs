@@ -18,6 +18,33 @@ public sealed class UEMoverLightmaps
     private int[]? _shownZone, _slotZone; // zone shown per lightmap; the zone of its slot at first pick
     public LevelSurfLightmapRuntime Level => _level;
     public int ZoneSwitches, SpanningLightmaps;
+    /// <summary>
+    /// Builds the movers' geometry with each mover in the zone the frame shows it in, the level
+    /// runtime over it, the mode-3 table, and per geometry surface its tracker surface and whether
+    /// a bDynamicLightMover owns it.
+    /// </summary>
+    public UEMoverLightmaps(UELevelRuntime rt, WorldFrame frame)
+    {
+        _rt = rt;
+        var zoneOfId = new Dictionary<int, int>();
+        if (frame?.Actors != null)
+            foreach (var a in frame.Actors) zoneOfId[a.ObjectId] = a.ZoneNumber;
+        // A mover missing from the frame falls back to its own Region.
+        Geo = rt.BuildMoverGeometry(m => zoneOfId.TryGetValue(m.ObjectId, out int z) ? z
+            : UEInterpreter.ToInt((m.GetProp(PK.Region) as UEObject)?.GetProp(PK.ZoneNumber)));
+        _level = new LevelSurfLightmapRuntime(Geo.Geometry!, Geo.LightBits);
+        Mode3 = new MoverMode3Lightmaps(rt, Geo, TrackerSurfOf);
+        // The geometry has one node per surface, so a surface's mover is its node's.
+        int surfaces = Geo.Geometry!.Surfaces.Length;
+        _trackerSurf = new int[surfaces];
+        _mode3Surf = new bool[surfaces];
+        for (int s = 0; s < surfaces; s++)
+        {
+            var mover = Geo.Movers[Geo.MoverOfNode![s]].Actor;
+            _trackerSurf[s] = TrackerSurfOf(mover, Geo.PolyOfSurf[s]);
+            _mode3Surf[s] = UEInterpreter.ToBool(mover.GetProp("bDynamicLightMover"));
+        }
+    }
     /// <summary>Advance the level and mover tiles, re-pick shown zones.</summary>
     public void Update(WorldFrame frame, SurfLightmap.FrameFx fx, Func<int,(int R,int G,int B)> zoneAmbient, IReadOnlyDictionary<int,int[]>? surfDyn)
     {

@@ -7,13 +7,16 @@ namespace ZALMERA.UEScript;
 /// <c>UMP2SoundStream</c> — the looping audio in the packages. The start of the decoded
 /// data is skipped by <see cref="SkipBytes"/>, depending on the layer.
 /// </summary>
-public sealed class UEMp2SoundStream
+public sealed class UEMp2SoundStream : ISoundStream, IMusicStream
 {
     /// <summary>Sample rate in Hz.</summary>
     public int SampleRate => _dec.SampleRate;
 
     /// <summary>1 or 2.</summary>
     public int Channels => _dec.Channels;
+
+    /// <summary>The decoded samples are 16-bit.</summary>
+    public int SampleBytes => 2;
 
     /// <summary>Interleaved samples in one lap of the loop.</summary>
     public long LoopSamples => _loop;

@@ -203,14 +203,14 @@ namespace ZALMERA.UEScript
             {
                 ApplyClassDefaults(c);
                 // Config first, then localized fields.
-                if (cfg != null) UEObjectConfig.LoadConfig(cfg, this, c, c, reload: false);
-                UEObjectConfig.LoadLocalized(this, c);
+                if (cfg != null) UEObjectConfig.LoadConfig(cfg, this, c, c, propagate: false, isInstance: false);
+                UEObjectConfig.LoadLocalized(this, c, false, false);
             }
 
             // A class flagged as reloaded re-reads its config.
             var cls = Class;
             if (cfg != null && cls != null && UEObjectConfig.WasReloaded(cls))
-                UEObjectConfig.LoadConfig(cfg, this, cls, cls, reload: true);
+                UEObjectConfig.LoadConfig(cfg, this, cls, cls, propagate: true, isInstance: false);
 
             // ParticleFX fields are seeded at construction, gated by class membership.
             var registry = UEClassRegistry.Shared;

@@ -260,7 +260,7 @@ public static class UELifecycle
             return fn == null ? null : interp.Invoke(actor, fn, args);
         }
     }
-    public static void CallEventArgs(UEInterpreter interp, UEObject actor, string name, object[] args)
+    public static void CallEventArgs(UEInterpreter interp, UEObject actor, string name, params object[] args)
     {
         if (ActorEventsBlocked(actor)) return;
         using (EventScope(actor, name, args))

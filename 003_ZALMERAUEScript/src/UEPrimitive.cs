@@ -2,15 +2,6 @@ using ZALMERA.Core;
 
 namespace ZALMERA.UEScript;
 
-public enum UEPrimitiveKind
-{
-    Mesh,
-    Brush,
-    Cylinder,
-    OrientedCylinder,
-    Box
-}
-
 /// <summary>
 /// Picks the collision primitive an actor uses: brushes first, then the actor's
 /// collide type (triangle mesh, true cylinder or box), falling back to the plain cylinder.

@@ -6,7 +6,6 @@ using System.Globalization;
 using UELib;
 using UELib.Core;
 using UELib.Flags;
-using static ZALMERA.UEScript.UELevelGlue;
 using static UELib.Core.UMetaObject;
 
 #pragma warning disable CS8618, CS0169
@@ -515,7 +514,7 @@ namespace ZALMERA.UEScript
 
             X87Ext fyaw = Rr(UEX87Transcendental.Fpatan(X87Ext.From(v.y), X87Ext.From(v.x)) * himPi);
             // Truncation, not rounding: a yaw of 16383.9 units becomes 16383, and -0.5 becomes 0.
-            long yawTicks = fyaw.TruncateToInteger();
+            long yawTicks = (long)fyaw.TruncateToInteger();
 
             X87Ext fdx = X87Ext.From(v.x), fdy = X87Ext.From(v.y);
             X87Ext h;
@@ -529,7 +528,7 @@ namespace ZALMERA.UEScript
             h = Rr(X87Ext.Sqrt64(X87Ext.From(h.ToDouble())));
             double rhoPc = h.ToDouble();
             h = Rr(UEX87Transcendental.Fpatan(X87Ext.From(v.z), X87Ext.From(rhoPc)) * himPi);
-            long pitchTicks = h.TruncateToInteger();
+            long pitchTicks = (long)h.TruncateToInteger();
 
             // Roll is always 0; the long tick counts are narrowed to int.
             return new UERotator((int)pitchTicks, (int)yawTicks, 0);
@@ -789,6 +788,6 @@ namespace ZALMERA.UEScript
             return s;
         }
 
-        private static readonly double RotationScale;
+        private static readonly double RotationScale = 32768.0 / Math.PI;
     }
 }

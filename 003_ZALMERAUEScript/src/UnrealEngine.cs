@@ -639,7 +639,7 @@ namespace ZALMERA.UEScript
         public readonly int Surf;
         public readonly int MoverId;
         public readonly int MoverPoly;
-        public ViewSource(int surf, int moverId, int moverPoly)
+        public ViewSource(int surf, int moverId = 0, int moverPoly = 0)
         { Surf = surf; MoverId = moverId; MoverPoly = moverPoly; }
     }
 

@@ -1,6 +1,6 @@
 using System.Text;
 using SDL;
-using ZALMERA.UEScript.UEInput;
+using static ZALMERA.UEScript.UEInput;
 using static SDL.SDL3;
 
 namespace HPEngine.Input;

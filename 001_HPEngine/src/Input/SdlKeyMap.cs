@@ -1,5 +1,4 @@
 using SDL;
-using ZALMERA.UEScript.UEInput;
 
 namespace HPEngine.Input;
 

@@ -400,6 +400,18 @@ public sealed class UEClassRegistry
         return (canon != null && !ReferenceEquals(canon, sup) && !IsImportStub(canon)) ? canon : sup;
     }
 
+    /// <summary>
+    /// The property named name (ignoring case) declared by cls or its nearest canonical super; null when none.
+    /// </summary>
+    public UProperty FindProperty(UClass cls, string name)
+    {
+        for (var c = cls; c != null; c = CanonicalSuper(c))
+            foreach (var p in c.EnumerateFields<UProperty>())
+                if (string.Equals(p.Name?.ToString(), name, StringComparison.OrdinalIgnoreCase))
+                    return p;
+        return null;
+    }
+
     /// Walks test up its canonical parent chain looking for parent.
     ///
     /// Memoised: the answer is a pure function of the session's class
