@@ -4,8 +4,6 @@ using HPEngine.Packaging;
 
 namespace HPEngine.Launcher;
 
-public enum Os { Windows, MacOS, Linux }
-
 /// <summary>Where the standard build keeps the game when it installs itself: a user directory (per-user data dir), so a Start Menu build never writes into its Program Files folder.</summary>
 public static class DataDir
 {

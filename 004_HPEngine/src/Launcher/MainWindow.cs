@@ -14,6 +14,7 @@ using Avalonia.Threading;
 using HPEngine.Packaging;
 using Microsoft.VisualBasic.FileIO;
 using Path = System.IO.Path;
+using Th = HPEngine.Launcher.Theme;
 
 namespace HPEngine.Launcher;
 
@@ -493,7 +494,7 @@ public sealed class MainWindow : Window
         AddItem("OpenLogs", "Open Logs", () => OpenFolder(Path.Combine(_game, "HPEngineData", "logs")));
         AddItem("ResetSettings", "Reset Settings…", () => ResetSettings(), () => Installed);
         AddItem("ResetPad", "Reset Gamepad Bindings…", () => ResetPad(),
-            () => Installed && !_playing && PadReset.Rebound(_game, write: false) > 0);
+            () => Installed && !_playing && PadReset.Rebound(_game, reset: false) > 0);
         // For an own game folder the item stays visible but disabled, and its text gives the
         // reason.
         AddItem("RemoveGame", _own ? "Remove Game: not for your own game folder" : "Remove Game…", () => RemoveGame(), () => !_own && Installed && !_running && !_playing);
@@ -965,7 +966,7 @@ public sealed class MainWindow : Window
         if (!await Confirm("Reset gamepad bindings?", "The gamepad buttons and the left stick go back to their "
             + "default actions. Keyboard and mouse bindings and all other settings are kept.", "Reset", cancel: true)) return;
         // Only an IOException is turned into a banner.
-        try { PadReset.Rebound(_game, write: true); }
+        try { PadReset.Rebound(_game, reset: true); }
         catch (IOException ex) { _error = ex.Message; Refresh(); }
     }
 
