@@ -386,8 +386,10 @@ public partial class UEInterpreter
                 fn = FindGlobalFunction(target, name) ?? MissingFunction(target, name);
                 break;
             case TokenKind.FinalFunction:
-                fn = ResolveStub(((FinalFunctionToken)tok).Function);
-                name = fn?.Name?.ToString();
+                fn = ResolveStub(((FinalFunctionToken)tok).Function)
+                     ?? throw new InvalidOperationException(
+                         $"final call at {tok.Position} in {f.Object?.Class?.Name}.{f.Func?.Name} names no function");
+                name = fn.Name?.ToString();
                 break;
             case TokenKind.NativeFunction:
             {
@@ -472,6 +474,8 @@ public partial class UEInterpreter
             }
             else
             {
+                // Latent natives keep their state on the target's state frame.
+                if (target != null) StateFrameOf(target);
                 f.Context = target;
                 try
                 {

@@ -207,7 +207,11 @@ public partial class UEInterpreter
         LatentRunState latent, float latentTime, Dictionary<string, object> frameVars, bool v3)
     {
         if (obj == null) throw new ArgumentNullException(nameof(obj));
-        var cls = FindClass(stateClassName)
+        // The class that declares the state: the object's class or one of its supers.
+        UClass cls = null;
+        for (var c = Canonical(obj.Class); c != null && cls == null; c = CanonicalSuper(c))
+            if (string.Equals(c.Name?.ToString(), stateClassName, StringComparison.OrdinalIgnoreCase)) cls = c;
+        cls ??= FindClass(stateClassName)
             ?? throw new InvalidDataException($"saved state frame: class {stateClassName} of state {stateName} is not loaded");
         var node = OwnState(cls, stateName) ?? FindState(cls, stateName);
         if (node == null)

@@ -245,7 +245,7 @@ public partial class UEInterpreter
     {
         cls = Canonical(cls);
         if (cls == null || config == null) return;
-        foreach (var kv in _defaultBags)
+        foreach (var kv in new List<KeyValuePair<UClass, UEObject>>(_defaultBags))
         {
             if (UEClassRegistry.Shared != null && !UEClassRegistry.Shared.IsChildOfClass(kv.Key, cls)) continue;
             UEObjectConfig.LoadConfig(config, kv.Value, kv.Key, kv.Key, true, false);

@@ -221,11 +221,11 @@ namespace ZALMERA.UEScript
         public IReadOnlyList<LevelReachSpecRef> ReachSpecs { get; private set; }
         /// <summary>The NavigationPoint tables of ReachSpecs that start at the point.</summary>
         private static readonly string[] PathListNames = { "Paths", "PrunedPaths" };
-        /// <summary>The directions FindNewFloor probes, against each of which the actor looks
-        /// MaxStepHeight away: down first, then up, then the four sides.</summary>
+        /// <summary>The directions FindNewFloor probes, each traced MaxStepHeight against it (the
+        /// trace ends at Location - MaxStepHeight·dir): down first, then +X, -X, +Y, -Y, and up last.</summary>
         private static readonly UEVector[] FloorProbeDirs =
         {
-            new(0f, 0f, 1f), new(0f, 0f, -1f), new(1f, 0f, 0f), new(-1f, 0f, 0f), new(0f, 1f, 0f), new(0f, -1f, 0f),
+            new(0f, 0f, 1f), new(-1f, 0f, 0f), new(1f, 0f, 0f), new(0f, -1f, 0f), new(0f, 1f, 0f), new(0f, 0f, -1f),
         };
         /// <summary>Logs the hits of a multi-line check that share a fraction.</summary>
         public static bool TraceTies = UETrace.Enabled;

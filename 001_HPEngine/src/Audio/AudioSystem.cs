@@ -111,7 +111,7 @@ public sealed class AudioSystem
         Meaning m;
         lock (_prep)
         {
-            m = Prepare(f.AudioChannels, f.AudioResumeSerial, world);
+            m = Sync(f.AudioChannels, f.AudioResumeSerial, world);
             m.Frames = FramesFor(f.AudioMixDt > 0 ? f.AudioMixDt : TickSeconds);
             m.Stops = new List<int>(f.AudioCallStops ?? Array.Empty<int>());
             m.HasReverb = true;
@@ -143,7 +143,7 @@ public sealed class AudioSystem
         Meaning m;
         lock (_prep)
         {
-            m = Prepare(channels, resumeSerial, world);
+            m = Sync(channels, resumeSerial, world);
             m.Hard = true;
             ReportSong(world);
         }
@@ -151,7 +151,7 @@ public sealed class AudioSystem
         {
             lock (_queue) _queue.Clear();
             _left = 0;
-            Apply(m);
+            ApplyFrame(m);
         }
     }
 
@@ -180,7 +180,9 @@ public sealed class AudioSystem
         {
             if (_queue.Count >= _depth)
             {
-                // The oldest meaning drops; its call stops still apply with the next one.
+                // The oldest meaning drops: its call stops still apply with the next one, which
+                // also takes what it does not carry itself (a tick without a frame carries no
+                // table, reverb or song).
                 var old = _queue.First.Value;
                 _queue.RemoveFirst();
                 var next = _queue.First?.Value ?? m;
@@ -197,6 +199,12 @@ public sealed class AudioSystem
                     next.SongMaster = old.SongMaster;
                 }
                 next.Resumed |= old.Resumed;
+                next.Channels ??= old.Channels;
+                if (old.HasReverb && !next.HasReverb)
+                {
+                    next.HasReverb = true;
+                    next.Reverb = old.Reverb;
+                }
                 QueueDropped++;
                 FramesMissed++;
             }
@@ -207,7 +215,7 @@ public sealed class AudioSystem
     /// <summary>Builds the channel records on the presenting thread: a serial seen for the
     /// first time opens its sound (or counts as unresolved), and the song is opened when
     /// the world's active song changed.</summary>
-    private Meaning Prepare(IReadOnlyList<UEGalaxyAudio.Playback> channels, int resumeSerial, CoreAudioWorld world)
+    private Meaning Sync(IReadOnlyList<UEGalaxyAudio.Playback> channels, int resumeSerial, CoreAudioWorld world)
     {
         var m = new Meaning { Channels = new ChannelRecord[ChannelPool.Count] };
         var live = new HashSet<int>();
@@ -312,18 +320,13 @@ public sealed class AudioSystem
     }
 
     /// <summary>Applies one meaning to the pool, the reverb and the song (under Gate).</summary>
-    private void Apply(Meaning m)
+    private void ApplyFrame(Meaning m)
     {
         if (m.Stops != null)
             foreach (int s in m.Stops) Channels.Stop(s);
         if (m.Channels != null)
             for (int i = 0; i < ChannelPool.Count; i++) Channels.Set(i, m.Channels[i], !m.Hard);
-        if (m.HasReverb && (m.Reverb.Valid != Mixer.Reverb.Active || m.Reverb.Valid && !m.Reverb.SameWords(_reverb)))
-        {
-            Mixer.Reverb.Set(m.Reverb);
-            _reverb = m.Reverb;
-            ReverbChanges++;
-        }
+        if (m.HasReverb) UpdateReverb(m.Reverb);
         if (m.HasSong)
         {
             if (!ReferenceEquals(_song, m.Song) && _song != null) _song.Evicted = true;
@@ -333,6 +336,15 @@ public sealed class AudioSystem
             _songMaster = m.SongMaster;
         }
         if (m.Resumed) _song?.LeadIn(SoundLead);
+    }
+
+    /// <summary>The zone reverb follows the frame's, counting the changes.</summary>
+    private void UpdateReverb(in ReverbState r)
+    {
+        if (r.Valid == Mixer.Reverb.Active && (!r.Valid || r.SameWords(_reverb))) return;
+        Mixer.Reverb.Set(r);
+        _reverb = r;
+        ReverbChanges++;
     }
 
     /// <summary>The device's pull: <paramref name="frames"/> stereo frames into
@@ -358,7 +370,7 @@ public sealed class AudioSystem
                 }
                 if (m != null)
                 {
-                    Apply(m);
+                    ApplyFrame(m);
                     _left = m.Frames;
                     continue;
                 }
