@@ -62,7 +62,9 @@ float4 fs_main(VsOut i) : SV_Target
         return fogmap.Sample(fogmapSmp, i.fogUv);
     if (mode == 4)
         return float4(tex.Sample(texSmp, i.pos.xy * u[3].xy).rgb, 1);
-    float4 t = tex.Sample(texSmp, i.uv + u[1].xy);
+    // The mip level is the floor of the texel-to-pixel ratio's log2: a nearest-mip sampler rounds it,
+    // so a bias of -0.5 makes the rounding a floor (and a linear-mip sampler blends from that level).
+    float4 t = tex.SampleBias(texSmp, i.uv + u[1].xy, -0.5);
     // Under a debug view nothing is cut.
     bool debug = u[0].z != 0 || u[0].w != 0;
     if (u[0].y != 0 && !debug && t.a < 0.5)
