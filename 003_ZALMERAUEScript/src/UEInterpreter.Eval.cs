@@ -514,6 +514,17 @@ public partial class UEInterpreter
                 return lvl ?? (ClassIsA(self.Class, "Actor") ? GetLevelInfo() : null);
             }
         }
+        if (kind == TokenKind.StructMember && !IsLValueAt(f, f.Cursor + 1))
+        {
+            // A member of a struct value that is no variable (a call's result, say).
+            var st = (StructMemberToken)f.Tokens[f.Cursor];
+            f.Cursor++;
+            object sv = Eval(f);
+            f.Cursor = st.EndIndex;
+            string member = st.Object?.Name?.ToString();
+            object mv = sv is UEObject so && so.IsStruct ? so.GetProp(member) : UEValue.GetStructMember(sv, member);
+            return mv ?? ZeroOf(st.Property);
+        }
         var lv = EvalLValue(f, out var prop);
         object v = ReadLValue(f, lv);
         if (kind == TokenKind.BoolVariable) return ToBool(v);

@@ -387,16 +387,21 @@ public sealed partial class UEWorldFrameProducer
         }
         finally { FastMathWindow = saved; }
 
-        var textures = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var f in r.Nodes)
-        {
-            r.Drawn.Add(DrawnOf(f, w));
+        foreach (var f in r.Nodes) r.Drawn.Add(DrawnOf(f, w));
+        DrawnTexturesOf(r.Nodes, w, r.DrawnTextures);
+    }
+
+    /// <summary>The textures of the surfaces the frames drew, each once, in draw order (a surface
+    /// without a texture draws the default texture, which is not updated).</summary>
+    private static void DrawnTexturesOf(List<UESceneNode> nodes, UEOcclusionWorld w, List<string> into)
+    {
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var f in nodes)
             foreach (var (surf, _, _, _) in f.DrawnPolys)
             {
                 var path = w.Bsp.MaterialOfSurf(surf)?.Path;
-                if (!string.IsNullOrEmpty(path) && textures.Add(path)) r.DrawnTextures.Add(path);
+                if (!string.IsNullOrEmpty(path) && seen.Add(path)) into.Add(path);
             }
-        }
     }
 
     // master Coords⁻¹ ∘ frame Coords as rows: a point of the frame's world to the master's world

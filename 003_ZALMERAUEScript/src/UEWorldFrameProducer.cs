@@ -300,14 +300,15 @@ public sealed partial class UEWorldFrameProducer
     /// <summary>
     /// The sprite texture's size and the first mip a sprite of that texture draws with in a
     /// viewport of <paramref name="sizeX"/> × <paramref name="sizeY"/>: the largest mip that is no
-    /// bigger than the viewport. Cached per texture.
+    /// bigger than the viewport. Cached per texture; a texture the install lacks gives mip -1 (such
+    /// a sprite is not drawn).
     /// </summary>
     public (int W, int H, int Mip) SpriteBitmaps(string texture, int sizeX, int sizeY)
     {
         if (string.IsNullOrEmpty(texture)) throw new ArgumentNullException(nameof(texture));
         if (_spriteTextures.TryGetValue(texture, out var known)) return known;
         if (!TextureMetrics.TryGet(texture, out float u, out float v, out _, out _))
-            throw new InvalidDataException($"sprite texture {texture}: no size (USize/VSize) in the install");
+            return _spriteTextures[texture] = (0, 0, -1);
         int w = (int)u, h = (int)v, mip = 0;
         // Each mip halves both sides; the first that fits the viewport is drawn.
         while ((w >> mip) > sizeX || (h >> mip) > sizeY)
