@@ -264,19 +264,17 @@ public partial class UEInterpreter
         {
             BindScript(f, fn);
             var vars = f.Variables;
-            var slots = new int[info.Parms.Length];
             for (int p = 0; p < info.Parms.Length; p++)
             {
                 object v = p < args.Length ? args[p] : null;
                 v = v == null ? ZeroOf(info.Parms[p]) : Coerce(UEValue.CopyValue(v), info.Parms[p]);
-                slots[p] = vars.Layout.SlotForProp(info.ParmIds[p]);
-                vars.SetSlot(slots[p], v);
+                vars.SetSlot(vars.Layout.SlotForProp(info.ParmIds[p]), v);
             }
             f.Cursor = 0;
             RunBody(f);
             // Out parameters go back into the caller's array.
             for (int p = 0; p < info.Parms.Length && p < args.Length; p++)
-                if (info.Out[p]) args[p] = vars.GetSlot(slots[p]);
+                if (info.Out[p]) args[p] = vars.GetSlot(vars.Layout.SlotForProp(info.ParmIds[p]));
             object r = f.ReturnValue;
             return info.Ret == null ? r : r == null ? ZeroOf(info.Ret) : Coerce(r, info.Ret);
         }
@@ -356,6 +354,11 @@ public partial class UEInterpreter
                 return false;
         }
     }
+
+    /// <summary>An instance variable the VM answers itself (Class, XLevel, Level), never an out argument.</summary>
+    private static bool IsSpecialRead(UEFrame f, int i)
+        => f.TokenKinds[i] == TokenKind.InstanceVariable
+           && PropRefAt(f, i, ((VariableToken)f.Tokens[i]).Object).Special is UEPropRef.ClassProp or UEPropRef.XLevel or UEPropRef.Level;
 
     /// <summary>The native index of && and ||, whose second operand is skipped by the first.</summary>
     private const int NativeAndAnd = 130, NativeOrOr = 132;
@@ -438,7 +441,7 @@ public partial class UEInterpreter
                     }
                     else args[a] = Eval(f);
                 }
-                else if (isOut && IsLValueAt(f, cur))
+                else if (isOut && IsLValueAt(f, cur) && (parm != null || !IsSpecialRead(f, cur)))
                 {
                     var lv = EvalLValue(f, out var lp);
                     args[a] = ReadLValue(f, lv) ?? ZeroOf(lp ?? parm);

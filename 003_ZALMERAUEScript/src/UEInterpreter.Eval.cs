@@ -343,8 +343,23 @@ public partial class UEInterpreter
         f.Cursor = tok.Index + 1;
         PendingIterator = null;
         var outRefs = Pool.RentOutRefs(4);
+        var saved = f.Context;
         try
         {
+            if (f.TokenKinds[f.Cursor] is TokenKind.Context or TokenKind.ClassContext)
+            {
+                // foreach Other.Iterator(...): the iterator runs on the context object.
+                f.Cursor++;
+                var target = ContextTarget(Eval(f));
+                if (target == null)
+                {
+                    // Accessed None: the loop does not run.
+                    Pool.ReleaseOutRefs(outRefs, _noOutRefs);
+                    f.Cursor = LoopEnd(f, tok.CodeOffset);
+                    return new UEEvalResult { Result = UEStmtResult.IteratorPop };
+                }
+                f.Context = target;
+            }
             EvalCall(f, outRefs);
         }
         catch
@@ -352,6 +367,10 @@ public partial class UEInterpreter
             Pool.ReleaseOutRefs(outRefs, _noOutRefs);
             PendingIterator = null;
             throw;
+        }
+        finally
+        {
+            f.Context = saved;
         }
         var it = PendingIterator;
         PendingIterator = null;
@@ -676,13 +695,7 @@ public partial class UEInterpreter
         // The object expression is evaluated in the current context.
         o = Eval(f);
         int member = f.Cursor;
-        UEObject target = o switch
-        {
-            UEObject uo => uo,
-            UClass c => ClassDefaultsBag(c),
-            UEResourceRef r => ProxyFor(r),
-            _ => null,
-        };
+        UEObject target = ContextTarget(o);
         if (target == null)
         {
             // Accessed None: the member is not evaluated.
@@ -706,6 +719,15 @@ public partial class UEInterpreter
             f.Cursor = tok.EndIndex;
         }
     }
+
+    /// <summary>The object a context value stands for: a class its default object, a resource its proxy.</summary>
+    private UEObject ContextTarget(object o) => o switch
+    {
+        UEObject uo => uo,
+        UClass c => ClassDefaultsBag(c),
+        UEResourceRef r => ProxyFor(r),
+        _ => null,
+    };
 
     private UEObject ProxyFor(UEResourceRef r)
     {
@@ -758,7 +780,7 @@ public partial class UEInterpreter
         if (o is UClass c) return Canonical(c);
         var mesh = UEObject.MeshLiteralRef(o);
         if (!ReferenceEquals(mesh, o)) return mesh;
-        string cls = o.ImportTable != null ? o.ImportTable.ClassName.ToString() : o.Class?.Name?.ToString() ?? "Object";
+        string cls = o.ImportTable?.ClassName?.ToString() ?? o.Class?.Name?.ToString() ?? "Object";
         return new UEResourceRef(cls, o.Name.ToString(), o.GetPath());
     }
 

@@ -20,7 +20,9 @@ public partial class UEInterpreter
 
     /// <summary>
     /// A state frame for the object in the given state (null: no state), with the state's code,
-    /// no code running (cursor at the end), the probe mask of the class and state, and no latent action.
+    /// no code running (cursor at the end), the probe mask of the class and state, and no latent
+    /// action. Outside any state every probe is on (as with no frame at all): an event the class
+    /// does not declare has no function to call anyway, and Disable can still clear a bit.
     /// </summary>
     private static UEFrame NewStateFrame(UEObject obj, UState state)
     {
@@ -30,7 +32,7 @@ public partial class UEInterpreter
             BindScript(f, state);
             f.Cursor = f.Tokens.Count;
         }
-        f.ProbeMask = UEProbe.MaskFor(obj.Class, state);
+        f.ProbeMask = state != null ? UEProbe.MaskFor(obj.Class, state) : UEProbe.All;
         return f;
     }
 
@@ -201,7 +203,7 @@ public partial class UEInterpreter
     /// Rebuilds an object's state frame from a save: the state found in its class, the cursor at the
     /// saved code offset (-1: the end), the probe mask, the latent action and its time, and the frame
     /// variables. A state or offset that does not match the loaded scripts throws InvalidDataException.
-    /// Saves before version 3 get the probe mask of the state itself.
+    /// Saves before version 3 hold the token index instead of the code offset.
     /// </summary>
     public void RestoreStateFrame(UEObject obj, string stateName, string stateClassName, int codeOffset, ulong probeMask,
         LatentRunState latent, float latentTime, Dictionary<string, object> frameVars, bool v3)
@@ -219,12 +221,20 @@ public partial class UEInterpreter
         var f = NewStateFrame(obj, node);
         if (codeOffset == -1)
             f.Cursor = f.Tokens.Count;
+        else if (!v3)
+        {
+            // Before version 3 the frame was saved by its token index.
+            if (codeOffset < 0 || codeOffset > f.Tokens.Count)
+                throw new InvalidDataException(
+                    $"saved state frame: token #{codeOffset} outside {stateClassName}.{stateName} ({f.Tokens.Count} tokens)");
+            f.Cursor = codeOffset;
+        }
         else if (f.OffsetToIndex.TryGetValue(codeOffset, out int at) && at < f.Tokens.Count)
             f.Cursor = at;
         else
             throw new InvalidDataException(
                 $"saved state frame: offset {codeOffset} starts no token in {stateClassName}.{stateName} ({f.Tokens.Count} tokens)");
-        if (v3) f.ProbeMask = probeMask;
+        f.ProbeMask = probeMask;
         f.LatentState = latent;
         f.SleepTimeLeft = latentTime;
         if (frameVars != null)

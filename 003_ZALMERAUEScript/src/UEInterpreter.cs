@@ -327,7 +327,7 @@ public partial class UEInterpreter
         UObject export;
         try
         {
-            export = UEClassRegistry.Shared.FindExport(path);
+            export = UEClassRegistry.Shared.FindExport(path) ?? ResourceExport(path, r.Class);
             if (export == null) return false;
             export.BeginDeserializing();
         }
@@ -346,6 +346,29 @@ public partial class UEInterpreter
             ? (hit.BoolValue.Value ? "true" : "false") : hit.Value;
         type = hit.Type;
         return true;
+    }
+
+    /// <summary>Resource packages opened for property reads, by physical path.</summary>
+    private static readonly Dictionary<string, UnrealPackage> _resourcePackages = new Dictionary<string, UnrealPackage>(StringComparer.Ordinal);
+
+    /// <summary>The export object of a resource in a package outside the script packages (a .utx, say).</summary>
+    private static UObject ResourceExport(string path, string className)
+    {
+        var resolved = UEClassRegistry.Shared.ResolveResourceExport(path, className);
+        if (resolved == null) return null;
+        (string file, int exportIndex) = resolved.Value;
+        string physical = UEClassRegistry.PhysicalPath(file);
+        UnrealPackage package;
+        lock (_resourcePackages)
+        {
+            if (!_resourcePackages.TryGetValue(physical, out package))
+            {
+                package = UnrealLoader.LoadPackage(file, System.IO.FileAccess.Read);
+                package.InitializePackage(UnrealPackage.InitFlags.All);
+                _resourcePackages[physical] = package;
+            }
+        }
+        return ((UObjectTableItem)package.Exports[exportIndex - 1]).Object;
     }
 
     private static object ParseTag(string s, PropertyType type) => type switch
