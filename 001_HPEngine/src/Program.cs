@@ -153,7 +153,9 @@ static unsafe class Program
                 case "--map": map = args[++i]; break;
                 case "--shot": shot = args[++i]; break;
                 case "--selftest-gpu": selfTest = args[++i]; break;
-                case "--video": video = args[++i]; break;
+                // --video and --travel-png draw into the offscreen target, which only a windowless renderer has.
+                case "--video": video = args[++i]; OffscreenWindow = true; break;
+                case "--travel-png": OffscreenWindow = true; break;
                 case "--frames": frames = int.Parse(args[++i]); break;
                 case "--look-at": lookAt = args[++i]; break;
                 case "--cam":
@@ -351,7 +353,8 @@ static unsafe class Program
             Console.WriteLine($"procdbg fires={procData.FireTextures().Count} wets={procData.WetTextures().Count}");
         }
         // The probe modes below return before SDL starts and need no window.
-        if (Array.IndexOf(args, "--movers") >= 0) return MoverProbe(host);
+        // The owed load frame runs before the frame's actors are read, as for --mover-lmatlas.
+        if (Array.IndexOf(args, "--movers") >= 0) { host.RunOwedLoadFrame(); return MoverProbe(host); }
         // --mesh-dump "Pkg.Mesh,Pkg.Mesh": per-bone scale and weight coverage of skeletal meshes.
         int dumpAt = Array.IndexOf(args, "--mesh-dump");
         if (dumpAt >= 0)
@@ -431,11 +434,11 @@ static unsafe class Program
                 return 0;
             }
             Console.WriteLine(Dump("before"));
-            // Right button held, the mouse moving.
-            stage.OnMouseButton(1, true);
+            // Right button held (SDL button 3), the mouse moving.
+            stage.OnMouseButton(3, true);
             for (int k = 0; k < 10; k++) { stage.OnMouseMotion(8, -5); PrepareStep(win, hgt); stage.RunFrame(sink, 1f / 60); host.Tick(1, 1f / 60);
                 if (k == 0 || k == 9) Console.WriteLine(Dump("right+motion tick " + k)); }
-            stage.OnMouseButton(1, false);
+            stage.OnMouseButton(3, false);
             PrepareStep(win, hgt); stage.RunFrame(sink, 1f / 60); host.Tick(1, 1f / 60);
             Console.WriteLine(Dump("released"));
             for (int k = 0; k < 20; k++) { PrepareStep(win, hgt); stage.RunFrame(sink, 1f / 60); host.Tick(1, 1f / 60);
