@@ -110,11 +110,15 @@ Class=Engine.PlayerPawn
 [Engine.Input]
 Aliases[0]=(Command="Axis aBaseY Speed=300",Alias=MoveForward)
 Aliases[1]=(Command="Button bFire",Alias=Fire)
+Aliases[2]=(Command="Button bAltFire",Alias=AltFire)
 W=MoveForward
 S=MoveBackward
 Space=Jump
 Escape=ShowMenu
 LeftMouse=Fire
+RightMouse=AltFire
+MouseX=Axis aMouseX Speed=6.0
+MouseY=Axis aMouseY Speed=6.0
 """;
 
     // ---- Core.u ----
@@ -156,7 +160,7 @@ LeftMouse=Fire
         // The key names the bindings are looked up by (UE1 numbering: IK_A = 0x41).
         s.Enum(actor, "EInputKey", Enumerable.Range(0, 256).Select(k => "IK_" + (k switch
         {
-            0 => "None", 1 => "LeftMouse", 2 => "RightMouse", 0x1B => "Escape", 0x20 => "Space",
+            0 => "None", 1 => "LeftMouse", 2 => "RightMouse", 0x1B => "Escape", 0x20 => "Space", 0xE4 => "MouseX", 0xE5 => "MouseY",
             >= 0x30 and <= 0x39 or >= 0x41 and <= 0x5A => ((char)k).ToString(),
             _ => "Unknown" + k.ToString("X2"),
         })));
@@ -164,7 +168,11 @@ LeftMouse=Fire
         s.Prop(s.Function(actor, "Sleep", 0x400 | 0x8 | 0x1, 256), "Float", "Seconds", ScriptPackage.Parm);
         int info = s.Class("Info", actor);
         int zone = s.Class("ZoneInfo", info, defaults: d => d.PVector("ZoneGravity", 0, 0, -950).PFloat("ZoneTerminalVelocity", 2500).PFloat("ZoneGroundFriction", 8).PFloat("ZoneFluidFriction", 1.2f));
-        s.Class("LevelInfo", zone, defaults: d => d.PFloat("TimeDilation", 1));
+        int li = s.Class("LevelInfo", zone, defaults: d => d.PFloat("TimeDilation", 1));
+        // event ServerTravel(string URL, bool bItems) { NextURL = URL; NextSwitchCountdown = 0; }
+        int nextUrl = s.Prop(li, "Str", "NextURL"), countdown = s.Prop(li, "Float", "NextSwitchCountdown");
+        int travel = Fn(s, li, "ServerTravel", Event, ("Str", "URL", P, 0), ("Bool", "bItems", P, 0));
+        s.Code(travel).Let().Inst(nextUrl).Local(travel + 1).Let().Inst(countdown).Float(0).Return().Nothing();
         int game = s.Class("GameInfo", info);
         int pcls = s.P.ImportClass("Core", "Class");
         s.Code(Fn(s, game, "InitGame", Event, ("Str", "Options", P, 0), ("Str", "Error", P | O, 0))).Return().Nothing();
@@ -175,8 +183,16 @@ LeftMouse=Fire
         int spawnClass = login + 4; // the fourth parameter's export
         s.Code(login).Return().Native(278).Local(spawnClass).Nothing().Nothing().Vector(0, 0, -150).End().Return().Nothing();
         int pawn = s.Class("Pawn", actor, defaults: d => d.PFloat("GroundSpeed", 320).PFloat("Health", 100));
+        s.Prop(pawn, "Object", "Weapon", 0, actor);
+        s.Class("Weapon", s.Class("Inventory", actor));
         int pp = s.Class("PlayerPawn", pawn, defaults: d => d.PFloat("FovAngle", 90).PFloat("DesiredFOV", 90).PFloat("DefaultFOV", 90)
-            .PFloat("BaseEyeHeight", 40).PFloat("EyeHeight", 40));
+            .PFloat("BaseEyeHeight", 40).PFloat("EyeHeight", 40).PPlane("FlashFog", 0, 0, 0, 1)
+            .PObj("Song", s.P.Import("Engine", "Music", s.P.ImportPackage("TestMusic"), "Theme")).PByte("Transition", 1).PByte("PercentMusicVolume", 100));
+        // The song the player asks for at the start (Transition 1: a request).
+        s.Prop(pp, "Object", "Song");
+        foreach (var n in new[] { "Transition", "PercentMusicVolume" }) s.Prop(pp, "Byte", n);
+        // The screen flash: W scales the scene (1 shows it as drawn).
+        s.Prop(pp, "Struct", "FlashFog", 0, s.P.Import("Core", "Struct", obj, "Plane"));
         // The progress lines a failed load writes to.
         s.Prop(pp, "Str", "ProgressMessage", 0, 0, 8);
         s.Prop(pp, "Struct", "ProgressColor", 0, s.P.Import("Core", "Struct", obj, "Color"), 8);
@@ -184,6 +200,9 @@ LeftMouse=Fire
         // The input properties the bindings drive.
         s.Prop(pp, "Float", "aBaseY", 0x4);
         s.Prop(pp, "Byte", "bFire", 0x4);
+        s.Prop(pp, "Byte", "bAltFire", 0x4);
+        foreach (var n in new[] { "aMouseX", "aMouseY" }) s.Prop(pp, "Float", n, 0x4);
+        foreach (var n in new[] { "SmoothMouseX", "SmoothMouseY" }) s.Prop(pp, "Float", n);
         s.Class("Brush", actor);
         s.Class("Light", actor, defaults: d => d.PByte("LightBrightness", 200).PByte("LightRadius", 32).PByte("LightType", 1)
             .PByte("LightSaturation", 255).PBool("bStatic", true).PBool("bNoDelete", true));
@@ -191,8 +210,12 @@ LeftMouse=Fire
         s.Class("PlayerStart", nav);
         int player = s.Class("Player", obj);
         s.Class("Viewport", player);
-        int console = s.Class("Console", obj);
+        // A level change fades out over FadeoutTime once the console has drawn the world.
+        int console = s.Class("Console", obj, defaults: d => d.PFloat("FadeoutTime", 0.25f).PBool("bDrewWorld", true));
+        s.Prop(console, "Float", "FadeoutTime");
+        s.Prop(console, "Bool", "bDrewWorld");
         s.Code(Fn(s, console, "SetupLanguage", Event)).Return().Nothing();
+        s.Code(Fn(s, console, "NotifyLevelChange", Event)).Return().Nothing();
         s.Code(Fn(s, console, "Message", Event, ("Object", "PRI", P, 0), ("Str", "Msg", P, 0), ("Name", "N", P, 0))).Return().Nothing();
         foreach (var c in new[] { "Level", "Model", "Polys", "Palette", "Sound", "Music" })
             s.Class(c, obj);
@@ -312,16 +335,22 @@ LeftMouse=Fire
         for (int i = 0; i < 256; i++) pd.B((byte)i, (byte)(255 - i), (byte)(i / 2), 255);
         p.SetData(pal, pd);
         int tex = p.Export(texClass, "Wall");
-        var td = p.NewData().PObj("Palette", pal).PByte("Format", 0).PInt("USize", 8).PInt("VSize", 8)
-            .PByte("UBits", 3).PByte("VBits", 3).PInt("UClamp", 8).PInt("VClamp", 8).None();
-        td.Idx(2);
-        foreach (int size in new[] { 8, 4 })
+        // Ice (an IceTexture) shows Wall through Wall as its glass.
+        int ice = p.Export(p.ImportClass("Engine", "IceTexture"), "Ice");
+        foreach (int t in new[] { tex, ice })
         {
-            var px = new byte[size * size];
-            for (int k = 0; k < px.Length; k++) px[k] = (byte)(k * 7);
-            td.I32(0).Idx(px.Length).B(px).I32(size).I32(size).B((byte)Math.Log2(size)).B((byte)Math.Log2(size));
+            var td = p.NewData().PObj("Palette", pal).PByte("Format", 0).PInt("USize", 8).PInt("VSize", 8)
+                .PByte("UBits", 3).PByte("VBits", 3).PInt("UClamp", 8).PInt("VClamp", 8);
+            if (t == ice) td.PObj("SourceTexture", tex).PObj("GlassTexture", tex);
+            td.None().Idx(2);
+            foreach (int size in new[] { 8, 4 })
+            {
+                var px = new byte[size * size];
+                for (int k = 0; k < px.Length; k++) px[k] = (byte)(k * 7);
+                td.I32(0).Idx(px.Length).B(px).I32(size).I32(size).B((byte)Math.Log2(size)).B((byte)Math.Log2(size));
+            }
+            p.SetData(t, td);
         }
-        p.SetData(tex, td);
         // The bulk arrays' skip offsets are left 0: the reader does not follow them.
         return p.Build();
     }
@@ -420,8 +449,14 @@ LeftMouse=Fire
         int zoneInfo = Actor("ZoneInfo", "ZoneInfo0", d => d.PBool("bFogZone", true));
         if (name != "Entry")
         {
+            // A pawn holding a weapon, beside the player.
+            int weapon = Actor("Weapon", "Weapon0", d => d.PVector("Location", 0, 100, -150));
+            Actor("Pawn", "Pawn0", d => d.PVector("Location", 0, 100, -150).PObj("Weapon", weapon));
             int ta = p.Export(p.ImportClass(TestPackage, "TestActor"), "TestActor0", level);
-            p.SetData(ta, p.NewData().PVector("Location", 100, 0, -100).PName("Tag", "Tester").None());
+            // It plays TestSnd.Beep as its ambient sound, heard across the room.
+            p.SetData(ta, p.NewData().PVector("Location", 100, 0, -100).PName("Tag", "Tester")
+                .PObj("AmbientSound", p.Import("Engine", "Sound", p.ImportPackage("TestSnd"), "Beep")).PByte("SoundRadius", 64)
+                .PByte("SoundVolume", 255).PByte("SoundPitch", 64).None());
             actors.Add(ta);
         }
         if (name == "Broken")

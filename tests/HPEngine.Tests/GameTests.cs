@@ -1,0 +1,111 @@
+// Each job of HPEngine's Main on the test game, run from the program's start as a user runs it.
+public class GameTests : Engine
+{
+    readonly string Root;
+
+    public GameTests() => Root = TestGame.GameWriter.Write(P("game"));
+
+    (int Code, string Out) Play(string args, params string[] more) => Run(["--root", Root, .. args.Split(' '), .. more]);
+
+    static void Said(string output, string lines)
+    {
+        foreach (var line in lines.Split('|')) Assert.Contains(line, output);
+    }
+
+    [Theory]
+    [InlineData("--quit-after 2", "[Log] journal: |[Mods] none|[Viewport] 640x480 window|[Pace] Core tick on its own thread|[Perf] core thread:")]
+    [InlineData("--quit-after 2 --size 800x600 --fps 30 --single-thread", "[Viewport] 800x600 window|[Pace] logic 30 Hz|[Perf] single thread:")]
+    [InlineData("--offscreen-window --quit-after 2", "[Viewport] 1280x720 window|[Perf] core thread:")]
+    public void WindowGameDrawsTheStartMap(string args, string said)
+    {
+        var (code, output) = Play(args);
+        Assert.True(code == 0, output);
+        Said(output, "scene #1 TestRoom|" + said);
+    }
+
+    [Fact]
+    public void WindowGamePlaysWithModsAndTheLanguageOverTheGame()
+    {
+        File.Copy(P("game/Maps/Entry.unr"), Write(P("game/Mods/A/Maps/Extra.unr"), ""), true);
+        Write(P("game/HPEngineData/Mods.ini"), "[Mods]\nEnabled=A\n");
+        Write(P("game/System/1/Default.ini"), File.ReadAllText(P("game/System/Default.ini")).Replace("Language=int", "Language=fra"));
+        File.Copy(P("game/Help/Splashint.bmp"), Write(P("game/Help/1/Splashfra.bmp"), ""), true);
+        Write(P("game/HPEngineData/Default.ini"), "[HPEngine]\nDataLanguage=fra\n");
+        var (code, output) = Play("--quit-after 1");
+        Assert.True(code == 0, output);
+        Said(output, "[Language] fra -> |[Mods] active: A (0 game files replaced, 1 added)|scene #1 TestRoom|[Perf] core thread:");
+        Assert.Contains("[Perf] core thread:", File.ReadAllText(Directory.GetFiles(P("game/HPEngineData/logs"), "run_*.log").Single()));
+    }
+
+    [Fact]
+    public void WindowScriptDrivesTheWindow_StressedToTheSameDigest()
+    {
+        Write(P("run.script"), "# tick verb args\n10 key W down\n30 probe\n40 key W up\n45 mouse 30 -4\n50 text p\n55 console exit\n90 quit\n");
+        var (code, output) = Play("--window-script " + P("run.script") + " --digest " + P("digest.txt"));
+        Assert.True(code == 0, output);
+        Said(output, "[Script] tick 30 menu: |[Script] tick 55 console 'exit' -> 'Closing by request'|[Exit] Closing by request");
+        (code, output) = Play("--window-script " + P("run.script") + " --digest " + P("stressed.txt") + " --window-stress");
+        Assert.True(code == 0, output);
+        Said(output, "stress: 3 OS events pushed, 3 polled");
+        Assert.StartsWith("tick 0 dt=0.016666668 map=TestRoom", File.ReadAllText(P("digest.txt")));
+        Assert.Equal(File.ReadAllText(P("digest.txt")), File.ReadAllText(P("stressed.txt")));
+    }
+
+    [Theory]
+    [InlineData("--warm 20 --post 10 --console-at 3:open --key 5:W --bench 3", "console@3 'open' -> |key W@5 -> uwindow=False|bench 3 frames: ")]
+    [InlineData("--cam 0,0,-100,0,90 --console open --bench 0", "console 'open' -> |cam (0.00, 0.00, -100.00) rot (0,16384,0)")]
+    [InlineData("--look-at TestActor0 --bench 0 --drawlog", "look-at TestActor0 ")]
+    public void ShotWritesOnePicture(string args, string said)
+    {
+        var (code, output) = Play("--shot " + P("shot.png") + " " + args, args.EndsWith("--drawlog") ? [P("draw.log")] : []);
+        Assert.True(code == 0, output);
+        Said(output, $"shot -> {P("shot.png")}|hud: quads |" + said);
+        Assert.Equal((1280, 720, true), Png(P("shot.png")));
+        Assert.True(!args.EndsWith("--drawlog") || File.Exists(P("draw.log")));
+    }
+
+    [Fact]
+    public void VideoWritesAPicturePerTick()
+    {
+        var (code, output) = Play("--video " + P("video") + " --frames 4");
+        Assert.True(code == 0, output);
+        Said(output, "video: 4 frames -> ");
+        Assert.Equal(["f0000.png", "f0001.png", "f0002.png", "f0003.png"], Directory.GetFiles(P("video")).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public void TravelPngWritesTheFadeOfALevelChange()
+    {
+        var (code, output) = Play("--shot " + P("shot.png") + " --travel-at 10 Entry --travel-png " + P("travel") + " --warm 40 --bench 0");
+        Assert.True(code == 0, output);
+        Said(output, "scene #1 TestRoom|scene #2 Entry");
+        Assert.Contains("fade_00.png", Directory.GetFiles(P("travel")).Select(Path.GetFileName));
+    }
+
+    [Theory]
+    [InlineData("--movers", "brush actors in the frame: 0")]
+    [InlineData("--mover-lmatlas OUT 0", "mover-lmatlas: lightmaps 0, tiles 0, zone 0 -> ")]
+    [InlineData("--mesh-dump TestTex.Wall", "mesh TestTex.Wall: none")]
+    [InlineData("--weapon", "pawn Pawn0 weapon Weapon0 class=Weapon |WeaponThirdPersonDraws=0")]
+    [InlineData("--input-probe", "before: aMouseX=0 |bAltFire=0|right+motion tick 9: aMouseX=0 aMouseY=0 SmoothMouseX= SmoothMouseY= bAltFire=1 |released: ")]
+    [InlineData("--ice-png TestTex.Ice OUT", "ice TestTex.Ice 8x8 MoveIce=True ")]
+    [InlineData("--audio-probe 60", "ticks with sound 60, channels max 1|ambient start/upd/stop 1/60/0|music: requests 1, songs 1, now 'TestMusic.Theme', playing True")]
+    public void ProbePrintsWhatItMeasures(string args, string said)
+    {
+        var (code, output) = Play(args.Replace("OUT", P("out")));
+        Assert.True(code == 0, output);
+        Said(output, said);
+    }
+
+    // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size and whether any pixel has colour.
+    static (int W, int H, bool Lit) Png(string path)
+    {
+        var b = File.ReadAllBytes(path);
+        int Be(int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
+        using var z = new System.IO.Compression.ZLibStream(new MemoryStream(b, 41, Be(33)), System.IO.Compression.CompressionMode.Decompress);
+        var raw = new MemoryStream();
+        z.CopyTo(raw);
+        int w = Be(16);
+        return (w, Be(20), raw.ToArray().Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+    }
+}
