@@ -12,13 +12,6 @@ public static class UELevelSnapshot
 {
     static readonly List<(string Kind, string Detail)> _pending = new();
 
-    /// <summary>Records one snapshot line: straight into an open log, otherwise held.</summary>
-    public static void Record(string kind, string detail)
-    {
-        if (UEPlaythroughLog.Enabled) { UEPlaythroughLog.Always(kind, detail); return; }
-        lock (_pending) _pending.Add((kind, detail));
-    }
-
     /// <summary>
     /// Writes every held line into the playthrough log and forgets them. With no log open the
     /// lines stay held for the next open.

@@ -15,18 +15,8 @@ namespace ZALMERA.UEScript;
 /// </summary>
 public static class UEPortScriptOverrides
 {
+    // The overrides with the fingerprints of the shipped functions; the port's list of them is not in this code base.
     private static readonly List<(string Class, string Function, ulong Shipped)> _targets = new();
-
-    /// <summary>
-    /// Records an override of <paramref name="cls"/>.<paramref name="function"/>, written against
-    /// the shipped function whose <see cref="Fingerprint"/> is <paramref name="shipped"/>.
-    /// </summary>
-    public static void Register(string cls, string function, ulong shipped)
-    {
-        lock (_targets)
-            if (!_targets.Any(t => Same(t.Class, cls) && Same(t.Function, function)))
-                _targets.Add((cls, function, shipped));
-    }
 
     private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 

@@ -5,7 +5,7 @@ namespace ZALMERA.UEScript;
 
 /// <summary>
 /// The pool behind one core's scene nodes and their span storage: nodes are handed out by index
-/// and reused after a <see cref="Reset"/>, each one restored to its constructor state as it is
+/// and reused once the pool is emptied, each one restored to its constructor state as it is
 /// handed out again (the same scheme as <see cref="UESpanArena"/>).
 /// </summary>
 public sealed class UESceneNodeBanks
@@ -34,15 +34,5 @@ public sealed class UESceneNodeBanks
         _nNodes++;
         n.Banks = this;
         return n;
-    }
-
-    /// <summary>
-    /// Frees everything logically: nodes and spans handed out before are handed out again
-    /// afterwards and must no longer be held.
-    /// </summary>
-    public void Reset()
-    {
-        _nNodes = 0;
-        Spans.Reset();
     }
 }
