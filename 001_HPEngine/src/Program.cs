@@ -949,6 +949,8 @@ static unsafe class Program
         host.Runtime.PresentAudioNow = (channels, resumeSerial) => audioOwner?.ApplyChannels(channels, resumeSerial);
         bool presentedDuringJob = false;
         int fadeFrames = 0, loadScreens = 0;
+        // --travel-png's hooks, set before the loop, still write each fade frame and loading screen.
+        var fadePng = host.Runtime.PresentFadeFrameNow; var screenPng = host.Runtime.PresentLoadMapScreenNow;
         // Fade frames Core presents while it works are drawn on the window thread at once.
         host.Runtime.PresentFadeFrameNow = ff =>
         {
@@ -962,6 +964,7 @@ static unsafe class Program
                 r.RenderToWindow(presentCam);
                 presentedDuringJob = true;
                 fadeFrames++;
+                fadePng?.Invoke(ff);
             });
         };
         // The loading screen: only the HUD, the world hidden; its HUD is built once per screen.
@@ -987,6 +990,7 @@ static unsafe class Program
                 r.HideWorld = false;
                 presentedDuringJob = true;
                 loadScreens++;
+                screenPng?.Invoke(screen);
             });
         };
         bool exitRequested = false;

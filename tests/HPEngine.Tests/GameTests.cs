@@ -73,19 +73,23 @@ public class GameTests : Engine
         Assert.Equal(["f0000.png", "f0001.png", "f0002.png", "f0003.png"], Directory.GetFiles(P("video")).Select(Path.GetFileName).Order());
     }
 
-    [Fact]
-    public void TravelPngWritesTheFadeOfALevelChange()
+    // The level change in the warm-up of a shot, and in the (hidden) window's loop.
+    [Theory]
+    [InlineData("--shot SHOT --warm 40 --bench 0")]
+    [InlineData("--warm 0 --quit-after 3")]
+    public void TravelPngWritesTheFadeOfALevelChange(string args)
     {
-        var (code, output) = Play("--shot " + P("shot.png") + " --travel-at 10 Entry --travel-png " + P("travel") + " --warm 40 --bench 0");
+        var (code, output) = Play("--travel-at 10 Entry --travel-png " + P("travel") + " " + args.Replace("SHOT", P("shot.png")));
         Assert.True(code == 0, output);
         Said(output, "scene #1 TestRoom|scene #2 Entry");
         Assert.Contains("fade_00.png", Directory.GetFiles(P("travel")).Select(Path.GetFileName));
     }
 
     [Theory]
-    [InlineData("--movers", "brush actors in the frame: 0")]
-    [InlineData("--mover-lmatlas OUT 0", "mover-lmatlas: lightmaps 0, tiles 0, zone 0 -> ")]
-    [InlineData("--mesh-dump TestTex.Wall", "mesh TestTex.Wall: none")]
+    [InlineData("--movers", "Mover0 |brush=Model1 nodes=0 surfs=0 lightmaps=6 surfsWithLm=0 polysRef=|zone=1|brush actors in the frame: 1")]
+    [InlineData("--mover-lmatlas OUT 1", "mover-lmatlas: lightmaps 6, tiles 6, zone 1 -> ")]
+    [InlineData("--mesh-dump TestMesh.Pyramid,TestTex.Wall", "mesh TestMesh.Pyramid: points 4 bones 2 weights 4 localPoints 4 |weight sum != 1: 0, without weights: 0|" +
+        "bones: Root Tip|reference pose against the package Points: max 0.0000, mean 0.0000 (4 points)|mesh TestTex.Wall: none")]
     [InlineData("--weapon", "pawn Pawn0 weapon Weapon0 class=Weapon |WeaponThirdPersonDraws=0")]
     [InlineData("--input-probe", "before: aMouseX=0 |bAltFire=0|right+motion tick 9: aMouseX=0 aMouseY=0 SmoothMouseX= SmoothMouseY= bAltFire=1 |released: ")]
     [InlineData("--ice-png TestTex.Ice OUT", "ice TestTex.Ice 8x8 MoveIce=True ")]
@@ -95,6 +99,7 @@ public class GameTests : Engine
         var (code, output) = Play(args.Replace("OUT", P("out")));
         Assert.True(code == 0, output);
         Said(output, said);
+        Assert.True(!args.StartsWith("--audio") || float.Parse(System.Text.RegularExpressions.Regex.Match(output, @"RMS (\S+),").Groups[1].Value) > 0, output);
     }
 
     // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size and whether any pixel has colour.

@@ -28,6 +28,7 @@ public static class GameWriter
         File.WriteAllBytes(Path.Combine(sys, "Core.u"), CorePackage().Build());
         File.WriteAllBytes(Path.Combine(sys, "Engine.u"), EnginePackage().Build());
         File.WriteAllBytes(Path.Combine(sys, TestPackage + ".u"), TestScripts().Build());
+        File.WriteAllBytes(Path.Combine(sys, "TestMesh.u"), MeshPackage());
         File.WriteAllBytes(Path.Combine(root, "Textures", "TestTex.utx"), TexturePackage());
         File.WriteAllBytes(Path.Combine(root, "Sounds", "TestSnd.uax"), SoundPackage());
         File.WriteAllBytes(Path.Combine(root, "Music", "TestMusic.umx"), MusicPackage());
@@ -203,7 +204,9 @@ MouseY=Axis aMouseY Speed=6.0
         s.Prop(pp, "Byte", "bAltFire", 0x4);
         foreach (var n in new[] { "aMouseX", "aMouseY" }) s.Prop(pp, "Float", n, 0x4);
         foreach (var n in new[] { "SmoothMouseX", "SmoothMouseY" }) s.Prop(pp, "Float", n);
-        s.Class("Brush", actor);
+        int mover = s.Class("Mover", s.Class("Brush", actor), defaults: d => d.PByte("DrawType", 3));
+        s.Prop(mover, "Struct", "KeyPos", 0, vec, 8);
+        s.Prop(mover, "Struct", "KeyRot", 0, s.P.Import("Core", "Struct", obj, "Rotator"), 8);
         s.Class("Light", actor, defaults: d => d.PByte("LightBrightness", 200).PByte("LightRadius", 32).PByte("LightType", 1)
             .PByte("LightSaturation", 255).PBool("bStatic", true).PBool("bNoDelete", true));
         int nav = s.Class("NavigationPoint", actor);
@@ -217,7 +220,7 @@ MouseY=Axis aMouseY Speed=6.0
         s.Code(Fn(s, console, "SetupLanguage", Event)).Return().Nothing();
         s.Code(Fn(s, console, "NotifyLevelChange", Event)).Return().Nothing();
         s.Code(Fn(s, console, "Message", Event, ("Object", "PRI", P, 0), ("Str", "Msg", P, 0), ("Name", "N", P, 0))).Return().Nothing();
-        foreach (var c in new[] { "Level", "Model", "Polys", "Palette", "Sound", "Music" })
+        foreach (var c in new[] { "Level", "Model", "Polys", "Palette", "Sound", "Music", "SkeletalMesh" })
             s.Class(c, obj);
         // Texture: its bools in the PolyFlags bit order, then the fields the texture readers use.
         int tex = s.Class("Texture", obj);
@@ -355,6 +358,43 @@ MouseY=Axis aMouseY Speed=6.0
         return p.Build();
     }
 
+    // ---- a skeletal mesh: a pyramid of 4 points, its base on bone Root, its apex on bone Tip ----
+    static byte[] MeshPackage()
+    {
+        var p = new PackageWriter();
+        // The first export: its data starts at HeaderSize, so the lazy arrays' end offsets (in the file) are known.
+        int mesh = p.Export(p.ImportClass("Engine", "SkeletalMesh"), "Pyramid");
+        var d = p.NewData().None();
+        void Lazy() => d.I32(p.HeaderSize + d.Length + 5).Idx(0); // an empty lazy array: the offset past its end, no items
+        void Bounds() => d.Vec(-16, -16, 0).Vec(16, 16, 40).B(1).Vec(0, 0, 20).F(32);
+        Bounds(); Lazy(); Lazy(); d.Idx(0); Lazy(); // verts, tris, no sequences, connects
+        Bounds(); Lazy(); d.Idx(1).Obj(p.Import("Engine", "Texture", p.ImportPackage("TestTex"), "Wall")); // links, the texture
+        // No bounding boxes or spheres; 4 frame verts, 1 frame, flags; scale, origin, rotation; cur poly/vertex;
+        // no texture LODs, collapse points or face levels.
+        d.Idx(0).Idx(0).I32(4).I32(1).I32(0).I32(0).Vec(1, 1, 1).Vec(0, 0, 0).I32(0).I32(0).I32(0).I32(0).I32(0).Idx(0).Idx(0).Idx(0);
+        int[][] faces = [[0, 2, 1], [0, 1, 3], [1, 2, 3], [2, 0, 3]];
+        d.Idx(faces.Length);
+        foreach (var f in faces) d.U16(f[0]).U16(f[1]).U16(f[2]).U16(0);
+        d.Idx(0).Idx(4); // no collapse wedges; a wedge per point
+        for (int w = 0; w < 4; w++) d.U16(w).B((byte)(w * 64), (byte)(w * 32));
+        d.Idx(1).U32(0).I32(0).Idx(0).I32(4).I32(0); // one material (texture 0); no special faces; model/special verts
+        d.F(1).F(0).F(0).I32(4).F(0).F(0).Idx(0).I32(0).Idx(0); // LOD fields, no remap, old frame verts, no extended wedges
+        float[][] points = [[-16, -16, 0], [16, -16, 0], [0, 16, 0], [0, 0, 40]];
+        d.Idx(4);
+        foreach (var v in points) d.Vec(v[0], v[1], v[2]);
+        // Bones: name, flags, orientation (x y z w), position, length, scale, children, parent.
+        d.Idx(2).Name("Root").U32(0).F(0).F(0).F(0).F(1).Vec(0, 0, 0).F(0).Vec(1, 1, 1).U32(1).U32(0);
+        d.Name("Tip").U32(0).F(0).F(0).F(0).F(1).Vec(0, 0, 32).F(8).Vec(1, 1, 1).U32(0).U32(0);
+        d.Idx(2).U16(0).U16(3).I32(0).U16(3).U16(1).I32(0); // influences: Root weights 0-2, Tip weight 3
+        d.Idx(4);
+        for (int w = 0; w < 4; w++) d.U16(w).U16(65535);
+        d.Idx(4); // local points: each in its bone's frame
+        foreach (var v in points) d.Vec(v[0], v[1], v[2] - (v[2] > 0 ? 32 : 0));
+        d.U32(0).Idx(0).U32(0xFFFFFFFF).Vec(0, 0, 0).Vec(1, 0, 0).Vec(0, 1, 0).Vec(0, 0, 1); // no animation, no weapon bone
+        p.SetData(mesh, d);
+        return p.Build();
+    }
+
     // ---- a sound (a tiny WAV) ----
     static byte[] SoundPackage()
     {
@@ -458,6 +498,12 @@ MouseY=Axis aMouseY Speed=6.0
                 .PObj("AmbientSound", p.Import("Engine", "Sound", p.ImportPackage("TestSnd"), "Beep")).PByte("SoundRadius", 64)
                 .PByte("SoundVolume", 255).PByte("SoundPitch", 64).None());
             actors.Add(ta);
+            // A mover: a box on the floor beside the player, its brush a Model of its own with UPolys.
+            int brush = p.Export(modelClass, "Model1", level), polys = p.Export(p.ImportClass("Engine", "Polys"), "Polys0", level);
+            Actor("Mover", "Mover0", d => d.PVector("Location", 128, 0, -224).PVector("BasePos", 128, 0, -224).PObj("Brush", brush));
+            var (bm, bp) = MoverBrush(p, texRef, light, polys);
+            p.SetData(brush, bm);
+            p.SetData(polys, bp);
         }
         if (name == "Broken")
         {
@@ -478,6 +524,49 @@ MouseY=Axis aMouseY Speed=6.0
         return p.Build();
     }
 
+    /// <summary>The six faces of a box from -h to h: the inward normal, the four corners (counter-clockwise seen from inside).</summary>
+    static (float[] n, float[][] v)[] BoxFaces(float H) =>
+    [
+        ([0, 0, 1], [[-H, -H, -H], [H, -H, -H], [H, H, -H], [-H, H, -H]]),
+        ([0, 0, -1], [[-H, -H, H], [-H, H, H], [H, H, H], [H, -H, H]]),
+        ([1, 0, 0], [[-H, -H, -H], [-H, H, -H], [-H, H, H], [-H, -H, H]]),
+        ([-1, 0, 0], [[H, -H, -H], [H, -H, H], [H, H, H], [H, H, -H]]),
+        ([0, 1, 0], [[-H, -H, -H], [-H, -H, H], [H, -H, H], [H, -H, -H]]),
+        ([0, -1, 0], [[-H, H, -H], [H, H, -H], [H, H, H], [-H, H, H]]),
+    ];
+
+    /// <summary>A face's texture U and V and its base corner: the one where U and V are least, so its lightmap covers the face.</summary>
+    static (float[] u, float[] v, int b) Basis(float[] n, float[][] vs)
+    {
+        float[] u = Math.Abs(n[2]) > 0.5f ? [1, 0, 0] : [n[1], -n[0], 0], v = Math.Abs(n[2]) > 0.5f ? [0, 1, 0] : [0, 0, -1];
+        return (u, v, Array.IndexOf(vs, vs.MinBy(c => c[0] * (u[0] + v[0]) + c[1] * (u[1] + v[1]) + c[2] * (u[2] + v[2]))));
+    }
+
+    /// <summary>A mover's brush: a 64-unit box of six outward UPolys, each with its 3x3 lightmap (32 units a texel, the
+    /// poly's iBrushPoly) lit by Light0 with no shadow; no BSP of its own. Returns the Model's data and the UPolys'.</summary>
+    static (Data model, Data polys) MoverBrush(PackageWriter p, int texRef, int light, int polysRef)
+    {
+        const float H = 32;
+        var faces = BoxFaces(H).Select(f => (n: f.n.Select(c => -c).ToArray(), v: f.v.Reverse().ToArray())).ToArray();
+        var polys = p.NewData().None().I32(faces.Length).I32(faces.Length);
+        var d = p.NewData().None().Vec(-H, -H, -H).Vec(H, H, H).B(1).Vec(0, 0, 0).F(H * 1.7321f);
+        // No vectors, points, nodes, surfaces, verts, shared sides or zones; the polys; the light maps.
+        d.Idx(0).Idx(0).Idx(0).Idx(0).Idx(0).I32(0).I32(0).Obj(polysRef).Idx(faces.Length);
+        for (int f = 0; f < faces.Length; f++)
+        {
+            var (n, vs) = faces[f];
+            var (u, v, b) = Basis(n, vs);
+            polys.Idx(vs.Length).Vec(vs[b][0], vs[b][1], vs[b][2]).Vec(n[0], n[1], n[2]).Vec(u[0], u[1], u[2]).Vec(v[0], v[1], v[2]);
+            foreach (var c in vs) polys.Vec(c[0], c[1], c[2]);
+            // Flags, actor, texture, item name, iLink, iBrushPoly, pan.
+            polys.I32(0).Obj(0).Obj(texRef).Name("None").Idx(-1).Idx(f).U16(0).U16(0);
+            d.I32(f * 3).Vec(0, 0, 0).Idx(3).Idx(3).F(32).F(32).I32(0);
+        }
+        d.Idx(faces.Length * 3).B(Enumerable.Repeat((byte)0xFF, faces.Length * 3).ToArray()); // light bits: all lit
+        d.Idx(0).Idx(0).Idx(0).Idx(2).Obj(light).Obj(0).I32(0).I32(0); // no bounds, hulls, leaves; Light0
+        return (d, polys);
+    }
+
     /// <summary>A convex room from -256 to 256 on each axis, its faces pointing in, each face with a
     /// 17x17 lightmap (32 units a texel) lit by Light0 with no shadow; zone 1 is ZoneInfo0's.</summary>
     static Data Room(PackageWriter p, int texRef, int light, int zoneInfo)
@@ -486,28 +575,16 @@ MouseY=Axis aMouseY Speed=6.0
         var d = p.NewData().None();
         d.Vec(-H, -H, -H).Vec(H, H, H).B(1).Vec(0, 0, 0).F(H * 1.7321f);
         // Faces: the inward normal, the four corners (counter-clockwise seen from inside), U, V.
-        var faces = new (float[] n, float[][] v)[]
-        {
-            (new float[] { 0, 0, 1 }, new[] { new[] { -H, -H, -H }, new[] { H, -H, -H }, new[] { H, H, -H }, new[] { -H, H, -H } }),
-            (new float[] { 0, 0, -1 }, new[] { new[] { -H, -H, H }, new[] { -H, H, H }, new[] { H, H, H }, new[] { H, -H, H } }),
-            (new float[] { 1, 0, 0 }, new[] { new[] { -H, -H, -H }, new[] { -H, H, -H }, new[] { -H, H, H }, new[] { -H, -H, H } }),
-            (new float[] { -1, 0, 0 }, new[] { new[] { H, -H, -H }, new[] { H, -H, H }, new[] { H, H, H }, new[] { H, H, -H } }),
-            (new float[] { 0, 1, 0 }, new[] { new[] { -H, -H, -H }, new[] { -H, -H, H }, new[] { H, -H, H }, new[] { H, -H, -H } }),
-            (new float[] { 0, -1, 0 }, new[] { new[] { -H, H, -H }, new[] { H, H, -H }, new[] { H, H, H }, new[] { -H, H, H } }),
-        };
+        var faces = BoxFaces(H);
         // Vectors: per face normal, U, V.
-        // The surface's base point is the corner where U and V are least, so its lightmap covers the face.
         d.Idx(faces.Length * 3);
         var pBase = new int[faces.Length];
         for (int f = 0; f < faces.Length; f++)
         {
             var (n, vs) = faces[f];
-            d.Vec(n[0], n[1], n[2]);
-            float[] u = Math.Abs(n[2]) > 0.5f ? new float[] { 1, 0, 0 } : new float[] { n[1], -n[0], 0 };
-            float[] v = Math.Abs(n[2]) > 0.5f ? new float[] { 0, 1, 0 } : new float[] { 0, 0, -1 };
-            d.Vec(u[0], u[1], u[2]).Vec(v[0], v[1], v[2]);
-            float Key(float[] c) => c[0] * (u[0] + v[0]) + c[1] * (u[1] + v[1]) + c[2] * (u[2] + v[2]);
-            pBase[f] = f * 4 + Array.IndexOf(vs, vs.MinBy(Key));
+            var (u, v, b) = Basis(n, vs);
+            d.Vec(n[0], n[1], n[2]).Vec(u[0], u[1], u[2]).Vec(v[0], v[1], v[2]);
+            pBase[f] = f * 4 + b;
         }
         // Points: 4 per face.
         d.Idx(faces.Length * 4);

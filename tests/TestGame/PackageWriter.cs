@@ -141,10 +141,12 @@ public sealed class PackageWriter
     public void SetData(int export, byte[] d) => _exports[export - 1].Data = d;
     public void SetSuper(int export, int super) => _exports[export - 1].Super = super;
 
+    /// <summary>Where the first export's data starts (fixed size for versions >= 68: 4+2+2+4+6*4+16+4+8 per generation).</summary>
+    public int HeaderSize => 36 + (Version >= 68 ? 16 + 4 + 8 : 8);
+
     public byte[] Build()
     {
-        // Header (fixed size for versions >= 68: 4+2+2+4+6*4+16+4+8 per generation).
-        int headerSize = 36 + (Version >= 68 ? 16 + 4 + 8 : 8);
+        int headerSize = HeaderSize;
         var body = new Data(this);
         var offsets = new int[_exports.Count];
         for (int i = 0; i < _exports.Count; i++)
