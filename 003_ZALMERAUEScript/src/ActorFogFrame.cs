@@ -75,7 +75,7 @@ public sealed class ActorFogFrame
                 if (!dynamicLights.Contains(a.ObjectId) && !(a.ExportIndex > 0 && staticLights.Contains(a.ExportIndex)))
                     continue;
                 var rel = new UEVector(a.Location.x - v.Origin.x, a.Location.y - v.Origin.y, a.Location.z - v.Origin.z);
-                v.Lights.Add(FogMap.FromSnapshot(in a, Dot(rel, v.X), Dot(rel, v.Y), Dot(rel, v.Z), levelBrightness));
+                v.Lights.Add(FogMap.FromSnapshot(in a, UEVector.Dot(rel, v.X), UEVector.Dot(rel, v.Y), UEVector.Dot(rel, v.Z), levelBrightness));
             }
             FogMap.SortFarFirst(v.Lights);
         }
@@ -112,7 +112,7 @@ public sealed class ActorFogFrame
         {
             var t = new UEVector(pts[i].x - v.Origin.x, pts[i].y - v.Origin.y, pts[i].z - v.Origin.z);
             float r = 0f, g = 0f, b = 0f, a = 0f;
-            FogMap.VertexFog(v.Lights, Dot(t, v.X), Dot(t, v.Y), Dot(t, v.Z), ref outside, ref r, ref g, ref b, ref a);
+            FogMap.VertexFog(v.Lights, UEVector.Dot(t, v.X), UEVector.Dot(t, v.Y), UEVector.Dot(t, v.Z), ref outside, ref r, ref g, ref b, ref a);
             fog[i * 4] = r;
             fog[i * 4 + 1] = g;
             fog[i * 4 + 2] = b;
@@ -138,6 +138,4 @@ public sealed class ActorFogFrame
         if (v >= 255f) return 255;
         return (byte)MathF.Round(v, MidpointRounding.ToEven);
     }
-
-    static float Dot(UEVector a, UEVector b) => a.x * b.x + a.y * b.y + a.z * b.z;
 }

@@ -135,7 +135,7 @@ public static class CoplanarOcclusion
         {
             ChainNode o = chain[j];
             if (o.Poly == null || !Occludes(o.PolyFlags)) continue;
-            bool sameFacing = Dot(o.Normal, me.Normal) > 0f;
+            bool sameFacing = UEVector.Dot(o.Normal, me.Normal) > 0f;
             // An earlier node covers this side when the viewer faces its front in the same zone,
             // or its back where it is drawn from behind.
             bool seenFront = sameFacing != fromBack;
@@ -238,6 +238,4 @@ public static class CoplanarOcclusion
         front = f.Count >= 3 ? f.ToArray() : null;
         back = b.Count >= 3 ? b.ToArray() : null;
     }
-
-    static float Dot(UEVector a, UEVector b) => a.x * b.x + a.y * b.y + a.z * b.z;
 }

@@ -415,7 +415,8 @@ public sealed class UEActorLighting {
             _fadeRate = step >= 255.0 ? 255 : step <= 1.0 || double.IsNaN(step) ? 1 : (int)step;
         }
         _lastViewportSeconds = viewportSeconds;
-        LevelAmbient = FGetHSV(rt.ZoneAmbientHSB(0).Item1, rt.ZoneAmbientHSB(0).Item2, rt.ZoneAmbientHSB(0).Item3);
+        (int h, int s, int b) = rt.ZoneAmbientHSB(0);
+        LevelAmbient = FGetHSV(h, s, b);
         _lights.Clear();
         if (actors == null) {
             return;

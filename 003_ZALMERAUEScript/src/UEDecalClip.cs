@@ -62,10 +62,10 @@ public static class UEDecalClip
             UEVector a = saved[e], b = saved[(e + 1) % saved.Count];
             // The plane through the eye and the edge; when the eye lies in the surface's plane,
             // the plane through the edge along the surface normal.
-            UEVector n = Cross(a - viewOrigin, b - viewOrigin);
+            UEVector n = UEVector.Cross(a - viewOrigin, b - viewOrigin);
             UEVector o = viewOrigin;
-            if (Dot(n, n) == 0f || Dot(n, centre - o) == 0f) { n = Cross(b - a, normal); o = a; }
-            float sc = Dot(n, centre - o);
+            if (UEVector.Dot(n, n) == 0f || UEVector.Dot(n, centre - o) == 0f) { n = UEVector.Cross(b - a, normal); o = a; }
+            float sc = UEVector.Dot(n, centre - o);
             if (sc == 0f || float.IsNaN(sc)) continue;   // a degenerate edge bounds nothing
             if (sc < 0f) n = -n;
 
@@ -73,7 +73,7 @@ public static class UEDecalClip
             for (int i = 0; i < pts.Count; i++)
             {
                 UEVector p = pts[i], q = pts[(i + 1) % pts.Count];
-                float dp = Dot(n, p - o), dq = Dot(n, q - o);
+                float dp = UEVector.Dot(n, p - o), dq = UEVector.Dot(n, q - o);
                 bool pin = Le(0f, dp), qin = Le(0f, dq);
                 if (pin && next.Count < MaxPoints) next.Add(p);
                 if (pin != qin && next.Count < MaxPoints)
@@ -88,20 +88,15 @@ public static class UEDecalClip
         if (pts.Count < 3) return 0;
 
         UEVector eu = r.v1 - r.v0, ev = r.v3 - r.v0;
-        float lu = (float)Math.Sqrt(Dot(eu, eu)), lv = (float)Math.Sqrt(Dot(ev, ev));
+        float lu = (float)Math.Sqrt(UEVector.Dot(eu, eu)), lv = (float)Math.Sqrt(UEVector.Dot(ev, ev));
         if (!Lt(0f, lu) || !Lt(0f, lv)) return 0;
         foreach (var p in pts)
         {
             UEVector d = p - r.v0;
-            clip.Add(new Point(p, Dot(d, eu) / lu, Dot(d, ev) / lv));
+            clip.Add(new Point(p, UEVector.Dot(d, eu) / lu, UEVector.Dot(d, ev) / lv));
         }
         return clip.Count;
     }
-
-    private static float Dot(UEVector a, UEVector b) => a.x * b.x + a.y * b.y + a.z * b.z;
-
-    private static UEVector Cross(UEVector a, UEVector b)
-        => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
     /// <summary>
     /// Any index other than 0–2 yields v3.
