@@ -21,6 +21,7 @@ public class GameTests : Engine
         var (code, output) = Play(args);
         Assert.True(code == 0, output);
         Said(output, "scene #1 TestRoom|" + said);
+        Assert.DoesNotContain("no entry HP.General.Product", output); // the window's title is the localised name
     }
 
     [Fact]
@@ -49,10 +50,15 @@ public class GameTests : Engine
         Said(output, "stress: 3 OS events pushed, 3 polled");
         Assert.StartsWith("tick 0 dt=0.016666668 map=TestRoom", File.ReadAllText(P("digest.txt")));
         Assert.Equal(File.ReadAllText(P("digest.txt")), File.ReadAllText(P("stressed.txt")));
+        // Without the held MoveForward key the player stands still: another digest.
+        Write(P("run.script"), "45 mouse 30 -4\n50 text p\n55 console exit\n90 quit\n");
+        (code, output) = Play("--window-script " + P("run.script") + " --digest " + P("still.txt"));
+        Assert.True(code == 0, output);
+        Assert.NotEqual(File.ReadAllText(P("digest.txt")), File.ReadAllText(P("still.txt")));
     }
 
     [Theory]
-    [InlineData("--warm 20 --post 10 --console-at 3:open --key 5:W --bench 3", "console@3 'open' -> |key W@5 -> uwindow=False|bench 3 frames: ")]
+    [InlineData("--warm 20 --post 10 --console-at 3:open --key 5:W --bench 3", "console@3 'open' -> |key W@5 -> uwindow=False|bench 3 frames: |cam (0.12, 0.00, -231.50) rot (0,0,0)")]
     [InlineData("--cam 0,0,-100,0,90 --console open --bench 0", "console 'open' -> |cam (0.00, 0.00, -100.00) rot (0,16384,0)")]
     [InlineData("--look-at TestActor0 --bench 0 --drawlog", "look-at TestActor0 ")]
     public void ShotWritesOnePicture(string args, string said)
@@ -62,6 +68,16 @@ public class GameTests : Engine
         Said(output, $"shot -> {P("shot.png")}|hud: quads |" + said);
         Assert.Equal((1280, 720, true), Png(P("shot.png")));
         Assert.True(!args.EndsWith("--drawlog") || File.Exists(P("draw.log")));
+    }
+
+    [Fact]
+    public void ShotDrawsMover0WhereItStands()
+    {
+        var (code, output) = Play("--shot " + P("shot.png") + " --bench 0 --drawlog " + P("draw.log"));
+        Assert.True(code == 0, output);
+        Assert.Contains(File.ReadLines(P("draw.log")), l => l.Contains("kind=MOVER") && l.Contains("owner=Mover0"));
+        // Its dark box in front of the player hides the brighter wall and floor that the rows beside it show.
+        Assert.True(Brightness(P("shot.png"), 440, 110, 840, 510) < 0.75 * Brightness(P("shot.png"), 0, 110, 400, 510));
     }
 
     [Fact]
@@ -105,12 +121,25 @@ public class GameTests : Engine
     // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size and whether any pixel has colour.
     static (int W, int H, bool Lit) Png(string path)
     {
+        var (w, h, raw) = Rows(path);
+        return (w, h, raw.Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+    }
+
+    static (int W, int H, byte[] Raw) Rows(string path)
+    {
         var b = File.ReadAllBytes(path);
         int Be(int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
         using var z = new System.IO.Compression.ZLibStream(new MemoryStream(b, 41, Be(33)), System.IO.Compression.CompressionMode.Decompress);
         var raw = new MemoryStream();
         z.CopyTo(raw);
-        int w = Be(16);
-        return (w, Be(20), raw.ToArray().Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+        return (Be(16), Be(20), raw.ToArray());
+    }
+
+    // The mean of R+G+B over the pixels of a box of the PNG.
+    static double Brightness(string path, int x0, int y0, int x1, int y1)
+    {
+        var (w, _, raw) = Rows(path);
+        return Enumerable.Range(y0, y1 - y0).SelectMany(y => Enumerable.Range(x0, x1 - x0).Select(x => y * (w * 4 + 1) + 1 + x * 4))
+            .Average(at => raw[at] + raw[at + 1] + raw[at + 2]);
     }
 }

@@ -22,6 +22,8 @@ public static class GameWriter
         File.WriteAllBytes(Path.Combine(root, "Help", "Splashint.bmp"), Bmp(64, 48));
         File.WriteAllText(Path.Combine(sys, "Default.ini"), DefaultIni);
         File.WriteAllText(Path.Combine(sys, "DefUser.ini"), DefUserIni);
+        // The game's localisation: the window title.
+        File.WriteAllText(Path.Combine(sys, "HP.int"), "[General]\nProduct=Test Game\n");
         // Any bytes: the installer and the install root check that they exist.
         File.WriteAllBytes(Path.Combine(sys, "Engine.dll"), new byte[64]);
         File.WriteAllBytes(Path.Combine(sys, "Render.dll"), new byte[64]);
@@ -183,11 +185,11 @@ MouseY=Axis aMouseY Speed=6.0
             ("Class", "SpawnClass", P, pcls), ("Object", "ReturnValue", P | O | ScriptPackage.ReturnParm, actor));
         int spawnClass = login + 4; // the fourth parameter's export
         s.Code(login).Return().Native(278).Local(spawnClass).Nothing().Nothing().Vector(0, 0, -150).End().Return().Nothing();
-        int pawn = s.Class("Pawn", actor, defaults: d => d.PFloat("GroundSpeed", 320).PFloat("Health", 100));
+        int pawn = s.Class("Pawn", actor, defaults: d => d.PFloat("GroundSpeed", 320).PFloat("Health", 100).PFloat("AccelRate", 500).PFloat("MaxStepHeight", 25).PBool("bCollideWorld", true));
         s.Prop(pawn, "Object", "Weapon", 0, actor);
         s.Class("Weapon", s.Class("Inventory", actor));
         int pp = s.Class("PlayerPawn", pawn, defaults: d => d.PFloat("FovAngle", 90).PFloat("DesiredFOV", 90).PFloat("DefaultFOV", 90)
-            .PFloat("BaseEyeHeight", 40).PFloat("EyeHeight", 40).PPlane("FlashFog", 0, 0, 0, 1)
+            .PFloat("BaseEyeHeight", 40).PFloat("EyeHeight", 40).PByte("Physics", 1).PBool("bCanJump", true).PPlane("FlashFog", 0, 0, 0, 1)
             .PObj("Song", s.P.Import("Engine", "Music", s.P.ImportPackage("TestMusic"), "Theme")).PByte("Transition", 1).PByte("PercentMusicVolume", 100));
         // The song the player asks for at the start (Transition 1: a request).
         s.Prop(pp, "Object", "Song");
@@ -199,11 +201,18 @@ MouseY=Axis aMouseY Speed=6.0
         s.Prop(pp, "Struct", "ProgressColor", 0, s.P.Import("Core", "Struct", obj, "Color"), 8);
         s.Prop(pp, "Float", "ProgressTimeOut");
         // The input properties the bindings drive.
-        s.Prop(pp, "Float", "aBaseY", 0x4);
+        int aBaseY = s.Prop(pp, "Float", "aBaseY", 0x4);
         s.Prop(pp, "Byte", "bFire", 0x4);
         s.Prop(pp, "Byte", "bAltFire", 0x4);
         foreach (var n in new[] { "aMouseX", "aMouseY" }) s.Prop(pp, "Float", n, 0x4);
         foreach (var n in new[] { "SmoothMouseX", "SmoothMouseY" }) s.Prop(pp, "Float", n);
+        // The player walks (PHYS_Walking); a held key adds its Speed * DeltaTime to its axis:
+        // event PlayerTick(float DeltaTime) { Acceleration = Vector(Rotation) * (aBaseY / DeltaTime); }
+        int rotation = s.Prop(actor, "Struct", "Rotation", ScriptPackage.Edit, s.P.Import("Core", "Struct", obj, "Rotator"));
+        int acceleration = s.Prop(actor, "Struct", "Acceleration", 0, vec);
+        int playerTick = Fn(s, pp, "PlayerTick", Event, ("Float", "DeltaTime", P, 0));
+        s.Code(playerTick).Let().Inst(acceleration).Native(212).Op(0x39).Inst(rotation).Native(172).Inst(aBaseY).Local(playerTick + 1).End().End()
+            .Return().Nothing();
         int mover = s.Class("Mover", s.Class("Brush", actor), defaults: d => d.PByte("DrawType", 3));
         s.Prop(mover, "Struct", "KeyPos", 0, vec, 8);
         s.Prop(mover, "Struct", "KeyRot", 0, s.P.Import("Core", "Struct", obj, "Rotator"), 8);
@@ -498,9 +507,9 @@ MouseY=Axis aMouseY Speed=6.0
                 .PObj("AmbientSound", p.Import("Engine", "Sound", p.ImportPackage("TestSnd"), "Beep")).PByte("SoundRadius", 64)
                 .PByte("SoundVolume", 255).PByte("SoundPitch", 64).None());
             actors.Add(ta);
-            // A mover: a box on the floor beside the player, its brush a Model of its own with UPolys.
+            // A mover: a box on the floor beside the player, its brush a Model of its own with UPolys; one key, where it stands.
             int brush = p.Export(modelClass, "Model1", level), polys = p.Export(p.ImportClass("Engine", "Polys"), "Polys0", level);
-            Actor("Mover", "Mover0", d => d.PVector("Location", 128, 0, -224).PVector("BasePos", 128, 0, -224).PObj("Brush", brush));
+            Actor("Mover", "Mover0", d => d.PVector("Location", 128, 0, -224).PVector("BasePos", 128, 0, -224).PObj("Brush", brush).PByte("NumKeys", 1));
             var (bm, bp) = MoverBrush(p, texRef, light, polys);
             p.SetData(brush, bm);
             p.SetData(polys, bp);
