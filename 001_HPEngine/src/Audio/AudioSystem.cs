@@ -275,11 +275,12 @@ public sealed class AudioSystem
             m.HasSong = true;
         }
         // A viewport back after a loss: the held song goes on after the lead the sound voices
-        // open with.
+        // open with, and the world hears of it.
         if (resumeSerial != _resumeSerial)
         {
             _resumeSerial = resumeSerial;
             m.Resumed = true;
+            world?.WriteViewportRestored();
         }
         return m;
     }
