@@ -31,6 +31,7 @@ public sealed partial class UEWorldFrameProducer
         public readonly List<int[]> DrawOrder = new();
         public readonly Dictionary<int, List<int>> ActorViews = new();
         public readonly List<(MeshPose Pose, int View)> MeshDraws = new();
+        public readonly HashSet<int> UnlitActors = new();         // drawn by Canvas.DrawActor with lighting off
         public IReadOnlyList<CoronaInstance> Coronas;
     }
 
@@ -121,7 +122,7 @@ public sealed partial class UEWorldFrameProducer
             poses, drawn?.Views, drawn?.SpriteActors,
             channels, resumeSerial, actorViews, drawn?.Coronas, enhanced,
             drawn?.Drawn, drawn?.DrawnTextures, callStops, mixDt,
-            drawn?.DrawOrder, CanvasScale);
+            drawn?.DrawOrder, CanvasScale, drawn?.UnlitActors);
     }
 
     /// <summary>

@@ -411,7 +411,8 @@ public sealed partial class UEWorldFrameProducer
 
     /// <summary>
     /// Canvas.DrawActor: draws the actor in the master frame of the frame being built (a first
-    /// person weapon, a HUD model); it joins the master's draw order after the world's sprites.
+    /// person weapon, a HUD model); it joins the master's draw order after the world's sprites,
+    /// unlit when <paramref name="lighting"/> is off.
     /// </summary>
     public void CanvasDrawActor(UEObject canvas, UEObject actor, bool lighting, bool wireframe)
     {
@@ -424,6 +425,7 @@ public sealed partial class UEWorldFrameProducer
         ids.Add(actor.ObjectId);
         NoteView(_draw, actor.ObjectId, -1);
         if (!_draw.SpriteActors.Contains(actor.ObjectId)) _draw.SpriteActors.Add(actor.ObjectId);
+        if (!lighting) _draw.UnlitActors.Add(actor.ObjectId);
         if (UEValue.ToInt(actor.GetProp(PK.DrawType)) == DT_Mesh && DrawMesh != null)
         {
             var drawn = new List<UEObject>();
@@ -436,6 +438,7 @@ public sealed partial class UEWorldFrameProducer
                 ids.Add(drawn[i].ObjectId);
                 NoteView(_draw, drawn[i].ObjectId, -1);
                 if (!_draw.SpriteActors.Contains(drawn[i].ObjectId)) _draw.SpriteActors.Add(drawn[i].ObjectId);
+                if (!lighting) _draw.UnlitActors.Add(drawn[i].ObjectId);
             }
         }
         _draw.DrawOrder[0] = ids.ToArray();

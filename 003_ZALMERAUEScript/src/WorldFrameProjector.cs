@@ -141,7 +141,7 @@ public static class WorldFrameProjector
     /// </summary>
     static int IdOf(object o) => (o as UEObject)?.ObjectId ?? -1;
 
-    public static ActorSnapshot Project(UEObject actor, bool outsideFrame = false)
+    public static ActorSnapshot Project(UEObject actor, bool outsideFrame = false, bool unlit = false)
     {
         var region = actor.GetDeclared("Actor", "Region") as UEObject;
 
@@ -200,7 +200,7 @@ public static class WorldFrameProjector
             actor.GetProp(PK.DrawScale) is { } drawScale ? UEValue.AsFloat(drawScale) : 1f,
             UEValue.ToInt(actor.GetProp(PK.Style)),
             UEValue.ToBool(actor.GetProp(PK.bHidden)),
-            UEValue.ToBool(actor.GetProp(PK.bUnlit)),
+            unlit || UEValue.ToBool(actor.GetProp(PK.bUnlit)),
             UEValue.ToBool(actor.GetProp(PK.bMeshEnviroMap)),
             UEValue.ToInt(actor.GetProp(PK.AmbientGlow)),
             actor.GetProp(PK.ScaleGlow) is { } glow ? UEValue.AsFloat(glow) : 1f,
@@ -536,7 +536,7 @@ public static class WorldFrameProjector
         IReadOnlyList<DrawnWorld> drawn = null, IReadOnlyList<string> drawnTextures = null,
         IReadOnlyList<int> audioCallStops = null, float audioMixDt = 0f,
         IReadOnlyList<int[]> drawOrder = null,
-        int canvasScale = 1)
+        int canvasScale = 1, ISet<int> unlitActors = null)
     {
         // Non-collections start with no capacity hint.
         int capacity = actors is ICollection<UEObject> c ? c.Count : 0;
@@ -566,7 +566,9 @@ public static class WorldFrameProjector
             // An actor listed twice is projected only once per frame.
             if (a.FrameProjStamp == stamp) continue;
             a.FrameProjStamp = stamp;
-            ProjectMemoInto(a, snaps);
+            // An actor Canvas.DrawActor drew with lighting off is projected unlit, past the memo.
+            if (unlitActors != null && unlitActors.Contains(a.ObjectId)) snaps.Add(Project(a, unlit: true));
+            else ProjectMemoInto(a, snaps);
         }
 
         return new WorldFrame(tick, label, snaps, camera,
