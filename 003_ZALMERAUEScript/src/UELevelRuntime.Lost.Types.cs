@@ -407,7 +407,6 @@ namespace ZALMERA.UEScript
     public static class X87Status
     {
         public const int Below = X87Ext.C0;
-        public const int Unordered = X87Ext.C2;
         public const int Equal = X87Ext.C3;
     }
 

@@ -47,10 +47,6 @@ public sealed partial class UEWorldFrameProducer
     private static readonly Dictionary<string, long> _allocByPhase = new(StringComparer.Ordinal);
     [ThreadStatic] private static long _allocMark;
 
-    /// <summary>Bytes allocated on the Core thread per tick phase, summed since start (filled only
-    /// under ZALMERA_TICK_PROF=1).</summary>
-    public static IReadOnlyDictionary<string, long> AllocByPhase => _allocByPhase;
-
     /// <summary>
     /// Closes an allocation phase: the bytes this thread allocated since the previous note are
     /// added to <paramref name="phase"/>. Does nothing unless tick profiling is on.
@@ -177,9 +173,6 @@ public sealed partial class UEWorldFrameProducer
     public Func<int> RandInt;
 
     private float NextFrand() => (Frand ?? throw new InvalidOperationException("frame producer: the render random stream is not bound (Frand)"))();
-
-    private float NextFrandRange(float min, float max) =>
-        (FrandRange ?? throw new InvalidOperationException("frame producer: the render random stream is not bound (FrandRange)"))(min, max);
 
     // ---- screen and canvas ----
 

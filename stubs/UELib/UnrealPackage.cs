@@ -254,7 +254,7 @@ namespace UELib
                         if (e.Object is UField)
                         {
                             try { e.Object.BeginDeserializing(); }
-                            catch (Exception ex) { e.Object.DeserializationError = ex; }
+                            catch (Exception) { } // a script object that fails to read keeps what it read
                         }
                     }
                 }
@@ -309,7 +309,7 @@ namespace UELib
 
         private void Construct()
         {
-            PackageObject = new UObject { NameInternal = new UName(PackageName), Package = this, IsPackage = true };
+            PackageObject = new UObject { NameInternal = new UName(PackageName), Package = this };
             foreach (var im in Imports)
             {
                 var o = (UObject)Activator.CreateInstance(TypeFor(im.ClassName));

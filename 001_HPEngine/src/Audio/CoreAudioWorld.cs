@@ -14,9 +14,6 @@ public sealed class CoreAudioWorld : IUEGalaxyWorld
 
     public CoreAudioWorld(UELevelRuntime rt) => _rt = rt ?? throw new ArgumentNullException(nameof(rt));
 
-    /// <summary>The level this world reads.</summary>
-    public UELevelRuntime Runtime => _rt;
-
     /// <summary>The level's Galaxy channel manager; null before a frame producer exists.</summary>
     public UEGalaxyAudio Audio => _rt.FrameProducer?.Audio;
 

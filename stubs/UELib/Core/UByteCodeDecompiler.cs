@@ -518,7 +518,6 @@ namespace UELib.Core
             public sealed class NativeFunctionToken : FunctionToken
             {
                 public NativeTableItem NativeItem;
-                public int NativeIndex => NativeItem.ByteToken;
 
                 internal override void ReadOperands(ReadContext c)
                 {

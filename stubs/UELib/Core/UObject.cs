@@ -46,8 +46,6 @@ namespace UELib.Core
     public class UObject
     {
         internal UName NameInternal;
-        internal bool IsPackage;
-        internal Exception DeserializationError;
         private readonly object _loadLock = new();
         private volatile bool _deserialized;
 

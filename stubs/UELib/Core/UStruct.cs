@@ -22,7 +22,6 @@ namespace UELib.Core
     public partial class UStruct : UField
     {
         internal UField Children;
-        public UName FriendlyName { get; private set; }
 
         /// <summary>The parent struct (class, state or struct); null for import placeholders.</summary>
         public UStruct Super => SuperField as UStruct;
@@ -35,7 +34,7 @@ namespace UELib.Core
             base.Deserialize(r);
             r.Index(); // the script text
             Children = r.Object() as UField;
-            FriendlyName = r.Name();
+            r.Name(); // the friendly name
             r.Int32(); // the line
             r.Int32(); // the text position
             int scriptSize = r.Int32();
