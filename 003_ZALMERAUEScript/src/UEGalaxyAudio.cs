@@ -102,7 +102,7 @@ public sealed class UEGalaxyAudio
         _config = config ?? throw new ArgumentNullException(nameof(config));
     }
 
-    // ------------------------------------------------------------------ what the front end reads
+    // ---- what the front end reads ----
 
     public int PlayedCommands, StoppedCommands, UnresolvedClips;
     public int AmbientStarted, AmbientUpdated, AmbientStopped;
@@ -194,7 +194,7 @@ public sealed class UEGalaxyAudio
         }
     }
 
-    // ------------------------------------------------------------------ device calls
+    // ---- device calls ----
 
     /// <summary>One device call of the sound natives, run on the table at once.</summary>
     public void Execute(UELevelRuntime runtime, in AudioCommand cmd)
@@ -375,7 +375,7 @@ public sealed class UEGalaxyAudio
         AmbientUpdated++;
     }
 
-    // ------------------------------------------------------------------ the frame's update
+    // ---- the frame's update ----
 
     /// <summary>
     /// Once a frame: the ambient sounds of the level, the song, then every voice moved with its

@@ -56,7 +56,7 @@ public sealed class UEInput
 
     private static readonly Dictionary<UClass, Dictionary<string, bool>> _inputProps = new(UERefComparer<UClass>.Instance);
 
-    // ------------------------------------------------------------------ bindings
+    // ---- bindings ----
 
     /// <summary>
     /// Takes the bindings from an <c>[Engine.Input]</c> section: a key name holds the command
@@ -140,7 +140,7 @@ public sealed class UEInput
         return _bindings.TryGetValue(keyName.Trim(), out answer) && answer.Length > 0;
     }
 
-    // ------------------------------------------------------------------ the mouse on the console
+    // ---- the mouse on the console ----
 
     /// <summary>
     /// Tells the console's viewport whether the mouse is captured: a released mouse is the
@@ -160,7 +160,7 @@ public sealed class UEInput
         viewport.SetProp("WindowsMouseY", y);
     }
 
-    // ------------------------------------------------------------------ events
+    // ---- events ----
 
     /// <summary>
     /// UGameEngine::InputEvent: the held-key table is updated (a press of a key already down,
@@ -338,7 +338,7 @@ public sealed class UEInput
         return props.TryGetValue(name, out bool axis) ? axis : null;
     }
 
-    // ------------------------------------------------------------------ the frame's read
+    // ---- the frame's read ----
 
     /// <summary>
     /// UInput::ReadInput for the viewport actor: keys the device no longer holds are released,
@@ -430,7 +430,7 @@ public sealed class UEInput
         Journal?.Invoke("input reset focused=" + DeviceFocused);
     }
 
-    // ------------------------------------------------------------------ parsing
+    // ---- parsing ----
 
     /// <summary>ParseCommand: the word at the start (ignoring case) followed by a blank or the end; the rest is left.</summary>
     private static bool TakeWord(ref string line, string word)

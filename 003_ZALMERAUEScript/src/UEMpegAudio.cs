@@ -76,7 +76,7 @@ public static class UEMpegAudio
         return new Header(rate, channels, bytes, kbps, mode, modeExt, crc, lsf);
     }
 
-    // ------------------------------------------------------------------ tables
+    // ---- tables ----
 
     /// <summary>The classes of quantization (Table 3-B.4): levels, and the bits of a code
     /// (grouped classes carry three samples in one code).</summary>
@@ -188,7 +188,7 @@ public static class UEMpegAudio
         return d;
     }
 
-    // ------------------------------------------------------------------ frame decoding
+    // ---- frame decoding ----
 
     /// <summary>A big-endian bit reader bounded by the frame's end.</summary>
     private ref struct Bits

@@ -34,7 +34,7 @@ public static class UEX87Transcendental
     /// <summary>FLDL2E: log2(e) rounded to 64 bits.</summary>
     static readonly X87Ext L2E = X87Ext.Round64(X87Ext.FromScaled((BigInteger.One << (2 * (P + 64))) / Ln2Fix * 2 + 1, -(P + 64) - 1));
 
-    // ------------------------------------------------------------------ the instructions
+    // ---- the instructions ----
 
     /// <summary>FSIN.</summary>
     public static X87Ext Fsin(X87Ext x)
@@ -104,7 +104,7 @@ public static class UEX87Transcendental
         return Result((yNeg ? -am : am, ae));
     }
 
-    // ------------------------------------------------------------------ the runtime functions
+    // ---- the runtime functions ----
 
     /// <summary>The runtime's tan: FPTAN, whose result is returned unrounded in ST(0).</summary>
     public static X87Ext AppTan(X87Ext x) => Fptan(x);
@@ -146,7 +146,7 @@ public static class UEX87Transcendental
         return Fpatan(root, x);
     }
 
-    // ------------------------------------------------------------------ exact helpers
+    // ---- exact helpers ----
 
     static X87Ext Pc(X87Ext v, bool pc24) => pc24 ? X87Ext.Round24(v) : X87Ext.Round64(v);
 
