@@ -217,8 +217,8 @@ public sealed partial class UEWorldFrameProducer
         public bool Glyph(char ch, out HudGlyph glyph, out float advance)
         {
             var g = f.Glyph(ch);
-            // Offsets place the glyph's box from the pen, whose line top is Ascent above the base.
-            glyph = new HudGlyph(0, g.OffX, f.Ascent + g.OffY, g.W, g.H, g.U, g.V, g.W, g.H);
+            // Offsets place the glyph's box from the pen at the line top.
+            glyph = new HudGlyph(0, g.OffX, g.OffY, g.W, g.H, g.U, g.V, g.W, g.H);
             advance = g.Advance;
             return true;
         }

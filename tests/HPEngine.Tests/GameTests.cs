@@ -59,8 +59,10 @@ public class GameTests : Engine
     {
         var (code, output) = Play("--shot " + P("shot.png") + " " + args, args.EndsWith("--drawlog") ? [P("draw.log")] : []);
         Assert.True(code == 0, output);
-        Said(output, $"shot -> {P("shot.png")}|hud: quads |" + said);
-        Assert.Equal((1280, 720, true), Png(P("shot.png")));
+        // The HUD of the player's PostRender: 7 glyphs of its text and a tile.
+        Said(output, $"shot -> {P("shot.png")}|hud: quads 8, tiles 1, texts 1, missing textures 0+0, missing fonts 0|" + said);
+        var (w, h, lit, text) = Png(P("shot.png"));
+        Assert.True((w, h, lit) == (1280, 720, true) && text > 100, $"{w}x{h} lit {lit}, text pixels {text}");
         Assert.True(!args.EndsWith("--drawlog") || File.Exists(P("draw.log")));
     }
 
@@ -102,8 +104,9 @@ public class GameTests : Engine
         Assert.True(!args.StartsWith("--audio") || float.Parse(System.Text.RegularExpressions.Regex.Match(output, @"RMS (\S+),").Groups[1].Value) > 0, output);
     }
 
-    // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size and whether any pixel has colour.
-    static (int W, int H, bool Lit) Png(string path)
+    // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size, whether any pixel has colour, and
+    // how many pixels have the HUD text's colour (the Canvas's yellow) in its line at the canvas cursor (16, 16).
+    static (int W, int H, bool Lit, int Text) Png(string path)
     {
         var b = File.ReadAllBytes(path);
         int Be(int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
@@ -111,6 +114,8 @@ public class GameTests : Engine
         var raw = new MemoryStream();
         z.CopyTo(raw);
         int w = Be(16);
-        return (w, Be(20), raw.ToArray().Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+        var px = raw.ToArray();
+        int text = Enumerable.Range(16, 27).Sum(y => Enumerable.Range(16, 96).Count(x => px.AsSpan(y * (w * 4 + 1) + 1 + x * 4, 3).SequenceEqual(new byte[] { 255, 255, 0 })));
+        return (w, Be(20), px.Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any(), text);
     }
 }

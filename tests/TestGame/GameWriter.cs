@@ -237,7 +237,47 @@ MouseY=Axis aMouseY Speed=6.0
         s.Class("FireTexture", fractal);
         s.Class("IceTexture", fractal);
         s.Class("WetTexture", s.Class("WaterTexture", fractal));
+        PlayerHud(s, obj, pp, tex);
         return s;
+    }
+
+    // ---- the HUD: the Canvas class, and the player's PostRender drawing a line of text and a tile ----
+    static void PlayerHud(ScriptPackage s, int obj, int pp, int tex)
+    {
+        int font = s.Class("Font", obj), canvas = s.Class("Canvas", obj, defaults: d => d.PColor("DrawColor", 255, 255, 0));
+        s.Prop(canvas, "Struct", "DrawColor", 0, s.P.Import("Core", "Struct", obj, "Color"));
+        int cFont = s.Prop(canvas, "Object", "Font", 0, font), curX = s.Prop(canvas, "Float", "CurX"), curY = s.Prop(canvas, "Float", "CurY");
+        // native final function Font CreateNativeFont(string FaceName, int Height)
+        int create = Fn(s, canvas, "CreateNativeFont", 0x400 | 0x1, ("Str", "FaceName", P, 0), ("Int", "Height", P, 0),
+            ("Object", "ReturnValue", P | O | ScriptPackage.ReturnParm, font));
+        // native(465) final function DrawText(string Text, optional bool CR)
+        int text = s.Function(canvas, "DrawText", 0x400 | 0x1, 465);
+        s.Prop(text, "Str", "Text", P); s.Prop(text, "Bool", "CR", P | ScriptPackage.OptionalParm);
+        // native(466) final function DrawTile(Texture Tex, float XL, float YL, float U, float V, float UL, float VL)
+        int tile = s.Function(canvas, "DrawTile", 0x400 | 0x1, 466);
+        s.Prop(tile, "Object", "Tex", P, tex);
+        foreach (var n in new[] { "XL", "YL", "U", "V", "UL", "VL" }) s.Prop(tile, "Float", n, P);
+        // event PostRender(Canvas Canvas)
+        // { Canvas.Font = Canvas.CreateNativeFont("MS Sans Serif", 24); Canvas.CurX = 16; Canvas.CurY = 16; Canvas.DrawText("HUD text", false);
+        //   Canvas.CurX = 16; Canvas.CurY = 48; Canvas.DrawTile(Texture'TestTex.Wall', 64, 64, 0, 0, 8, 8); }
+        int post = Fn(s, pp, "PostRender", Event, ("Object", "Canvas", P, canvas)), c = post + 1;
+        var code = s.Code(post);
+        // Canvas.<member>: the member's in-memory size to skip, and the size of its value.
+        Code On(byte size, Action<Code> member)
+        {
+            int hole = code.Context().Local(c).Hole(), at = code.Op(size).Mem;
+            member(code);
+            return code.Fix(hole, code.Mem - at);
+        }
+        code.Let(); On(4, m => m.Inst(cFont)); On(4, m => m.Final(create).Str("MS Sans Serif").Int(24).End());
+        foreach (var (y, draw) in new (float, Action<Code>)[] { (16, m => m.Native(465).Str("HUD text").False().End()),
+            (48, m => m.Native(466).Op(0x20).O(s.P.Import("Engine", "Texture", s.P.ImportPackage("TestTex"), "Wall")).Float(64).Float(64).Float(0).Float(0).Float(8).Float(8).End()) })
+        {
+            code.Let(); On(4, m => m.Inst(curX)); code.Float(16);
+            code.Let(); On(4, m => m.Inst(curY)); code.Float(y);
+            On(0, draw);
+        }
+        code.Return().Nothing();
     }
 
     const uint Event = 0x800, P = ScriptPackage.Parm, O = ScriptPackage.OutParm;
