@@ -65,8 +65,10 @@ public class GameTests : Engine
     {
         var (code, output) = Play("--shot " + P("shot.png") + " " + args, args.EndsWith("--drawlog") ? [P("draw.log")] : []);
         Assert.True(code == 0, output);
-        Said(output, $"shot -> {P("shot.png")}|hud: quads |" + said);
-        Assert.Equal((1280, 720, true), Png(P("shot.png")));
+        // The HUD of the player's PostRender: 7 glyphs of its text and a tile.
+        Said(output, $"shot -> {P("shot.png")}|hud: quads 8, tiles 1, texts 1, missing textures 0+0, missing fonts 0|" + said);
+        var (w, h, lit, text) = Png(P("shot.png"));
+        Assert.True((w, h, lit) == (1280, 720, true) && text > 100, $"{w}x{h} lit {lit}, text pixels {text}");
         Assert.True(!args.EndsWith("--drawlog") || File.Exists(P("draw.log")));
     }
 
@@ -118,11 +120,13 @@ public class GameTests : Engine
         Assert.True(!args.StartsWith("--audio") || float.Parse(System.Text.RegularExpressions.Regex.Match(output, @"RMS (\S+),").Groups[1].Value) > 0, output);
     }
 
-    // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size and whether any pixel has colour.
-    static (int W, int H, bool Lit) Png(string path)
+    // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size, whether any pixel has colour, and
+    // how many pixels have the HUD text's colour (the Canvas's yellow) in its line at the canvas cursor (16, 16).
+    static (int W, int H, bool Lit, int Text) Png(string path)
     {
-        var (w, h, raw) = Rows(path);
-        return (w, h, raw.Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+        var (w, h, px) = Rows(path);
+        int text = Enumerable.Range(16, 27).Sum(y => Enumerable.Range(16, 96).Count(x => px.AsSpan(y * (w * 4 + 1) + 1 + x * 4, 3).SequenceEqual(new byte[] { 255, 255, 0 })));
+        return (w, h, px.Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any(), text);
     }
 
     static (int W, int H, byte[] Raw) Rows(string path)
