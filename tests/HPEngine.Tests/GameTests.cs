@@ -65,6 +65,26 @@ public class GameTests : Engine
     }
 
     [Fact]
+    public void ShotDrawsTheEmittersParticles()
+    {
+        // From the player's start along +Y: ParticleFX0 has emitted nothing after one tick; after 50 its live particles
+        // change the picture inside the box the draw log gives them.
+        string Shot(int warm)
+        {
+            var (code, output) = Play($"--shot {P(warm + ".png")} --cam 0,0,-150,0,90 --warm {warm} --bench 0 --drawlog", P("draw.log"));
+            Assert.True(code == 0, output);
+            return File.ReadAllText(P("draw.log"));
+        }
+        Assert.Contains("FX\tname=ParticleFX0\talive=0\t", Shot(1));
+        var log = Shot(50);
+        Assert.Matches(@"FX\tname=ParticleFX0\talive=[1-9]", log);
+        var box = System.Text.RegularExpressions.Regex.Match(log, @"kind=PARTICLE\t.*\tbox=(\S+),(\S+),(\S+),(\S+)\t").Groups.Values.Skip(1).Select(g => (int)float.Parse(g.Value)).ToArray();
+        var ((w, _, before), after) = (Rows(P("1.png")), Rows(P("50.png")).Raw);
+        int row = w * 4 + 1, x = 1 + box[0] * 4, n = (box[2] - box[0]) * 4;
+        Assert.Contains(Enumerable.Range(box[1], box[3] - box[1]), y => !before.AsSpan(y * row + x, n).SequenceEqual(after.AsSpan(y * row + x, n)));
+    }
+
+    [Fact]
     public void VideoWritesAPicturePerTick()
     {
         var (code, output) = Play("--video " + P("video") + " --frames 4");
@@ -105,12 +125,18 @@ public class GameTests : Engine
     // A PNG as HPEngine's Png writes it (one IDAT, filter 0 rows of RGBA): its size and whether any pixel has colour.
     static (int W, int H, bool Lit) Png(string path)
     {
+        var (w, h, raw) = Rows(path);
+        return (w, h, raw.Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+    }
+
+    // Its size and its rows, each a filter byte and then the pixels' RGBA.
+    static (int W, int H, byte[] Raw) Rows(string path)
+    {
         var b = File.ReadAllBytes(path);
         int Be(int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
         using var z = new System.IO.Compression.ZLibStream(new MemoryStream(b, 41, Be(33)), System.IO.Compression.CompressionMode.Decompress);
         var raw = new MemoryStream();
         z.CopyTo(raw);
-        int w = Be(16);
-        return (w, Be(20), raw.ToArray().Where((v, i) => i % (w * 4 + 1) % 4 != 0 && v != 0).Any());
+        return (Be(16), Be(20), raw.ToArray());
     }
 }

@@ -237,6 +237,8 @@ MouseY=Axis aMouseY Speed=6.0
         s.Class("FireTexture", fractal);
         s.Class("IceTexture", fractal);
         s.Class("WetTexture", s.Class("WaterTexture", fractal));
+        // An emitter: its particles show one of its Textures.
+        s.Prop(s.Class("ParticleFX", actor), "Object", "Textures", ScriptPackage.Edit, tex, 5);
         return s;
     }
 
@@ -504,6 +506,9 @@ MouseY=Axis aMouseY Speed=6.0
             var (bm, bp) = MoverBrush(p, texRef, light, polys);
             p.SetData(brush, bm);
             p.SetData(polys, bp);
+            // An emitter in front of the player, right of its view: particles of the room's texture rising from the floor.
+            Actor("ParticleFX", "ParticleFX0", d => d.PVector("Location", -80, 200, -240).PRotator("Rotation", 16384, 0, 0).PFloatParams("ParticlesPerSec", 20)
+                .PFloatParams("Lifetime", 2).PFloatParams("Speed", 60).PFloatParams("AngularSpreadHeight", 40).PFloatParams("SizeWidth", 24).PFloatParams("SizeLength", 24).PObj("Textures", texRef));
         }
         if (name == "Broken")
         {

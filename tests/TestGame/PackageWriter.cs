@@ -82,6 +82,8 @@ public class Data
     }
     public Data PVector(string n, float x, float y, float z) => Tag(n, 10, 12, "Vector").Vec(x, y, z);
     public Data PRotator(string n, int p, int y, int r) => Tag(n, 10, 12, "Rotator").I32(p).I32(y).I32(r);
+    /// <summary>A FloatParams (Base, Rand) with no random part.</summary>
+    public Data PFloatParams(string n, float v) => Tag(n, 10, 8, "FloatParams").F(v).F(0);
     public Data PColor(string n, byte r, byte g, byte b) => Tag(n, 10, 4, "Color").B(r, g, b, 0);
     /// <summary>A Plane (Plane extends Vector): its own W first, then the Vector's X, Y, Z.</summary>
     public Data PPlane(string n, float x, float y, float z, float w) => Tag(n, 10, 16, "Plane").F(w).Vec(x, y, z);
