@@ -265,8 +265,9 @@ public sealed partial class UEWorldFrameProducer
         return null;
     }
 
-    /// <summary>The particles of every live emitter the frame drew, positions in the world; each
-    /// is drawn in every view of its emitter (View −1). A frame without DrawFrame draws none.</summary>
+    /// <summary>The particles of every live emitter the frame drew, positions in the world: one
+    /// entry per DrawParticleSystem call, i.e. per view that draws the emitter, with that view and
+    /// the particle's Alpha. A frame without DrawFrame draws none.</summary>
     private List<ParticleInstance> ParticlesOf(IList<UEObject> actors, DrawResult drawn)
     {
         var list = new List<ParticleInstance>();
@@ -274,10 +275,11 @@ public sealed partial class UEWorldFrameProducer
         foreach (var a in actors)
         {
             if (a == null || a.Destroyed || !_fxStates.TryGetValue(a, out var s) || s.Particles.Count == 0) continue;
-            if (!drawn.ActorViews.ContainsKey(a.ObjectId)) continue;
-            foreach (var p in s.Particles)
-                list.Add(new ParticleInstance(a.ObjectId, p.Location, p.Width, p.Length, p.Alpha, p.Color,
-                    p.SpinPos, p.Texture, p.Velocity, p.DripTimer, p.SpinRate, -1));
+            if (!drawn.ActorViews.TryGetValue(a.ObjectId, out var views)) continue;
+            foreach (int view in views)
+                foreach (var p in s.Particles)
+                    list.Add(new ParticleInstance(a.ObjectId, p.Location, p.Width, p.Length, p.Alpha, p.Color,
+                        p.SpinPos, p.Texture, p.Velocity, p.DripTimer, p.SpinRate, view));
         }
         return list;
     }

@@ -623,10 +623,10 @@ MouseY=Axis aMouseY Speed=6.0
             d.B(0).Idx(f * 4).Idx(f).Idx(-1).Idx(f + 1 < faces.Length ? f + 1 : -1).Idx(-1).Idx(hullOf[f]).Idx(-1);
             d.B(1).B(1).B(4).I32(-1).I32(f + 1 < faces.Length ? -1 : 0);
         }
-        // Surfaces.
+        // Surfaces: the ceiling (face 1) is a mirror (PF_Mirrored).
         d.Idx(faces.Length);
         for (int f = 0; f < faces.Length; f++)
-            d.Obj(texRef).I32(0).Idx(pBase[f]).Idx(f * 3).Idx(f * 3 + 1).Idx(f * 3 + 2).Idx(f).Idx(0).B(0, 0, 0, 0).Obj(0);
+            d.Obj(texRef).I32(f == 1 ? 0x08000000 : 0).Idx(pBase[f]).Idx(f * 3).Idx(f * 3 + 1).Idx(f * 3 + 2).Idx(f).Idx(0).B(0, 0, 0, 0).Obj(0);
         // Verts.
         d.Idx(faces.Length * 4);
         for (int k = 0; k < faces.Length * 4; k++) d.Idx(k).Idx(-1);

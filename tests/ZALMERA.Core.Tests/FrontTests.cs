@@ -26,6 +26,22 @@ public class FrontTests
     }
 
     [Fact]
+    public void FramesParticlesCarryTheViewAndAlphaOfTheCallThatDrewTheirEmitter()
+    {
+        var e = Game.Boot(fresh: true);
+        // Looking up from the player's start, ParticleFX0 is seen only in the mirror of the ceiling; its particles fade out.
+        e.Runtime.FrameProducer.ProbeCamera = (new UEVector(0, 0, -150), new UERotator(16384, 16384, 0));
+        var fx = e.Runtime.Actors.First(a => a?.Class?.Name?.ToString() == "ParticleFX");
+        fx.Props["AlphaEnd"] = 0f;
+        e.Tick(30, 1f / 30);
+        var frame = e.Frame("test");
+        var live = e.Runtime.FrameProducer.FxStateOf(fx).Particles;
+        Assert.NotEmpty(live);
+        Assert.Equal([0], frame.ActorViews.Sets[frame.ActorViews.SetOf[fx.ObjectId]]);
+        Assert.Equal(live.Select(p => (0, p.Alpha)), frame.Particles.Select(p => (p.View, p.Alpha)));
+    }
+
+    [Fact]
     public void ChangedLightRelightsTheRoomsLightmaps()
     {
         var e = Game.Boot(fresh: true);

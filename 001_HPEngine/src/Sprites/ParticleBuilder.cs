@@ -174,8 +174,7 @@ public sealed class ParticleBuilder
                     {
                         ParticleInstance p = particles[pi];
                         if (p.EmitterId != actorId) continue;
-                        // A particle with View < 0 is drawn in every view of its emitter.
-                        if (p.View >= 0 && p.View != view) continue;   // another portal view's particles
+                        if (p.View != view) continue;   // another view's particles
                         float r, g, b;
                         if (white)
                         {
