@@ -246,6 +246,8 @@ MouseY=Axis aMouseY Speed=6.0
         s.Class("FireTexture", fractal);
         s.Class("IceTexture", fractal);
         s.Class("WetTexture", s.Class("WaterTexture", fractal));
+        // An emitter: its particles show one of its Textures.
+        s.Prop(s.Class("ParticleFX", actor), "Object", "Textures", ScriptPackage.Edit, tex, 5);
         PlayerHud(s, obj, pp, tex);
         return s;
     }
@@ -553,6 +555,9 @@ MouseY=Axis aMouseY Speed=6.0
             var (bm, bp) = MoverBrush(p, texRef, light, polys);
             p.SetData(brush, bm);
             p.SetData(polys, bp);
+            // An emitter in front of the player, right of its view: particles of the room's texture rising from the floor.
+            Actor("ParticleFX", "ParticleFX0", d => d.PVector("Location", -80, 200, -240).PRotator("Rotation", 16384, 0, 0).PFloatParams("ParticlesPerSec", 20)
+                .PFloatParams("Lifetime", 2).PFloatParams("Speed", 60).PFloatParams("AngularSpreadHeight", 40).PFloatParams("SizeWidth", 24).PFloatParams("SizeLength", 24).PObj("Textures", texRef));
         }
         if (name == "Broken")
         {
@@ -667,10 +672,10 @@ MouseY=Axis aMouseY Speed=6.0
             d.B(0).Idx(f * 4).Idx(f).Idx(-1).Idx(f + 1 < faces.Length ? f + 1 : -1).Idx(-1).Idx(hullOf[f]).Idx(-1);
             d.B(1).B(1).B(4).I32(-1).I32(f + 1 < faces.Length ? -1 : 0);
         }
-        // Surfaces.
+        // Surfaces: the ceiling (face 1) is a mirror (PF_Mirrored).
         d.Idx(faces.Length);
         for (int f = 0; f < faces.Length; f++)
-            d.Obj(texRef).I32(0).Idx(pBase[f]).Idx(f * 3).Idx(f * 3 + 1).Idx(f * 3 + 2).Idx(f).Idx(0).B(0, 0, 0, 0).Obj(0);
+            d.Obj(texRef).I32(f == 1 ? 0x08000000 : 0).Idx(pBase[f]).Idx(f * 3).Idx(f * 3 + 1).Idx(f * 3 + 2).Idx(f).Idx(0).B(0, 0, 0, 0).Obj(0);
         // Verts.
         d.Idx(faces.Length * 4);
         for (int k = 0; k < faces.Length * 4; k++) d.Idx(k).Idx(-1);
