@@ -17,11 +17,12 @@ namespace Launcher.Tests;
 /// <summary>The launcher's command line, and its update: feed, download, signature, hand-over and swap.</summary>
 public class UpdateTests
 {
-    static readonly string Launcher = Path.Combine(AppContext.BaseDirectory, SelfUpdate.LauncherName);
+    /// <summary>The keyed launcher as it is released: one file (the test build publishes it into launcher/).</summary>
+    static readonly string Launcher = Path.Combine(AppContext.BaseDirectory, "launcher", SelfUpdate.LauncherName);
 
-    static (int Code, string Out) Run(string tmp, params string[] args)
+    static (int Code, string Out) Run(string exe, string tmp, params string[] args)
     {
-        var psi = new ProcessStartInfo(Launcher) { RedirectStandardOutput = true, UseShellExecute = false, Environment = { ["TMPDIR"] = tmp } };
+        var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, UseShellExecute = false, Environment = { ["TMPDIR"] = tmp } };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         var o = p.StandardOutput.ReadToEnd();
@@ -30,7 +31,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void Version_PrintsTheInformationalVersion() => Assert.Equal((0, "1.0.0\n"), Run(Path.GetTempPath(), "--version"));
+    public void Version_PrintsTheInformationalVersion() => Assert.Equal((0, "1.0.0\n"), Run(Launcher, Path.GetTempPath(), "--version"));
 
     [Theory]
     [InlineData(false)]
@@ -45,7 +46,7 @@ public class UpdateTests
         var stage = Path.GetDirectoryName(Fake(t["app/.hpengine-update"], "new"))!;
         if (!broken) Write(t["app/.hpengine-update/HPEngine/HP1Setup"], "new");
         Directory.CreateDirectory(t["tmp"]);
-        var (code, _) = Run(t["tmp"], "--apply-update", int.MaxValue.ToString(), t["app"], stage, SelfUpdate.LauncherName);
+        var (code, _) = Run(Launcher, t["tmp"], "--apply-update", int.MaxValue.ToString(), t["app"], stage, SelfUpdate.LauncherName);
         Assert.Equal(broken ? 1 : 0, code);
         var want = broken ? "old" : "new";
         Until(() => File.Exists(t["app/started"]), 20);
@@ -115,7 +116,7 @@ public class UpdateTests
     [AvaloniaTheory]
     [InlineData(false)]
     [InlineData(true)]
-    public void CheckForUpdates_OffersTheRelease_UpdateVerifiesTheSignature_AndHandsOverToTheHelper(bool tampered)
+    public void CheckForUpdates_OffersTheRelease_UpdateVerifiesTheSignature_AndTheHelperSwapsItIn(bool tampered)
     {
         if (SelfUpdate.ArchiveName is null) return;
         using var t = new Temp();
@@ -136,6 +137,8 @@ public class UpdateTests
         var sig = Encoding.ASCII.GetBytes(Convert.ToBase64String(signer.GenerateSignature()) + "\n");
         if (tampered) archive[^5] ^= 1;
         Directory.CreateDirectory(t["tmp"]);
+        Directory.CreateDirectory(t["app"]);
+        File.Copy(Launcher, t["app/" + SelfUpdate.LauncherName]);
         var tmp = Environment.GetEnvironmentVariable("TMPDIR");
         Environment.SetEnvironmentVariable("TMPDIR", t["tmp"]);
         var files = new Dictionary<string, byte[]> { [SelfUpdate.ArchiveName] = archive, [SelfUpdate.ArchiveName + ".sig"] = sig };
@@ -164,6 +167,11 @@ public class UpdateTests
                 Until(() => !w.IsVisible);
                 Assert.True(File.Exists(Path.Combine(stage, SelfUpdate.LauncherName)) && Directory.Exists(Path.Combine(stage, "HPEngine")));
                 Assert.Single(Directory.GetDirectories(t["tmp"], SelfUpdate.HelperPrefix + "*"));
+                // This process is no launcher: as StartHelper does, a lone copy of the installed launcher's one file swaps the stage in.
+                var helper = Path.Combine(Directory.CreateDirectory(t["helper"]).FullName, SelfUpdate.LauncherName);
+                File.Copy(t["app/" + SelfUpdate.LauncherName], helper);
+                Assert.Equal(0, Run(helper, t["tmp"], "--apply-update", int.MaxValue.ToString(), t["app"], stage, SelfUpdate.LauncherName).Code);
+                Assert.Equal((0, "9.9.9\n"), Run(t["app/" + SelfUpdate.LauncherName], t["tmp"], "--version"));
             });
         }
         finally { Environment.SetEnvironmentVariable("TMPDIR", tmp); }
