@@ -93,7 +93,7 @@ public sealed partial class UEWorldFrameProducer
         ActorViewSets actorViews = null;
         var poses = drawn != null ? MeshDrawParts(drawn, enhanced, out actorViews) : null;
 
-        var particles = ParticlesOf(actors, drawn);
+        var particles = ParticleDrawerFade(actors, drawn);
         var decals = DecalSnapshot?.Invoke();
 
         // The audio device: ambient sounds of the level, then one Galaxy update of the frame.

@@ -268,7 +268,7 @@ public sealed partial class UEWorldFrameProducer
     /// <summary>The particles of every live emitter the frame drew, positions in the world: one
     /// entry per DrawParticleSystem call, i.e. per view that draws the emitter, with that view and
     /// the particle's Alpha. A frame without DrawFrame draws none.</summary>
-    private List<ParticleInstance> ParticlesOf(IList<UEObject> actors, DrawResult drawn)
+    private List<ParticleInstance> ParticleDrawerFade(IList<UEObject> actors, DrawResult drawn)
     {
         var list = new List<ParticleInstance>();
         if (drawn == null) return list;

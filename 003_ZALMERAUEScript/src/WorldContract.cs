@@ -1122,7 +1122,7 @@ public static class WorldContract
                 status: ContractFieldStatus.Consumed,
                 consumerLocation: "HP1ParticleBridge.BuildLiquidQuad (PPRIM_Liquid)"),
             ["ParticleInstance.View"] = new(ContractFieldKind.Presentation,
-                producer: "UEWorldFrameProducer.ParticlesOf (one entry per DrawParticleSystem call: each view that draws the emitter)",
+                producer: "UEWorldFrameProducer.ParticleDrawerFade (one entry per DrawParticleSystem call)",
                 original: "Render.dll FUN_10b184d0: the billboard pass of the call in that frame decides which particles are drawn, with which Alpha",
                 consumer: "hpengine ParticleBuilder",
                 status: ContractFieldStatus.Consumed,
