@@ -97,9 +97,7 @@ public class GameTests : Engine
         var log = Shot(50);
         Assert.Matches(@"FX\tname=ParticleFX0\talive=[1-9]", log);
         var box = System.Text.RegularExpressions.Regex.Match(log, @"kind=PARTICLE\t.*\tbox=(\S+),(\S+),(\S+),(\S+)\t").Groups.Values.Skip(1).Select(g => (int)float.Parse(g.Value)).ToArray();
-        var ((w, _, before), after) = (Rows(P("1.png")), Rows(P("50.png")).Raw);
-        int row = w * 4 + 1, x = 1 + box[0] * 4, n = (box[2] - box[0]) * 4;
-        Assert.Contains(Enumerable.Range(box[1], box[3] - box[1]), y => !before.AsSpan(y * row + x, n).SequenceEqual(after.AsSpan(y * row + x, n)));
+        Assert.NotEqual(Brightness(P("1.png"), box[0], box[1], box[2], box[3]), Brightness(P("50.png"), box[0], box[1], box[2], box[3]));
     }
 
     [Fact]
