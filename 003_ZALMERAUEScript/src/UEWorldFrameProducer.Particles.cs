@@ -238,18 +238,18 @@ public sealed partial class UEWorldFrameProducer
         return UEValue.AsFloat(v);
     }
 
-    // a ColorParams struct: Base + Rand * FRand per channel, 0..255
+    // a ColorParams struct: Base + Rand * FRand per channel, 0..255, given as 0..1
     private UEVector ColorSample(object v)
     {
-        if (v is not UEObject cp) return new UEVector(255, 255, 255);
+        if (v is not UEObject cp) return new UEVector(1, 1, 1);
         UEVector Channel(object c) => c is UEObject col
             ? new UEVector(UEValue.ToInt(col.GetProp(PK.R)), UEValue.ToInt(col.GetProp(PK.G)), UEValue.ToInt(col.GetProp(PK.B)))
             : UEVector.zero;
         // A plain Color reads as itself.
-        if (cp.GetProp(PK.Base) == null) return Channel(cp);
+        if (cp.GetProp(PK.Base) == null) return Channel(cp) / 255f;
         var b = Channel(cp.GetProp(PK.Base));
         var r = Channel(cp.GetProp(PK.Rand));
-        return new UEVector(b.x + r.x * NextFrand(), b.y + r.y * NextFrand(), b.z + r.z * NextFrand());
+        return new UEVector(b.x + r.x * NextFrand(), b.y + r.y * NextFrand(), b.z + r.z * NextFrand()) / 255f;
     }
 
     private string TextureSample(UEObject actor)

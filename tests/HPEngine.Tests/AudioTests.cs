@@ -26,5 +26,10 @@ public class AudioTests : Engine
         }
         // The first frame after the return sets the player's Transition; the next takes it as a request.
         Assert.Equal(2, galaxy.RequestsConsumed);
+        e.SetTravelProbe(25, "Entry");
+        e.Tick(30, 1 / 60f);
+        // On Entry the new player asks for its song once; the return on TestRoom is not counted again there.
+        Assert.EndsWith("Entry.unr", e.Runtime.LoadedMapPath);
+        Assert.Equal(3, galaxy.RequestsConsumed);
     }
 }

@@ -31,7 +31,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void Version_PrintsTheInformationalVersion() => Assert.Equal((0, "1.0.0\n"), Run(Launcher, Path.GetTempPath(), "--version"));
+    public void Version_PrintsTheVersionTheReleaseWasPublishedWith() => Assert.Equal((0, "1.0.1\n"), Run(Launcher, Path.GetTempPath(), "--version"));
 
     [Theory]
     [InlineData(false)]

@@ -557,7 +557,7 @@ MouseY=Axis aMouseY Speed=6.0
             p.SetData(polys, bp);
             // An emitter in front of the player, right of its view: particles of the room's texture rising from the floor.
             Actor("ParticleFX", "ParticleFX0", d => d.PVector("Location", -80, 200, -240).PRotator("Rotation", 16384, 0, 0).PFloatParams("ParticlesPerSec", 20)
-                .PFloatParams("Lifetime", 2).PFloatParams("Speed", 60).PFloatParams("AngularSpreadHeight", 40).PFloatParams("SizeWidth", 24).PFloatParams("SizeLength", 24).PObj("Textures", texRef));
+                .PFloatParams("Lifetime", 2).PFloatParams("Speed", 60).PFloatParams("AngularSpreadHeight", 40).PFloatParams("SizeWidth", 24).PFloatParams("SizeLength", 24).PColor("ColorStart", 128, 64, 0).PObj("Textures", texRef));
         }
         if (name == "Broken")
         {

@@ -39,6 +39,8 @@ public class FrontTests
         Assert.NotEmpty(live);
         Assert.Equal([0], frame.ActorViews.Sets[frame.ActorViews.SetOf[fx.ObjectId]]);
         Assert.Equal(live.Select(p => (0, p.Alpha)), frame.Particles.Select(p => (p.View, p.Alpha)));
+        // Its ColorStart (128, 64, 0) reaches the frame in 0..1, the scale the renderer's particle colour takes.
+        Assert.All(frame.Particles, p => Assert.Equal(new UEVector(128 / 255f, 64 / 255f, 0), p.Color));
     }
 
     [Fact]
