@@ -9,7 +9,7 @@ namespace HPEngine.Audio;
 /// cursor.</summary>
 public sealed class Voice
 {
-    /// <summary>2^15 bytes of ring. The read heads wrap at <see cref="Target"/>.</summary>
+    /// <summary>2^15 bytes of ring. The read heads wrap at its last sample.</summary>
     public const int RingBytes = 0x8000;
 
     private readonly ISoundStream _src;
@@ -23,7 +23,7 @@ public sealed class Voice
     readonly int _bps;                // bytes per sample, 1 or 2
     internal readonly short[][] Ring; // one ring per channel
 
-    /// <summary>Where a looping read head wraps.</summary>
+    /// <summary>Where a looping read head wraps at two bytes per sample.</summary>
     public const int Target = RingBytes / 2 - 1;
 
     private readonly short[] _staging;
@@ -40,7 +40,7 @@ public sealed class Voice
                    _frac = new int[2];
     readonly bool[] _active = new bool[2];
     /// <summary>
-    /// Both start at Target, the same point where a looping channel wraps.
+    /// Both start at Target, the same point where a looping 2-byte channel wraps.
     /// </summary>
     readonly int[] _end = { RingBytes / 2 - 1, RingBytes / 2 - 1 };  // the clamped end of a channel
     readonly bool[] _loops = { true, true };
@@ -203,7 +203,7 @@ public sealed class Voice
     }
 
     /// <summary>Mixes channel <paramref name="c"/>'s ring into the output, the read
-    /// head wrapping at <see cref="Target"/> while the channel loops and going
+    /// head wrapping at the ring's last sample while the channel loops and going
     /// inactive at its clamped end otherwise.</summary>
     internal void Mix(float[] dry, float[] send, int off, int n, int c, int step,
         int gl, int gr, int sl, int sr)
@@ -211,7 +211,7 @@ public sealed class Voice
         short[] ring = Ring[c];
         while (n > 0 && _active[c])
         {
-            int end = _loops[c] ? Target : _end[c];
+            int end = _loops[c] ? RingBytes / _bps - 1 : _end[c];
             int seg = GalaxyMixKernel.FramesToEnd(end, _pos[c], _frac[c], step);
             if (seg <= 0)
                 throw new InvalidOperationException($"voice: position {_pos[c]} past its target {end}");
