@@ -107,8 +107,8 @@ public sealed class ProcTextures
             if (!SameContent(list[0], list[i]))
             { Stop("fireleaf:" + leaf, $"[FireTex] STOP: leaf '{leaf}' belongs to {list.Count} different textures " +
                 "with DIFFERENT content. A full-path reference is required — choosing the «first» would set the effect's look by package load order."); return null; }
-        // With a null Path the leaf becomes the live key.
-        key = list[0].Path ?? leaf;
+        // With a null or empty Path the leaf becomes the live key.
+        key = string.IsNullOrEmpty(list[0].Path) ? leaf : list[0].Path!;
         return list[0];
     }
 
