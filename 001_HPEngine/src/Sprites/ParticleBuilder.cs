@@ -267,7 +267,7 @@ public sealed class ParticleBuilder
             UEVector vel = pi.Vel;
             // k is the fourth root of speed: speed 16 gives k = 2, so the tail lies 2 × Length
             // behind the particle.
-            float k = MathF.Sqrt(MathF.Sqrt(vel.x * vel.x + vel.y * vel.y + vel.z * vel.z));
+            float k = MathF.Sqrt(MathF.Sqrt(MathF.Sqrt(vel.x * vel.x + vel.y * vel.y + vel.z * vel.z)));
             UEVector tide = vel.normalized * (k * pi.Length);   // offset from the particle to its tail
             float tideLen = MathF.Sqrt(tide.x * tide.x + tide.y * tide.y + tide.z * tide.z);
             // Half-width = sqrt(3 × size / ((tail length + width) × π^(1/3))). A longer tail makes
