@@ -51,7 +51,7 @@ internal static class InstallShield
         var f = new Fd[(int)fileCount];
         for (int i = 0; i < f.Length; i++) f[i] = F(i);
 
-        var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var done = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         int c = 0;
         // Each of the 71 heads starts a chain of nodes. Each node links to the next through its
         // word at +8, and a zero link ends the chain.
@@ -85,11 +85,11 @@ internal static class InstallShield
                     Read(first1, f[first1], temp);
                     // done ignores case, so two paths that differ only in case count as a repeat
                     // and must be byte-identical.
-                    if (!done.Add(rel))
+                    if (!done.TryAdd(rel, target))
                     {
                         // a repeated path must hold the same bytes as the first copy
-                        bool same = new FileInfo(temp).Length == new FileInfo(target).Length
-                            && File.ReadAllBytes(temp).AsSpan().SequenceEqual(File.ReadAllBytes(target));
+                        bool same = new FileInfo(temp).Length == new FileInfo(done[rel]).Length
+                            && File.ReadAllBytes(temp).AsSpan().SequenceEqual(File.ReadAllBytes(done[rel]));
                         File.Delete(temp);
                         if (!same) throw new InvalidDataException("two different files for " + rel);
                         continue;

@@ -22,6 +22,16 @@ public class JobTests : Setup
     }
 
     [Fact]
+    public void UnpackCabTakesAPathRepeatedInAnotherCaseOnce()
+    {
+        var files = GameFiles.ToArray();
+        files[1] = ("System/ENGINE.DLL", files[0].Data);
+        var (code, output) = Run("--unpack-cab", Cabinet(P("cab"), files: files), P("out"));
+        Assert.Equal((0, "5 files\n"), (code, output));
+        Assert.Equal([P("out/Game/System/Engine.dll")], Directory.GetFiles(P("out/Game/System"), "*.dll", SearchOption.TopDirectoryOnly));
+    }
+
+    [Fact]
     public void CheckManifestsReportsTheEmptyShippedManifests()
     {
         var (code, output) = Run("--check-manifests");

@@ -66,8 +66,8 @@ public abstract class Setup : IDisposable
     // An InstallShield cabinet of GameFiles under the group "Game" in the layout of major 12: data1.hdr holds
     // the catalogue (from h2), data1.cab files 0-3 and data2.cab files 3-5; file 3 is split between the two
     // volumes inside the length word of its second deflate chunk. Flags per file: 1 split, 2 scrambled, 4 chunked
-    // raw deflate. With inCab, the catalogue sits in data1.cab and there is no data1.hdr.
-    protected static string Cabinet(string dir, bool inCab = false)
+    // raw deflate. With inCab, the catalogue sits in data1.cab and there is no data1.hdr. files replaces GameFiles.
+    protected static string Cabinet(string dir, bool inCab = false, (string Path, byte[] Data)[]? files = null)
     {
         ushort[] flags = [0, 4, 2, 7, 6, 4];
         const int h2 = 128, table = h2 + 400, entries = table + 8, dataAt = 2048;
@@ -85,7 +85,7 @@ public abstract class Setup : IDisposable
         byte[] split1 = [], split2 = [];
         for (var i = 0; i < 6; i++)
         {
-            var (path, data) = GameFiles[i];
+            var (path, data) = (files ?? GameFiles)[i];
             var stored = new MemoryStream();
             if ((flags[i] & 4) == 0) stored.Write(data);
             else
