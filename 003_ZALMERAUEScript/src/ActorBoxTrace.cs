@@ -108,7 +108,7 @@ public static class ActorBoxTrace
             t = 0f;
         time = t;
         var at = PointAt(start, end, t);
-        float push = n.x * extent.x + n.y * extent.y + n.z * extent.z;
+        float push = System.Math.Abs(n.x) * extent.x + System.Math.Abs(n.y) * extent.y + System.Math.Abs(n.z) * extent.z;
         location = new UEVector(at.x - n.x * push, at.y - n.y * push, at.z - n.z * push);
         hitNormal = n;
     }
