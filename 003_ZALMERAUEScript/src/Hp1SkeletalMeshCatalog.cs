@@ -112,32 +112,38 @@ public sealed partial class Hp1SkeletalMeshCatalog {
     public Hp1MeshHashFields GetHashFields(string name, string? objectPath = null) {
         // A lookup with a path and one without are cached under different keys, even when both
         // resolve to the same export. A failed resolution caches nothing, so a retry throws again.
-        var key = objectPath ?? name;
-        if (_loadedHashFields.TryGetValue(key, out var f)) return f;
-        var node = ResolveMeshExport(name, objectPath);
-        var fields = node.Item1.ReadMeshHashFields(node.Item2);
-        _loadedHashFields.Add(key, fields);
-        return fields;
+        lock (_gate) {
+            var key = objectPath ?? name;
+            if (_loadedHashFields.TryGetValue(key, out var f)) return f;
+            var node = ResolveMeshExport(name, objectPath);
+            var fields = node.Item1.ReadMeshHashFields(node.Item2);
+            _loadedHashFields.Add(key, fields);
+            return fields;
+        }
     }
 
     public List<Hp1AnimSequence> GetMeshSequences(string name, string? objectPath = null) {
-        var key = objectPath ?? name;
-        if (_meshSeqs.TryGetValue(key, out var s)) return s;
-        var node = ResolveMeshExport(name, objectPath);
-        // If resolution fails, nothing is cached and a retry throws again.
-        var list = node.Item1.ReadMeshAnimSeqs(node.Item2);
-        _meshSeqs.Add(key, list);
-        return list;
+        lock (_gate) {
+            var key = objectPath ?? name;
+            if (_meshSeqs.TryGetValue(key, out var s)) return s;
+            var node = ResolveMeshExport(name, objectPath);
+            // If resolution fails, nothing is cached and a retry throws again.
+            var list = node.Item1.ReadMeshAnimSeqs(node.Item2);
+            _meshSeqs.Add(key, list);
+            return list;
+        }
     }
 
     public Hp1VertexMesh GetVertexMesh(string name, string? objectPath = null) {
-        var key = objectPath ?? name;
-        if (_vertexMeshes.TryGetValue(key, out var v)) return v;
-        var node = ResolveMeshExport(name, objectPath);
-        // If resolution fails, nothing is cached and a retry throws again.
-        var vm = node.Item1.ReadVertexMesh(node.Item2);
-        _vertexMeshes.Add(key, vm);
-        return vm;
+        lock (_gate) {
+            var key = objectPath ?? name;
+            if (_vertexMeshes.TryGetValue(key, out var v)) return v;
+            var node = ResolveMeshExport(name, objectPath);
+            // If resolution fails, nothing is cached and a retry throws again.
+            var vm = node.Item1.ReadVertexMesh(node.Item2);
+            _vertexMeshes.Add(key, vm);
+            return vm;
+        }
     }
 
     public IReadOnlyDictionary<string, Hp1AnimSequence> GetAnimation(string name, string? objectPath = null) {
