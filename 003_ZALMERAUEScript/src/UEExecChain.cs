@@ -338,11 +338,13 @@ internal static class UEExecChain
             case UByteProperty bp: // the enum tag, then the decimal
                 if (bp.Enum is { } en)
                 {
+                    int tagStart = pos;
                     if (!ReadToken(s, ref pos, 1024, false, out string et)) return false;
                     UArray<UName> names = en.Names;
                     // An enum tag maps to its index in the name list, compared case-insensitively.
                     for (int n = 0; n < names.Count; n++)
                         if (Eq(names[n].ToString(), et)) { value = (byte)n; return true; }
+                    pos = tagStart;
                 }
                 if (At(s, pos) is >= '0' and <= '9') // the decimal fallback
                 {
