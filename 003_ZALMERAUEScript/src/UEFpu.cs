@@ -27,7 +27,7 @@ public readonly struct FpuPc64 : IFpuMode<FpuPc64>
     public static FpuPc64 operator /(FpuPc64 a, FpuPc64 b) => new(X87Ext.Div64(a._v, b._v));
 
     /// <summary>Square root rounded to 64-bit precision.</summary>
-    public static FpuPc64 SqrtQ(FpuPc64 v) => new(X87Ext.Sqrt64(X87Ext.From(v._v.ToDouble())));
+    public static FpuPc64 SqrtQ(FpuPc64 v) => new(X87Ext.Sqrt64(v._v));
 
     /// <summary>The register's value narrowed to a float.</summary>
     public float F => _v.ToFloat();
