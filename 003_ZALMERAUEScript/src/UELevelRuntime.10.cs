@@ -266,7 +266,8 @@ namespace ZALMERA.UEScript
                         Hp1Trace.AssetPhase(() => FrameProducer.SpriteBitmaps(tex, spriteSize.Value.X, spriteSize.Value.Y), "warm.sprite");
                 }
             }
-            Hp1Trace.AssetPhase(FrameProducer.WarmPresentationCaches, "warm.presSelectors");
+            if (FrameProducer != null)
+                Hp1Trace.AssetPhase(FrameProducer.WarmPresentationCaches, "warm.presSelectors");
         }
 
         private Hp1SkeletalMesh SkeletalMeshOf(UEObject actor)
