@@ -390,6 +390,7 @@ public sealed partial class UELevelRuntime
             if (RsPhysics(actor) != 2)
             {
                 RsMove(interp, actor, new UEVector(SwF(SwX(zoneVel.x) * SwX(remaining)), SwF(SwX(zoneVel.y) * SwX(remaining)), SwF(SwX(zoneVel.z) * SwX(remaining))), RsRot(actor, PK.Rotation), hit);
+                remaining = 0f;
                 continue;
             }
             // Falling starts with the velocity from displacement over the elapsed dt - remaining,
