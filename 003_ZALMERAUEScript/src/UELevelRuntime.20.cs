@@ -229,6 +229,8 @@ public sealed partial class UELevelRuntime
                 // reordered, removed or replaced one is exactly what we don't store.
                 if (mods.Count > 0) why = "the save predates the mod record";
             }
+            else if (ModsHead(scan.Mods, mods) != null)
+                why = "the active mods differ";
             else
                 foreach (var (name, fp) in scan.Deps)
                 {
