@@ -57,9 +57,9 @@ namespace ZALMERA.UEScript
                 // Read again because the AnimEnd event above runs script that may change the
                 // animation props.
                 animRate = UEInterpreter.AsFloat(actor.GetProp(PK.AnimRate));
-                // No playback rate means the frame does not move. The next pass re-checks the stop
-                // conditions above.
-                if (animRate == 0f) continue;
+                // No playback rate means the frame does not move, and the tween above has used the
+                // elapsed time.
+                if (animRate == 0f) break;
                 float frame = AnimFrameAdvance(framePrev, animRate,
                     UEInterpreter.AsFloat(actor.GetProp(PK.AnimMinRate)),
                     UEInterpreter.AsVector3(a.GetProp(PK.Velocity)), elapsed);
@@ -131,7 +131,7 @@ namespace ZALMERA.UEScript
                         // pending, so a loop that nobody waits on never reads as finished.
                         if (actor.StateFrame?.LatentState == LatentRunState.FinishAnim)
                             actor.Props["bAnimFinished"] = true;
-                        UELifecycle.CallEvent(interp, actor, "AnimEnd");
+                        UELifecycle.CallEvent(interp, a, "AnimEnd");
                     }
                 }
             }
