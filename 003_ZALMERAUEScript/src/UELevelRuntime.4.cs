@@ -326,6 +326,12 @@ public sealed partial class UELevelRuntime
             // Bindings and device flags are reread because the new store can change both.
             Input.LoadBindings(Config.Section("User", "Engine.Input"));
             ReadRenderDeviceFlags();
+            if (FrameProducer != null)
+            {
+                FrameProducer.HighDetailActors = HighDetailActors;
+                FrameProducer.RenderDeviceCoronas = RenderDeviceCoronas;
+                FrameProducer.RenderDeviceVolumetricLighting = RenderDeviceVolumetricLighting;
+            }
         }
         public static bool SelectHardwareRenderDeviceIfUnset(UEConfig config)
         {
@@ -431,6 +437,7 @@ public sealed partial class UELevelRuntime
                 for (int j = 0; j < 64; j++)
                     dist[(i) * 64 + j] = (i == j) ? (byte)0 : (byte)255;
             var b = new ulong[64];
+            var adj = (ulong[])zones.Clone();
             // After pass k, each row holds every zone reachable by a walk one step longer, and a
             // pair's first hit gives its hop count. For example, with 0-1 and 1-2 and self bits
             // set, pass 1 gives dist(0,1)=1 and pass 2 gives dist(0,2)=2. Distances cap at 63.
@@ -444,7 +451,7 @@ public sealed partial class UELevelRuntime
                 {
                     b[i] = 0UL;
                     for (int j = 0; j < 64; j++)
-                        if ((zones[i] & (1UL << j)) != 0) b[i] |= zones[j];
+                        if ((zones[i] & (1UL << j)) != 0) b[i] |= adj[j];
                 }
                 // Rows are replaced only after all of them are computed, so each pass extends by
                 // exactly one step.
