@@ -256,6 +256,7 @@ namespace ZALMERA.UEScript
             _travelRestart = string.Equals(requested, "?RESTART", StringComparison.OrdinalIgnoreCase);
             _capturedUrl = parsed;
             url = parsed.Map + parsed.OptionsString;
+            _travelTakenUrl = requested;
             _pendingLevelPackage = Path.GetFileNameWithoutExtension(parsed.Map);
             Log($"travel_take client={requested} url={url} items={items} restart={_travelRestart}");
             return true;
