@@ -628,8 +628,10 @@ namespace ZALMERA.UEScript
             // If Spawned, PreBeginPlay or BeginPlay destroys the actor, the spawn returns null.
             if (actor.Destroyed) return null;
             SetActorZone(interp, actor, UEInterpreter.AsVector3(actor.GetProp(PK.Location)), false, true);
+            if (actor.Destroyed) return null;
             Log($"spawn_zone class={cls.Name} region={actor.GetDeclared("Actor", "Region")}");
             CallLifecycle("PostBeginPlay");
+            if (actor.Destroyed) return null;
             if (!noCollisionFail)
             {
                 // The actor is taken out of the hash during the encroachment test so it cannot
