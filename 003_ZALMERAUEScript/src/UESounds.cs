@@ -83,6 +83,8 @@ namespace ZALMERA.UEScript
             _packageFiles.Clear();
             _packages.Clear();
             _sounds.Clear();
+            lock(_info)
+                _info.Clear();
             _leafPaths = null;
             _root = full;
             foreach (string f in UEInstallPath.PackageFiles(full, "System", "Sounds"))
