@@ -464,7 +464,7 @@ public sealed class UETextureSource
 		var dst = new byte[u * v * 4];
 		for( int i = 0; i < u * v; i++ )
 		{
-			uint w = BitConverter.ToUInt32( src, i * 4 ) << 1;
+			uint w = BitConverter.ToUInt32( src, i * 4 );
 			dst[i * 4 + 0] = (byte)( w >> 16 );
 			dst[i * 4 + 1] = (byte)( w >> 8 );
 			dst[i * 4 + 2] = (byte)w;
