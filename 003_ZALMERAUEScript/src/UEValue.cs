@@ -785,6 +785,11 @@ namespace ZALMERA.UEScript
                 else if (string.Equals(m, "Roll", StringComparison.OrdinalIgnoreCase)) rr.Roll = ToInt(value);
                 return rr;
             }
+            if (s is UEObject so && so.IsStruct)
+            {
+                so.Props[m] = value;
+                return so;
+            }
             return s;
         }
 
