@@ -243,7 +243,7 @@ public sealed class WaterTexture
 				// by the width mask. The byte cast limits the offset to 0..255.
 				Mip0[index + (long)x] = src[index + (long)(byte)(((uint)_row[x] + x) & ubits)];
 				Mip0[index + (long)x + 1] = src[index + (long)(byte)(((uint)_row[(int)x + 1] + x + 1) & ubits)];
-				x = (byte)(x + 2u);
+				x += 2u;
 			}
 			while (x < us - 2u);
 			// The loop stops before the last pair, which is written here.
