@@ -201,6 +201,8 @@ public sealed class UEClassRegistry
         _packageByName[key] = package;
         _packages.Add(package);
         _childCache.Clear();   // session world changed: drop memoised results
+        _isACache.Clear();
+        Array.Clear(_isAMemo);
         _importPaths.Clear();
         Generation++;
 
@@ -272,7 +274,7 @@ public sealed class UEClassRegistry
         _functionByNativeIndex.Clear();
         foreach (var p in remaining)
             RegisterPackage(p);
-        // RegisterPackage clears only the child and import-path caches. The enum and IsA memos are
+        // RegisterPackage clears only the child, IsA and import-path caches. The enum memo is
         // cleared only here.
         _enumNames.Clear();
         _childCache.Clear();
