@@ -225,6 +225,7 @@ public readonly struct X87Ext
             UInt128 q, rr;
             if (na + n > 127) (q, rr) = ShlDivRem(new UInt128(a._hi, a._lo), n, new UInt128(b._hi, b._lo));
             else (q, rr) = UInt128.DivRem(new UInt128(a._hi, a._lo) << n, new UInt128(b._hi, b._lo));
+            if (q >= UInt128.One << 127) return DivBig(a, b, bits);   // no room for the sticky bit
             // This uses the same sticky-bit scheme as SqrtBig. For example, 1/3 gives n = 71 and q
             // = ⌊2^71/3⌋, which is stored as 2q+1 with exponent -72.
             return RoundBits(FromUInt128((rr == UInt128.Zero ? q << 1 : (q << 1) | UInt128.One), a._neg != b._neg, a._e - n - b._e - 1), bits);
