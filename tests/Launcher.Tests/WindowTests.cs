@@ -111,6 +111,9 @@ public class WindowTests
         using var t = new Temp();
         var game = Installed(t["game"]);
         Write(t["game/System/1/Default.ini"], "[Engine.Engine]\nLanguage=fra\n");
+        // A UTF-16 settings file keeps a setting beyond Latin-1.
+        Directory.CreateDirectory(t["game/HPEngineData"]);
+        File.WriteAllText(t["game/HPEngineData/Default.ini"], "[Engine.Player]\nName=Гарри\n", System.Text.Encoding.Unicode);
         var w = Open(game, t["app"]);
         var combo = Find<ComboBox>(w, "GameLanguage");
         Assert.Equal(["Game default", "English", "French"], combo.Items.Cast<string>());
@@ -119,6 +122,7 @@ public class WindowTests
         Assert.Contains("[HPEngine]\nDataLanguage=fra\n", ini);
         Assert.Contains("[Engine.Engine]\nLanguage=fra\n", ini);
         Assert.Contains("CurLanguageName=FRENCH", ini);
+        Assert.Contains("Name=Гарри", ini);
         Find<ComboBox>(w, "GameLanguage").SelectedIndex = 0;
         Assert.DoesNotContain("fra", File.ReadAllText(t["game/HPEngineData/Default.ini"]));
         w.Close();

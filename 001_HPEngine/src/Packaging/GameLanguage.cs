@@ -211,7 +211,8 @@ public static class GameLanguage
     }
 
     /// <summary>Points the next run of HPEngine at one of <see cref="Available"/>'s languages
-    /// (null: the game's own) and writes the settings file in Latin-1, atomically.</summary>
+    /// (null: the game's own) and writes the settings file in Latin-1, or in UTF-16 when it
+    /// holds characters beyond Latin-1, atomically.</summary>
     public static void Save(string install, string? code)
     {
         // An unknown code throws before the file is touched. A null code removes all three keys.
@@ -234,7 +235,7 @@ public static class GameLanguage
         // Writing a side file and then moving it over the settings file means readers see either
         // the old or the whole new file.
         var next = settings + ".language-new";
-        File.WriteAllText(next, text, Encoding.Latin1);
+        File.WriteAllText(next, text, text.Any(c => c > '\u00FF') ? Encoding.Unicode : Encoding.Latin1);
         File.Move(next, settings, true);
     }
 

@@ -206,9 +206,10 @@ public static class GameLanguage
         // Through a sibling and a rename, so stopping mid-write cannot leave a half file.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var staged = path + ".language-new";
-        // Written back as Latin-1 with no byte order mark, whatever encoding it was read in. A
-        // staged file left over from an earlier run is overwritten.
-        File.WriteAllText(staged, text, System.Text.Encoding.Latin1);
+        // Written back as Latin-1 with no byte order mark, unless the text holds characters beyond
+        // Latin-1; then it is written as UTF-16 with its byte order mark. A staged file left over
+        // from an earlier run is overwritten.
+        File.WriteAllText(staged, text, text.Any(c => c > '\u00FF') ? System.Text.Encoding.Unicode : System.Text.Encoding.Latin1);
         File.Move(staged, path, overwrite: true);
     }
 
