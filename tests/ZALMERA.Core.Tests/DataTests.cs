@@ -34,6 +34,17 @@ public class DataTests
         Assert.Equal(2, t.Levels.Length);
         Assert.Equal((byte)7, t.Levels[0].p[1]);
         Assert.Equal(new byte[] { 1, 254, 0, 255 }, t.Palette[4..8]);
+        // A 32-bit texel word 0xAARRGGBB becomes the bytes R, G, B, A.
+        byte[] words = Enumerable.Repeat(new byte[] { 0x10, 0x20, 0x40, 0x80 }, 16).SelectMany(w => w).ToArray();
+        Assert.Equal(new byte[] { 0x40, 0x20, 0x10, 0x80 }, UETextureSource.D3DConvert8888(words, 4, 4)[..4]);
+    }
+
+    [Fact]
+    public void WaterTextureAsWideAsItsRowBufferTicks()
+    {
+        var water = new WaterTexture(512, 8) { SourceMip0 = new byte[512 * 8], SourceUBits = 9, SourceVBits = 3 };
+        water.PostLoad();
+        Assert.True(Task.Run(() => water.ConstantTimeTick(new FractalRandom())).Wait(10_000), "the tick did not end");
     }
 
     [Fact]
@@ -46,7 +57,10 @@ public class DataTests
         e.Tick(2, 0.1f);
         Tester().Props["ConfigValue"] = 42;
         UEConsoleCommand.Execute(UEConfig.Global, "SaveGame 1");
-        Assert.True(File.Exists(UELevelRuntime.SaveBodyPath(Path.Combine(Game.Root, "Save"), "save1")));
+        string body = UELevelRuntime.SaveBodyPath(Path.Combine(Game.Root, "Save"), "save1");
+        Assert.True(File.Exists(body));
+        // A save made without mods does not load while a mod is on.
+        Assert.StartsWith("saved without mods", UELevelRuntime.SaveScriptMismatch(File.ReadAllBytes(body), e.Runtime.LoadedMapPath, e.Interp, ["Extra"]));
         Tester().Props["ConfigValue"] = 0;
         UEConsoleCommand.Execute(UEConfig.Global, "Open save1.usa");
         e.Tick(1, 1f / 30);
