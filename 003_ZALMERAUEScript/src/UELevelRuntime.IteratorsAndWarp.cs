@@ -259,9 +259,9 @@ namespace ZALMERA.UEScript
         {
             static X87Ext R(X87Ext v) => X87Ext.Round64(v);
             // Components are summed z, y, x, with rounding after each step.
-            double Dot(UEVector s, UEVector h) => R(R(qh(s.z) * qh(h.z) + qh(s.y) * qh(h.y)) + qh(s.x) * qh(h.x)).ToDouble();
+            double Dot(UEVector s, UEVector h) => R(R(Load87(s.z) * Load87(h.z) + Load87(s.y) * Load87(h.y)) + Load87(s.x) * Load87(h.x)).ToDouble();
             int yaw = FtolAngle(AppAtan2(c.X.y, c.X.x));
-            var planar = R(qh(c.X.y) * qh(c.X.y) + qh(c.X.x) * qh(c.X.x));
+            var planar = R(Load87(c.X.y) * Load87(c.X.y) + Load87(c.X.x) * Load87(c.X.x));
             // The planar length is rounded to double before the square root.
             planar = X87Ext.Sqrt64(X87Ext.From(planar.ToDouble()));
             int pitch = FtolAngle(AppAtan2(c.X.z, planar.ToDouble()));
@@ -473,36 +473,36 @@ namespace ZALMERA.UEScript
             float e = expArg.ToFloat();
             float es = UEX87Transcendental.AppExp(-(double)e, false).ToFloat();
             var one = F(1f);
-            float ph, pa, pf;
-            X87Ext th2;
-            // Each pass draws three FrandHook values in the order ph, pa, pf. Reordering the calls
+            float x, y, z;
+            X87Ext sizeSquared;
+            // Each pass draws three FrandHook values in the order x, y, z. Reordering the calls
             // changes the random sequence. Samples whose squared length exceeds 1 are rejected,
             // and exactly 1 is accepted.
             do
             {
-                var hold502 = FrandHook();
-                ph = R(R(hold502 + hold502) - one).ToFloat();           // *2-1
-                var hold507 = FrandHook();
-                pa = R(R(hold507 + hold507) - one).ToFloat();
-                var hold512 = FrandHook();
-                var tv2 = R(R(hold512 + hold512) - one);
-                pf = tv2.ToFloat();
-                // The loop condition sums the last lane first, then pa*pa, ph*ph.
-                th2 = R(R(R(tv2 * F(pf)) + R(F(pa) * F(pa))) + R(F(ph) * F(ph)));
-            } while (th2.CompareTo(one) > 0);
-            // The length is summed again in forward order (ph, pa, pf). This rounds differently
+                var randX = FrandHook();
+                x = R(R(randX + randX) - one).ToFloat();           // *2-1
+                var randY = FrandHook();
+                y = R(R(randY + randY) - one).ToFloat();
+                var randZ = FrandHook();
+                var zWide = R(R(randZ + randZ) - one);
+                z = zWide.ToFloat();
+                // The loop condition sums the last lane first, then y*y, x*x.
+                sizeSquared = R(R(R(zWide * F(z)) + R(F(y) * F(y))) + R(F(x) * F(x)));
+            } while (sizeSquared.CompareTo(one) > 0);
+            // The length is summed again in forward order (x, y, z). This rounds differently
             // from the loop test, so both sums are kept.
-            var lenSquared = R(R(R(F(ph) * F(ph)) + R(F(pa) * F(pa))) + R(F(pf) * F(pf)));
+            var lenSquared = R(R(R(F(x) * F(x)) + R(F(y) * F(y))) + R(F(z) * F(z)));
             var d = X87Ext.Div64(X87Ext.From(1.0), X87Ext.From(Math.Sqrt(lenSquared.ToDouble())));
-            float ux = R(d * F(ph)).ToFloat();
-            float uy = R(d * F(pa)).ToFloat();
-            float uf = R(d * F(pf)).ToFloat();
+            float ux = R(d * F(x)).ToFloat();
+            float uy = R(d * F(y)).ToFloat();
+            float uz = R(d * F(z)).ToFloat();
             // The last constant is 1/255. With fluc 255 and es 0.6065, gain is about 0.3935.
             var gain = R(R(R(one - F(es)) * X87Ext.From(fluc)) * F(0.003921569f));
             var fv = UEInterpreter.AsVector3(actor.GetProp(PK.FlucVel));
             float s1 = R(F(ux) * gain).ToFloat();
             float s2 = R(F(uy) * gain).ToFloat();
-            var s3 = R(gain * F(uf));
+            var s3 = R(gain * F(uz));
             var t1 = R(F(es) * F(fv.x));
             float t2 = R(F(es) * F(fv.y)).ToFloat();
             float t3 = R(F(es) * F(fv.z)).ToFloat();

@@ -75,11 +75,11 @@ namespace ZALMERA.UEScript
 
         internal static BrushCoords DivCoords(in BrushCoords c, in BrushCoords t)
         {
-            UEVector o = pm(c.Origin, t);
+            UEVector o = TransformByTranspose(c.Origin, t);
             return new BrushCoords
             {
                 Origin = new UEVector(o.x + t.Origin.x, o.y + t.Origin.y, o.z + t.Origin.z),
-                X = pm(c.X, t), Y = pm(c.Y, t), Z = pm(c.Z, t)
+                X = TransformByTranspose(c.X, t), Y = TransformByTranspose(c.Y, t), Z = TransformByTranspose(c.Z, t)
             };
         }
 

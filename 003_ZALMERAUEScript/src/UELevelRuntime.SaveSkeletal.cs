@@ -340,7 +340,7 @@ public sealed partial class UELevelRuntime
     }
 
     private static bool SameCoords(in BrushCoords a, in BrushCoords b)
-        => pd(a.Origin, b.Origin) && pd(a.X, b.X) && pd(a.Y, b.Y) && pd(a.Z, b.Z);
+        => SameBits(a.Origin, b.Origin) && SameBits(a.X, b.X) && SameBits(a.Y, b.Y) && SameBits(a.Z, b.Z);
 
     private void SampleBones(UEObject actor, Hp1SkeletalMesh mesh, Hp1AnimSequence sequence, SkelCache cache,
                              string seq, float frame, float alpha, int count)
@@ -609,16 +609,16 @@ public sealed partial class UELevelRuntime
             var to = globals[0];
             for (int v = 0; v < count0; v++)
             {
-                var e = new eg { v = mesh.LocalPoints[v] };
+                var e = new SkinPoint { v = mesh.LocalPoints[v] };
                 if (pc24)
                     @out[v] = new UEVector(to.X.x * e.v.x + to.Y.x * e.v.y + to.Z.x * e.v.z + to.Origin.x,
                                            to.X.y * e.v.x + to.Y.y * e.v.y + to.Z.y * e.v.z + to.Origin.y,
                                            to.X.z * e.v.x + to.Y.z * e.v.y + to.Z.z * e.v.z + to.Origin.z);
                 else
                     @out[v] = new UEVector(
-                        pj(to.X.x, to.Y.x, to.Z.x, to.Origin.x, ref e),
-                        pj(to.X.y, to.Y.y, to.Z.y, to.Origin.y, ref e),
-                        pj(to.X.z, to.Y.z, to.Z.z, to.Origin.z, ref e));
+                        SkinRow(to.X.x, to.Y.x, to.Z.x, to.Origin.x, ref e),
+                        SkinRow(to.X.y, to.Y.y, to.Z.y, to.Origin.y, ref e),
+                        SkinRow(to.X.z, to.Y.z, to.Z.z, to.Origin.z, ref e));
             }
             return @out;
         }
@@ -635,7 +635,7 @@ public sealed partial class UELevelRuntime
                 // Stopping at the first point past count relies on WeightPoint rising within a
                 // group.
                 if (p >= count) break;
-                var e = new eh { v = mesh.LocalPoints[w] };
+                var e = new WeightedSkinPoint { v = mesh.LocalPoints[w] };
                 // Each point accumulates weighted contributions from every group; a point with no
                 // weights stays zero.
                 var acc = @out[p];
@@ -651,14 +651,14 @@ public sealed partial class UELevelRuntime
                 }
                 else
                 {
-                    ZALMERA.Core.X87Ext bw = ZALMERA.Core.X87Ext.From(mesh.WeightValue[w]) * ph(1.5259022e-05f);
-                    ZALMERA.Core.X87Ext dX = pk(to.Z.x, to.Y.x, to.X.x, to.Origin.x, ref e);
-                    ZALMERA.Core.X87Ext dY = pk(to.Z.y, to.Y.y, to.X.y, to.Origin.y, ref e);
-                    ZALMERA.Core.X87Ext dZ = pk(to.Z.z, to.Y.z, to.X.z, to.Origin.z, ref e);
+                    ZALMERA.Core.X87Ext bw = ZALMERA.Core.X87Ext.From(mesh.WeightValue[w]) * Load87(1.5259022e-05f);
+                    ZALMERA.Core.X87Ext dX = WeightedSkinRow(to.Z.x, to.Y.x, to.X.x, to.Origin.x, ref e);
+                    ZALMERA.Core.X87Ext dY = WeightedSkinRow(to.Z.y, to.Y.y, to.X.y, to.Origin.y, ref e);
+                    ZALMERA.Core.X87Ext dZ = WeightedSkinRow(to.Z.z, to.Y.z, to.X.z, to.Origin.z, ref e);
                     var dpx = R64(dX * bw).ToFloat();
-                    var dpy = R64(ph(dY.ToFloat()) * bw).ToFloat();
+                    var dpy = R64(Load87(dY.ToFloat()) * bw).ToFloat();
                     @out[p] = new UEVector(dpx + acc.x, dpy + acc.y,
-                        R64(R64(bw * ph(dZ.ToFloat())) + ph(acc.z)).ToFloat());
+                        R64(R64(bw * Load87(dZ.ToFloat())) + Load87(acc.z)).ToFloat());
                 }
             }
         }

@@ -166,38 +166,35 @@ namespace ZALMERA.UEScript
         };
 
         /// <summary>Whether two vectors hold the same bits.</summary>
-        private static bool pd(UEVector a, UEVector b)
+        private static bool SameBits(UEVector a, UEVector b)
             => BitConverter.SingleToInt32Bits(a.x) == BitConverter.SingleToInt32Bits(b.x)
                && BitConverter.SingleToInt32Bits(a.y) == BitConverter.SingleToInt32Bits(b.y)
                && BitConverter.SingleToInt32Bits(a.z) == BitConverter.SingleToInt32Bits(b.z);
 
         /// <summary>Loads a float into an x87 register.</summary>
-        private static X87Ext ph(float v) => X87Ext.From(v);
-
-        /// <summary>Loads a float into an x87 register.</summary>
-        private static X87Ext qh(float v) => X87Ext.From(v);
+        private static X87Ext Load87(float v) => X87Ext.From(v);
 
         /// <summary>One row of a single-group skinning: a·x + b·y + c·z + d at 64-bit precision,
         /// stored as a float.</summary>
-        private static float pj(float a, float b, float c, float d, ref eg e)
+        private static float SkinRow(float a, float b, float c, float d, ref SkinPoint e)
         {
-            X87Ext s = X87Ext.Round64(X87Ext.Round64(ph(a) * ph(e.v.x)) + X87Ext.Round64(ph(b) * ph(e.v.y)));
-            s = X87Ext.Round64(s + X87Ext.Round64(ph(c) * ph(e.v.z)));
-            return X87Ext.Round64(s + ph(d)).ToFloat();
+            X87Ext s = X87Ext.Round64(X87Ext.Round64(Load87(a) * Load87(e.v.x)) + X87Ext.Round64(Load87(b) * Load87(e.v.y)));
+            s = X87Ext.Round64(s + X87Ext.Round64(Load87(c) * Load87(e.v.z)));
+            return X87Ext.Round64(s + Load87(d)).ToFloat();
         }
 
         /// <summary>One row of a weighted skinning: z·v.z + y·v.y + x·v.x + o at 64-bit precision,
         /// left in the register.</summary>
-        private static X87Ext pk(float z, float y, float x, float o, ref eh e)
+        private static X87Ext WeightedSkinRow(float z, float y, float x, float o, ref WeightedSkinPoint e)
         {
-            X87Ext s = X87Ext.Round64(X87Ext.Round64(ph(z) * ph(e.v.z)) + X87Ext.Round64(ph(y) * ph(e.v.y)));
-            s = X87Ext.Round64(s + X87Ext.Round64(ph(x) * ph(e.v.x)));
-            return X87Ext.Round64(s + ph(o));
+            X87Ext s = X87Ext.Round64(X87Ext.Round64(Load87(z) * Load87(e.v.z)) + X87Ext.Round64(Load87(y) * Load87(e.v.y)));
+            s = X87Ext.Round64(s + X87Ext.Round64(Load87(x) * Load87(e.v.x)));
+            return X87Ext.Round64(s + Load87(o));
         }
 
         /// <summary>v by the transpose of t's axes (FVector::TransformVectorBy(Coords.Transpose())):
         /// rounded at each step inside the fast-math window, once otherwise.</summary>
-        private static UEVector pm(UEVector v, in BrushCoords t)
+        private static UEVector TransformByTranspose(UEVector v, in BrushCoords t)
         {
             float Row(float ax, float ay, float az)
             {
@@ -206,8 +203,8 @@ namespace ZALMERA.UEScript
                     double R(double d) => X87Ext.Round24(d);
                     return (float)R(R(R((double)v.x * ax) + R((double)v.y * ay)) + R((double)v.z * az));
                 }
-                X87Ext s = X87Ext.Round64(X87Ext.Round64(ph(v.x) * ph(ax)) + X87Ext.Round64(ph(v.y) * ph(ay)));
-                return X87Ext.Round64(s + X87Ext.Round64(ph(v.z) * ph(az))).ToFloat();
+                X87Ext s = X87Ext.Round64(X87Ext.Round64(Load87(v.x) * Load87(ax)) + X87Ext.Round64(Load87(v.y) * Load87(ay)));
+                return X87Ext.Round64(s + X87Ext.Round64(Load87(v.z) * Load87(az))).ToFloat();
             }
             return new UEVector(Row(t.X.x, t.Y.x, t.Z.x), Row(t.X.y, t.Y.y, t.Z.y), Row(t.X.z, t.Y.z, t.Z.z));
         }

@@ -370,11 +370,11 @@ namespace ZALMERA.UEScript
             }
         }
 
-        /// <summary>A skinned point of a single-group mesh, handed to <see cref="pj"/>.</summary>
-        private struct eg { public UEVector v; }
+        /// <summary>A skinned point of a single-group mesh, handed to <see cref="SkinRow"/>.</summary>
+        private struct SkinPoint { public UEVector v; }
 
-        /// <summary>A weighted point of a multi-group mesh, handed to <see cref="pk"/>.</summary>
-        private struct eh { public UEVector v; }
+        /// <summary>A weighted point of a multi-group mesh, handed to <see cref="WeightedSkinRow"/>.</summary>
+        private struct WeightedSkinPoint { public UEVector v; }
     }
 
     /// <summary>Actor.Physics modes, in UnrealScript's order.</summary>

@@ -711,8 +711,8 @@ public class UENativesCore : IUENativeRegistry
         Pair(0, "Normalize", (i, f, a) =>
         {
             var u = UEInterpreter.AsRotator(a[0]);
-            // Each component wraps into [-32768, 32767] through ru.
-            return new UERotator(ru(u.Pitch), ru(u.Yaw), ru(u.Roll));
+            // Each component wraps into [-32768, 32767] through WrapRotatorComponent.
+            return new UERotator(WrapRotatorComponent(u.Pitch), WrapRotatorComponent(u.Yaw), WrapRotatorComponent(u.Roll));
         });
         // VRand consumes the gameplay stream, not the render stream.
         Pair(252, "VRand", (i, f, a) => VRandBody(_random));
@@ -1451,7 +1451,7 @@ public class UENativesCore : IUENativeRegistry
     /// <summary>
     ///     Rotator component wrap: keeps the low 16 bits and sign-extends.
     /// </summary>
-    internal static int ru(int c)
+    internal static int WrapRotatorComponent(int c)
     {
         // Only the low 16 bits count. For example, 65541 becomes 5, 40000 becomes -25536, and
         // 32768 becomes -32768.
