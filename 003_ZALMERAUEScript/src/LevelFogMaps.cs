@@ -1,6 +1,6 @@
 namespace ZALMERA.UEScript;
 
-/// Step 25c: per-surface fog maps. A record is kept per (surface, zone), or per
+/// Per-surface fog maps. A record is kept per (surface, zone), or per
 /// (node, zone) for a surface whose flags forbid merging; a tile is built for
 /// each record drawn in a frame.
 public sealed partial class LevelFogMaps

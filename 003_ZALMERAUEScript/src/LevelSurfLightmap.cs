@@ -1,6 +1,6 @@
 namespace ZALMERA.UEScript;
 
-/// 5d: static/dynamic lightmaps.
+/// Static/dynamic lightmaps.
 public static class LevelSurfLightmap
 {
     public const int MaxEntries = 256;
@@ -134,7 +134,7 @@ public static class LevelSurfLightmap
     static readonly int[] KernelWeights = [24, 40, 24, 40, 64, 40, 24, 40, 24];
     const int KernelSum = 320;
 
-    /// 25c floor: seeds every texel, then adds the accepted category-0 lights
+    /// Seeds every texel, then adds the accepted category-0 lights
     /// in exporter order. Returns how many of them lit the surface.
     public static int FillStatic(UEVector[] acc, in SurfLightmap.Surface s, in SurfLightmap.Map m,
         in SurfLightmap.Basis basis, UEVector seed, IReadOnlyList<MoverMode3.LightIn?> list,
@@ -159,7 +159,7 @@ public static class LevelSurfLightmap
         return emitted;
     }
 
-    /// 5d: the frame pack walk over the accepted category-1 (animated-only) and
+    /// The frame pack walk over the accepted category-1 (animated-only) and
     /// category-2 (dynamic static + animated) lights; only category 1 takes its
     /// shadow mask.
     public static int FillFrame(UEVector[] acc, UEVector[] staticAcc, in SurfLightmap.Surface s,
@@ -193,7 +193,7 @@ public static class LevelSurfLightmap
         return light;
     }
 
-    /// 25c: the surface's plane geometry from the static geometry's own
+    /// The surface's plane geometry from the static geometry's own
     /// point/vector tables.
     public static SurfLightmap.Surface SurfaceOf(StaticGeometry g, in StaticSurface s) =>
         new()
