@@ -35,7 +35,7 @@ namespace ZALMERA.UEScript
         private IReadOnlyList<object> TrackerActors()
         {
             var l = new object[Actors.Count];
-            for (int i = 0; i < l.Length; i++) l[i] = (object)Actors[i];
+            for (int i = 0; i < l.Length; i++) l[i] = Actors[i];
             return l;
         }
 
@@ -126,7 +126,6 @@ namespace ZALMERA.UEScript
         /// cached until the tracker updates or another mover starts moving.
         public Dictionary<(int, int), List<UEVector[]>> MoverCoplanarPieces()
         {
-#pragma warning disable RSP298 // Hõlmad: lineaarne järg (UMover::ApplyWorldRayAndBsp)
             var model = Bsp;
             var nt = model?.Tracker;
             if (nt == null) return new();
@@ -214,7 +213,6 @@ namespace ZALMERA.UEScript
                 result[(actorId, slot)] = list;
             }
             return result;
-#pragma warning restore RSP298
         }
         private CoplanarOcclusion.ChainNode ChainNodeOf(
             HeadlessBspModel m, int node)
@@ -240,7 +238,6 @@ namespace ZALMERA.UEScript
 
         internal static int ReadClientParticleDensity(UEConfig? config)
         {
-#pragma warning disable RSP298 // Hõlmad: lineaarne järg (UViewport::OptionsMenu)
             // ParticleDensity belongs to the ViewportManager configuration object;
             // a missing ini value reads as 0.
             var s = config?.ResolveSection("System", "Engine.Engine.ViewportManager")
@@ -253,7 +250,6 @@ namespace ZALMERA.UEScript
                     ? density
                     : throw new System.InvalidOperationException($"ParticleDensity \"{iniDensity}\" — not an integer")
                 : 0;
-#pragma warning restore RSP298
         }
         internal void CreateBrushTrackerUnlessEntry() {
             // Matches a map named Entry in any directory, with any extension and in any case. A
