@@ -458,7 +458,7 @@ public sealed partial class UELevelRuntime
             // A missing Opacity counts as fully opaque.
             float opacity = opacityProp != null ? UEValue.AsFloat(opacityProp) : 1f;
             // A pawn drawn with any poly flags, or with style 4, never blocks.
-            if (MeshTriangleOrder.ActorPolyFlags(style, opacity) != 0 || style == 4) continue;
+            if (MeshTriangleOrder.ActorPolyFlags(style, opacity) != 0 || style == StyleModulated) continue;
             var offset = start - UEInterpreter.AsVector3(pawn.GetProp(PK.Location));
             float radius = UEInterpreter.AsFloat(pawn.GetProp(PK.CollisionRadius));
             float height = UEInterpreter.AsFloat(pawn.GetProp(PK.CollisionHeight));

@@ -220,7 +220,7 @@ public static class UEMpegAudio
         Header h = ParseHeader(word, frameIdx, offset, what);
         if (offset + h.Bytes > data.Length) throw new InvalidDataException($"{at}: truncated frame");
         int nch = h.Channels;
-        if (sub.Length < nch * 1152 || buf.Length < nch * 1152)
+        if (sub.Length < nch * UEMpegStream.FrameSamples || buf.Length < nch * UEMpegStream.FrameSamples)
             throw new ArgumentException($"{at}: buffers too small for {nch} × 1152 samples");
 
         AllocTable table = TableOf(in h);
@@ -275,7 +275,7 @@ public static class UEMpegAudio
                     int c = sb < sblimit ? cls[ch * 32 + sb] : -1;
                     if (c < 0)
                     {
-                        for (int t = 0; t < 3; t++) sub[ch * 1152 + (gr * 3 + t) * 32 + sb] = 0;
+                        for (int t = 0; t < 3; t++) sub[ch * UEMpegStream.FrameSamples + (gr * 3 + t) * 32 + sb] = 0;
                         continue;
                     }
                     // Above the bound the second channel reuses the first channel's codes.
@@ -299,7 +299,7 @@ public static class UEMpegAudio
                         // Requantization: (2c - (L - 1)) / L, then the scale factor.
                         double x = (2.0 * codes[t] - (levels - 1)) / levels * sf;
                         double q = Math.Round(x * 32768.0);
-                        sub[ch * 1152 + (gr * 3 + t) * 32 + sb] =
+                        sub[ch * UEMpegStream.FrameSamples + (gr * 3 + t) * 32 + sb] =
                             (short)(q > short.MaxValue ? short.MaxValue : q < short.MinValue ? short.MinValue : q);
                     }
                 }
@@ -310,7 +310,7 @@ public static class UEMpegAudio
         for (int ch = 0; ch < nch; ch++)
             for (int t = 0; t < 36; t++)
             {
-                for (int sb = 0; sb < 32; sb++) slot[sb] = sub[ch * 1152 + t * 32 + sb] / 32768.0;
+                for (int sb = 0; sb < 32; sb++) slot[sb] = sub[ch * UEMpegStream.FrameSamples + t * 32 + sb] / 32768.0;
                 synth.Synthesize(ch, slot, buf, t * 32 * nch + ch, nch);
             }
     }
