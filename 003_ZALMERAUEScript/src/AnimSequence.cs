@@ -83,14 +83,13 @@ public sealed record Hp1AnimTrack(
     /// for the fast-math window.</summary>
     public void DecodeQuaternion(int key, out float x, out float y, out float z, out float w)
     {
-        float[] q4;
+        float[] q;
         // The mode flag is read on every call, so the same key can decode differently inside and
         // outside the fast-math window.
         if (!UEWorldFrameProducer.FastMathWindow)
-            q4 = _decoded ??= DecodeAll(QuaternionKeys);
+            q = _decoded ??= DecodeAll(QuaternionKeys);
         else
-            q4 = _decoded24 ??= DecodeAll24(QuaternionKeys);
-        float[] q = q4;
+            q = _decoded24 ??= DecodeAll24(QuaternionKeys);
         // A checked multiply makes an oversized key throw instead of wrapping to another valid
         // offset.
         int b = checked(key * 4);

@@ -87,11 +87,10 @@ public static class UEConsoleCommand
             // Class form: "get [Package.]Class Property".
             if (config != null)
             {
-                var t = tokens;
                 if (tokens.Length < 2) throw new NotSupportedException(
                     $"ConsoleCommand: {command} — no class or property (shipped: Unrecognized)");
-                var className = t[0];
-                var propName = t[1];
+                var className = tokens[0];
+                var propName = tokens[1];
                 // "Engine.GameInfo" gives package "Engine" and class "GameInfo". A dot at position
                 // 0 counts as no package.
                 int dot = className.LastIndexOf('.');

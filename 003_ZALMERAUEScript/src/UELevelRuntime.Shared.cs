@@ -374,7 +374,7 @@ namespace ZALMERA.UEScript
             /// <summary>-1, 0 or 1 by the sign of the value.</summary>
             public double SignOrZero => _m.Sign;
 
-            private static long BitLen(BigInteger v) => v.IsZero ? 0 : (long)v.GetBitLength();
+            private static long BitLen(BigInteger v) => v.IsZero ? 0 : v.GetBitLength();
         }
     }
 }

@@ -271,8 +271,7 @@ namespace ZALMERA.UEScript
                 case PropertyType.StrProperty:  {
                     // Strings are written verbatim with no quoting, matching the StrProperty
                     // import, which takes the whole text.
-                    string s=v?.ToString() ?? "";
-                    return s;
+                    return v?.ToString() ?? "";
                 }
                 case PropertyType.NameProperty: {
                     string n=v is UEName un?un.Value:v?.ToString();
@@ -379,7 +378,7 @@ namespace ZALMERA.UEScript
         static bool IsDigit(char c) { return c>='0'&&c<='9'; }
 
         internal static string ReadToken(string s)
-        { int e; return ReadToken(s,out e); }
+        { return ReadToken(s,out _); }
         // A quoted token runs to the closing quote (escapes: "\\" and a backslash with two hex digits) and is null
         // when unterminated, cut by a line end or 1023 characters long. An unquoted token is letters, digits, '_'
         // and '-'; a first character that is no letter or digit is returned alone.

@@ -397,8 +397,7 @@ public sealed partial class UEWorldFrameProducer
     public bool TextSize(UEObject canvas, string text, out float width, out float height)
     {
         bool wrap = F(canvas, "ClipX") > 0f;
-        bool ok = Measure(canvas, text, wrap, out _, out _, out width, out height);
-        return ok;
+        return Measure(canvas, text, wrap, out _, out _, out width, out height);
     }
 
     /// <summary>Canvas.StrLen: the unwrapped extent of the text in the canvas font.</summary>

@@ -201,7 +201,7 @@ public static class UEX87Transcendental
     static bool OutOfRange(X87Ext x)
     {
         var (m, e) = x.Scaled;
-        return (long)BigInteger.Abs(m).GetBitLength() + e - 1 >= 63;
+        return BigInteger.Abs(m).GetBitLength() + e - 1 >= 63;
     }
 
     /// <summary>
