@@ -300,12 +300,12 @@ public sealed class FireTexture
         case 9: case 10:                                                            // sin-wings
           {
             byte fidx = S[s + 4];
-            int i8 = (fidx + 64) & 255;
-            // i8 is the angle a quarter-turn on. Type 10 plots only while i8 is below 128, which
+            int quarterTurn = (fidx + 64) & 255;
+            // quarterTurn is the angle a quarter-turn on. Type 10 plots only while it is below 128, which
             // is half of each cycle.
-            if (S[s] == (byte)9 || i8 < 128)
+            if (S[s] == 9 || quarterTurn < 128)
             {
-              int val = Sine[i8] + S[s + 1];
+              int val = Sine[quarterTurn] + S[s + 1];
               Plot((byte)(((Sine[fidx] * S[s + 5] >> 8) + S[s + 2])) & (byte)_uMask, S[s + 3],
                    (byte)(val > 255 ? 255 : val));
             }
@@ -420,14 +420,14 @@ public sealed class FireTexture
         case 25:                                                                    // FlashFirefly
           // The firefly draws only when R() reaches S7, so S7 = 0 draws every frame.
           if (S[s + 7] > R()) break;
-          byte r = R(), fade25 = S[s + 1];
+          byte r = R(), fade = S[s + 1];
           int ca = Sine[r] * S[s + 6] >> 8, cb = (Sine[r + 64 & 255] * S[s + 6] >> 8) - (S[s + 6] >> 1);
-          int dx25 = ca - (S[s + 6] >> 1), dy25 = cb;
+          int dx = ca - (S[s + 6] >> 1), dy = cb;
           // Negative offsets become their magnitude with the low bit set, and positive ones lose
           // the low bit, matching the direction encoding of DrawFlashRamp.
-          byte bdx = dx25 < 1 ? (byte)(((byte)(-dx25)) | 1) : (byte)(dx25 & 254);
-          byte bdy = dy25 < 1 ? (byte)(((byte)(-dy25)) | 1) : (byte)(dy25 & 254);
-          DrawFlashRamp(S[s + 2], S[s + 3], bdx, bdy, fade25, (byte)(fade25 >> 2));
+          byte bdx = dx < 1 ? (byte)(((byte)(-dx)) | 1) : (byte)(dx & 254);
+          byte bdy = dy < 1 ? (byte)(((byte)(-dy)) | 1) : (byte)(dy & 254);
+          DrawFlashRamp(S[s + 2], S[s + 3], bdx, bdy, fade, (byte)(fade >> 2));
           break;
         // decal travel --------------------------------------------------------
         case 26:                                                                    // Decal
@@ -457,20 +457,20 @@ public sealed class FireTexture
         case 34: case 42:                                                           // drift34 / Spiral
           // A type 34 record spawned with a counter of 50 draws 49 frames. A counter of 0 wraps to
           // 255 first.
-          if (S[s] == (byte)34) { if (--S[s + 6] == 0) { Kill(s); break; } }
+          if (S[s] == 34) { if (--S[s + 6] == 0) { Kill(s); break; } }
           else { S[s + 1] -= S[s + 7]; if (S[s + 1] < 51) { Kill(s); break; } }
           Plot(S[s + 2], S[s + 3], S[s + 1]);
           { sbyte drift0 = (sbyte)S[s + 5];
             DriftXY(s, (sbyte)S[s + 4], drift0);
             // The vertical drift grows by 3 per frame until it is at least 122 for type 34. For
             // type 42 the limit is 124, and it grows only on odd frame counters.
-            if (S[s] == (byte)34 ? drift0 < 122 : (_phases[0] & 1) != 0 && drift0 < 124) S[s + 5] = (byte)(drift0 + 3); }
+            if (S[s] == 34 ? drift0 < 122 : (_phases[0] & 1) != 0 && drift0 < 124) S[s + 5] = (byte)(drift0 + 3); }
           break;
         case 35: case 36:                                                           // smoke rise
           // Type 35 is spawned at 255 and draws 252 down to 192 over 21 frames, then is killed at
           // 189. Type 36 starts at 0, draws 4..248 over 62 frames and is killed at 252. y falls by
           // 2 each frame.
-          if (S[s] == (byte)35) { if ((S[s + 6] -= 3) < 191) { Kill(s); break; } }
+          if (S[s] == 35) { if ((S[s + 6] -= 3) < 191) { Kill(s); break; } }
           else { if ((S[s + 6] += 4) > 249) { Kill(s); break; } }
           Plot(S[s + 2], S[s + 3], S[s + 6]); Drift(s, 2, (sbyte)S[s + 4], UM); S[s + 3] = (byte)((S[s + 3] - 2) & VM); break;
         case 37:
@@ -484,22 +484,22 @@ public sealed class FireTexture
         case 39:                                                                    // WaterDrop move
           if (--S[s + 6] == 0xFF) { Kill(s); break; }
           Plot(S[s + 2], S[s + 3], S[s + 1]);
-          { byte c48 = S[s + 5];
+          { byte angle = S[s + 5];
             // SineP80 read as an sbyte equals the sine value minus 128: 0 maps to -128, 128 to 0
             // and 255 to 127.
-            sbyte v48 = (sbyte)SineP80[c48], d26 = (sbyte)SineP80[(byte)(c48 + 64)];
+            sbyte sine = (sbyte)SineP80[angle], cosine = (sbyte)SineP80[(byte)(angle + 64)];
             // Bytes 4..5 form a 16-bit little-endian angle, where byte 5 indexes the sine tables
             // and byte 4 is the fraction. With byte 7 = 16, the angle advances one table step per
             // frame.
-            ushort z26 = (ushort)(BinaryPrimitives.ReadUInt16LittleEndian(_sparks.AsSpan(s + 4)) + S[s + 7] * 16);
-            BinaryPrimitives.WriteUInt16LittleEndian(_sparks.AsSpan(s + 4), z26);
-            DriftXY(s, d26, v48); }
+            ushort nextAngle = (ushort)(BinaryPrimitives.ReadUInt16LittleEndian(_sparks.AsSpan(s + 4)) + S[s + 7] * 16);
+            BinaryPrimitives.WriteUInt16LittleEndian(_sparks.AsSpan(s + 4), nextAngle);
+            DriftXY(s, cosine, sine); }
           break;
         case 40:                                                                    // SeedFire move
           if (--S[s + 6] == 0xFF) { Kill(s); break; }
           Plot(S[s + 2], S[s + 3], S[s + 1]);
-          { byte q = S[s + 4]; sbyte dx27 = (sbyte)(Sine[(byte)(q + 64)] - 128); sbyte dy27 = (sbyte)S[s + 5];
-            S[s + 4] = (byte)(S[s + 7] + q); DriftXY(s, dx27, dy27); }
+          { byte q = S[s + 4]; sbyte driftX = (sbyte)(Sine[(byte)(q + 64)] - 128); sbyte driftY = (sbyte)S[s + 5];
+            S[s + 4] = (byte)(S[s + 7] + q); DriftXY(s, driftX, driftY); }
           break;
         case 41:                                                                    // FadingDrifter
           S[s + 1] -= S[s + 6]; if (S[s + 1] > 249) { Kill(s); break; }

@@ -80,7 +80,7 @@ public static class FogMap
 
     /// Build one light from its position, volumetric settings and colour.
     public static Light MakeLight(float lx, float ly, float lz,
-        int volumeRadius, int volumeBrightness, float b3c, int volumeFog,
+        int volumeRadius, int volumeBrightness, float lightBrightness, int volumeFog,
         float colR, float colG, float colB, int source)
     {
         Light L = new Light();
@@ -93,7 +93,7 @@ public static class FogMap
         // Float addition is not associative, so summing in another order can change the last bit
         // of L2.
         L.L2 = lz * lz + ly * ly + lx * lx;   // that order
-        L.K = volumeBrightness * b3c * (1f / 64f);
+        L.K = volumeBrightness * lightBrightness * (1f / 64f);
         // True when the origin lies inside the fog sphere; Density then skips its
         // behind-the-viewer rejection.
         L.Inside = L.L2 < L.R2;
@@ -108,10 +108,10 @@ public static class FogMap
     {
         var ls = a.Light;
         var lin = MoverMode3.FromSnapshot(in a);
-        float b3c = SurfLightmap.LightBrightness(in lin.L);
-        float b = levelBrightness * b3c;
+        float lightBrightness = SurfLightmap.LightBrightness(in lin.L);
+        float b = levelBrightness * lightBrightness;
         var c = SurfLightmap.FGetHSV(ls.Hue, ls.Saturation, 255);
-        return MakeLight(lx, ly, lz, ls.VolumeRadius, ls.VolumeBrightness, b3c, ls.VolumeFog,
+        return MakeLight(lx, ly, lz, ls.VolumeRadius, ls.VolumeBrightness, lightBrightness, ls.VolumeFog,
             b * c.x, b * c.y, b * c.z, ls.Source);
     }
 

@@ -20,9 +20,9 @@ public static class HashBoxes
     /// </summary>
     public static (UEVector min, UEVector max) Cylinder(UEVector location, float radius, float height, float zoff)
     {
-        float czg = location.z + zoff;
-        return (new UEVector(location.x - radius, location.y - radius, czg - height),
-                new UEVector(location.x + radius, location.y + radius, czg + height));
+        float centerZ = location.z + zoff;
+        return (new UEVector(location.x - radius, location.y - radius, centerZ - height),
+                new UEVector(location.x + radius, location.y + radius, centerZ + height));
     }
 
     /// <summary>
@@ -118,10 +118,9 @@ public static class HashBoxes
         rot.DivRotator(rotPitch, rotYaw, rotRoll);
         rot.DivRotator(pitch, yaw, roll);
         rot.Origin = location + prePivot;
-        var boundsBasis = maxima;
 
         // Actor mesh product = V x inverse(R), not V x R.
         var coords = Transpose(in rot);
-        return TransformedBox(local, boundsBasis, in coords);
+        return TransformedBox(local, maxima, in coords);
     }
 }

@@ -49,9 +49,9 @@ public sealed class IceTexture
     public int Blits;           // full copies into Mip0
 
     /// Rounded displacements the blit consumes.
-    private int _ud, _vd;
-    public int RoundedU => _ud;
-    public int RoundedV => _vd;
+    private int _roundedU, _roundedV;
+    public int RoundedU => _roundedU;
+    public int RoundedV => _roundedV;
 
     /// <summary>
     /// MinValue marks that no blit has happened yet; _blitted covers a displacement that really
@@ -223,8 +223,8 @@ public sealed class IceTexture
                     else TextureTick(dt);
 
                     // Ties go to even: a displacement of 2.5 rounds to 2.
-                    _ud = (int)Math.Round((double)UDisplace, MidpointRounding.ToEven);
-                    _vd = (int)Math.Round((double)VDisplace, MidpointRounding.ToEven);
+                    _roundedU = (int)Math.Round((double)UDisplace, MidpointRounding.ToEven);
+                    _roundedV = (int)Math.Round((double)VDisplace, MidpointRounding.ToEven);
                 }
             }
         }
@@ -232,8 +232,8 @@ public sealed class IceTexture
         // LocalSource — Mip0 already holds the data.
         if (LocalSource) return false;
         // Mip0 is redrawn only when the rounded displacement changes.
-        if (_blitted && _ud == _blitU && _vd == _blitV) return false;
-        Blit(_ud, _vd);
+        if (_blitted && _roundedU == _blitU && _roundedV == _blitV) return false;
+        Blit(_roundedU, _roundedV);
         return true;
     }
 

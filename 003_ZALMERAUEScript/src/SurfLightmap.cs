@@ -106,7 +106,7 @@ namespace ZALMERA.UEScript
                 // j = 1023 gives t = 0.5, z = 0.5, hv = 1.0.
                 double z = t * t * t + t * t * t - t * t * 3.0 + 1.0;
                 h[j] = (float)z;
-                // hv divides by distance. Multiplied by field44 (plane distance over radius) it
+                // hv divides by distance. Multiplied by incidence (plane distance over radius) it
                 // yields z times the cosine of incidence for Source 0.
                 hv[j] = (float)(z / t);
             }
@@ -123,7 +123,7 @@ namespace ZALMERA.UEScript
             if (h < 86)      { blue = 0f; red = (85 - h) * 0.011764706f; green = h * 0.011764706f; }
             else if (h < 171){ red = 0f; green = (170 - h) * 0.011764706f; blue = (h - 85) * 0.011764706f; }
             else             { green = 0f; red = (h - 170) * 0.011764706f; blue = (255 - h) * 0.011904762f; }
-            float white = s * (1f / 255f);
+            float white = s * InvByte255;
             return new UEVector(((1f - red)   * white + red)   * value,
                                 ((1f - green) * white + green) * value,
                                 ((1f - blue)  * white + blue)  * value);
@@ -447,7 +447,7 @@ namespace ZALMERA.UEScript
                 return false;
             float sides = 1f / worldRadius;
 
-            float field44;
+            float incidence;
             float[] table;
             // Source 0 uses |plane distance|/R with the hv table, giving an incidence term on
             // either side of the plane. Source 1 uses −forward·N clamped at 0. Source 2 gives no
@@ -457,18 +457,18 @@ namespace ZALMERA.UEScript
                 float ldx = (float)(L.Pos.x - (double)s.B.x);
                 float ldy = (float)(L.Pos.y - (double)s.B.y);
                 float ldz = (float)(L.Pos.z - (double)s.B.z);
-                field44 = (float)(Math.Abs((double)ldx * s.N.x + (double)ldy * s.N.y + (double)ldz * s.N.z) * sides);
+                incidence = (float)(Math.Abs((double)ldx * s.N.x + (double)ldy * s.N.y + (double)ldz * s.N.z) * sides);
                 table = _tableHV;
             }
             else if (L.Source == 1)
             {
                 UEVector forward = UEPawnMovement.GMathForward(new UERotator(L.Pitch, L.Yaw, L.Roll));
-                field44 = MathF.Max(-(forward.x * s.N.x + forward.y * s.N.y + forward.z * s.N.z), 0f);
+                incidence = MathF.Max(-(forward.x * s.N.x + forward.y * s.N.y + forward.z * s.N.z), 0f);
                 table = _tableH;
             }
             else if (L.Source == 2)
             {
-                field44 = 1f;
+                incidence = 1f;
                 table = _tableH;
             }
             else
@@ -492,24 +492,24 @@ namespace ZALMERA.UEScript
             switch (filler)
             {
                 case Filler.Disco:
-                    FillDisco(illum, rw, W, in bs, in L, worldRadius, inner, field44, table, mask, col0, col1, row0, row1, fx);
+                    FillDisco(illum, rw, W, in bs, in L, worldRadius, inner, incidence, table, mask, col0, col1, row0, row1, fx);
                     break;
                 case Filler.Shock:
-                    FillShock(illum, rw, W, in bs, in L, worldRadius, inner, field44, table, mask, col0, col1, row0, row1, fx);
+                    FillShock(illum, rw, W, in bs, in L, worldRadius, inner, incidence, table, mask, col0, col1, row0, row1, fx);
                     break;
                 case Filler.Shell:
                     FillShell(illum, rw, W, in bs, in L, worldRadius, mask, col0, col1, row0, row1);
                     break;
                 case Filler.Rotor:
-                    FillRotor(illum, rw, W, in bs, in L, worldRadius, inner, field44, table, mask, col0, col1, row0, row1, fx);
+                    FillRotor(illum, rw, W, in bs, in L, worldRadius, inner, incidence, table, mask, col0, col1, row0, row1, fx);
                     break;
                 case Filler.Searchlight:
-                    FillSearchlight(illum, rw, W, in bs, in L, worldRadius, inner, field44, table, mask, col0, col1, row0, row1, fx);
+                    FillSearchlight(illum, rw, W, in bs, in L, worldRadius, inner, incidence, table, mask, col0, col1, row0, row1, fx);
                     break;
                 case Filler.SlowWave:
                 case Filler.FastWave:
                 case Filler.Interference:
-                    FillWave(illum, rw, W, in bs, in L, worldRadius, inner, field44, table, mask, col0, col1, row0, row1, fx,
+                    FillWave(illum, rw, W, in bs, in L, worldRadius, inner, incidence, table, mask, col0, col1, row0, row1, fx,
                         interference: filler == Filler.Interference,
                         waveScale: filler == Filler.FastWave ? FastWaveScale : SlowWaveScale);
                     break;
@@ -525,7 +525,7 @@ namespace ZALMERA.UEScript
             }
 
             // k scales the falloff up by R/(R − inner); the callers clamp the product at 1.
-            float k = (float)((double)field44 * worldRadius / ((double)worldRadius - inner));
+            float k = (float)((double)incidence * worldRadius / ((double)worldRadius - inner));
             float invR = 1f / worldRadius;
 
             float TLGridX = bs.StartX, TLGridY = bs.StartY, TLGridZ = bs.StartZ;
@@ -597,7 +597,7 @@ namespace ZALMERA.UEScript
                             else if (nonIncidence)
                             {
                                 nInc++;
-                                // Uses _tableH and omits field44, so this effect has no incidence
+                                // Uses _tableH and omits incidence, so this effect has no incidence
                                 // term whatever the Source.
                                 float wFall = (float)(worldRadius / ((double)worldRadius - inner) * _tableH[index]);
                                 if (!(wFall < 1f)) wFall = 1f;
@@ -624,12 +624,12 @@ namespace ZALMERA.UEScript
                                 else
                                 {
                                     nSpot++;
-                                    float local70 = (float)((double)k * table[index]);
-                                    if (!(local70 < 1f)) local70 = 1f;
+                                    float attenuation = (float)((double)k * table[index]);
+                                    if (!(attenuation < 1f)) attenuation = 1f;
                                     // (cos − cone)/(1 − cone), squared below. Example: Cone = 64
                                     // gives cone = 0.75, and cos 0.875 gives 0.5, so 0.25.
                                     float angleFall = (float)((double)GMathRsqrt(psq) * inverseOneMinusCone * wDot - inverseOneMinusCone * cone);
-                                    result = (int)Math.Round((double)mv * local70 * angleFall * angleFall, MidpointRounding.ToEven);
+                                    result = (int)Math.Round((double)mv * attenuation * angleFall * angleFall, MidpointRounding.ToEven);
                                 }
                             }
                         }
@@ -638,14 +638,14 @@ namespace ZALMERA.UEScript
                             // m0 < 2^24, so m0 >>> 12 is at most 4095. Example: dist = R/2 gives
                             // about 4092030 >>> 12 = 999.
                             float falloff = table[(int)(m0 >>> 12)];
-                            // With no inner radius, k equals field44. The exact RoundProduct3
+                            // With no inner radius, k equals incidence. The exact RoundProduct3
                             // rounds once instead of after each float multiply, and this branch
                             // does not clamp.
                             if (inner != 0f)
                             {
-                                float local70 = (float)((double)k * falloff);
-                                if (!(local70 < 1f)) local70 = 1f;
-                                result = (int)Math.Round((double)mv * local70, MidpointRounding.ToEven);
+                                float attenuation = (float)((double)k * falloff);
+                                if (!(attenuation < 1f)) attenuation = 1f;
+                                result = (int)Math.Round((double)mv * attenuation, MidpointRounding.ToEven);
                             }
                             else
                             {
@@ -732,9 +732,9 @@ namespace ZALMERA.UEScript
             if (lit != 0) System.Threading.Interlocked.Add(ref texels, lit);
         }
 
-        private static float Local70(float field44, float radius, float inner)
+        private static float FalloffScale(float incidence, float radius, float inner)
         {
-            return field44 * radius / (radius - inner);
+            return incidence * radius / (radius - inner);
         }
 
         private static int PhaseT(in Light L, FrameFx? fx)
@@ -750,9 +750,9 @@ namespace ZALMERA.UEScript
             return idx < 4096 && mv != 0;
         }
 
-        private static float Falloff(float local70, float[] table, int idx)
+        private static float Falloff(float falloffScale, float[] table, int idx)
         {
-            float f = local70 * table[idx];
+            float f = falloffScale * table[idx];
             // This compares bits against 1.0's pattern. Values in [0, 1) pass, while 1 and above,
             // negatives and NaN all become 1.
             if ((uint)BitConverter.SingleToInt32Bits(f) < 0x3F800000u) return f;
@@ -767,11 +767,11 @@ namespace ZALMERA.UEScript
         }
 
         private static void FillSearchlight(byte[] illum, int rw, int W, in Basis bs, in Light L, float radius, float inner,
-            float field44, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
+            float incidence, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
         {
             var texel = new SearchlightTexel
             {
-                Local70 = Local70(field44, radius, inner),
+                FalloffScale = FalloffScale(incidence, radius, inner),
                 Table = table,
                 Tfp = MulIntFloat(PhaseT(in L, fx), PhaseToRad) + HalfPi,
             };
@@ -779,11 +779,11 @@ namespace ZALMERA.UEScript
         }
 
         private static void FillRotor(byte[] illum, int rw, int W, in Basis bs, in Light L, float radius, float inner,
-            float field44, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
+            float incidence, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
         {
             var texel = new RotorTexel
             {
-                Local70 = Local70(field44, radius, inner),
+                FalloffScale = FalloffScale(incidence, radius, inner),
                 Table = table,
                 Tf = MulIntFloat(PhaseT(in L, fx), PhaseToRad),
             };
@@ -803,11 +803,11 @@ namespace ZALMERA.UEScript
         }
 
         private static void FillShock(byte[] illum, int rw, int W, in Basis bs, in Light L, float radius, float inner,
-            float field44, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
+            float incidence, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
         {
             var texel = new ShockTexel
             {
-                Local70 = Local70(field44, radius, inner),
+                FalloffScale = FalloffScale(incidence, radius, inner),
                 Table = table,
                 PhaseT = PhaseT(in L, fx),
             };
@@ -820,11 +820,11 @@ namespace ZALMERA.UEScript
         }
 
         private static void FillDisco(byte[] illum, int rw, int W, in Basis bs, in Light L, float radius, float inner,
-            float field44, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
+            float incidence, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx)
         {
             var texel = new DiscoTexel
             {
-                Local70 = Local70(field44, radius, inner),
+                FalloffScale = FalloffScale(incidence, radius, inner),
                 Table = table,
                 Tf = MulIntFloat(PhaseT(in L, fx), PhaseToRad),
             };
@@ -832,13 +832,13 @@ namespace ZALMERA.UEScript
         }
 
         private static void FillWave(byte[] illum, int rw, int W, in Basis bs, in Light L, float radius, float inner,
-            float field44, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx,
+            float incidence, float[] table, float[]? mask, int col0, int col1, int row0, int row1, FrameFx? fx,
             bool interference, float waveScale)
         {
             int phaseT = PhaseT(in L, fx);
             var texel = new WaveTexel
             {
-                Local70 = Local70(field44, radius, inner),
+                FalloffScale = FalloffScale(incidence, radius, inner),
                 Table = table,
                 PhaseT = phaseT,
                 Tf = interference ? MulIntFloat(phaseT, PhaseToRad) : 0f,
@@ -959,7 +959,7 @@ namespace ZALMERA.UEScript
 
         private struct SearchlightTexel : ITexel
         {
-            public float Local70;
+            public float FalloffScale;
             public float Tfp;
             public float[] Table;
 
@@ -974,7 +974,7 @@ namespace ZALMERA.UEScript
                 float yy = py * py;
                 float xx = px * px;
                 if (!InRange(pz * pz + yy + xx, k, mv, out int idx)) return 0;
-                float fall = Falloff(Local70, Table, idx);
+                float fall = Falloff(FalloffScale, Table, idx);
                 float beam = (BrushCoords.CosAngle((int)Fistp(a * 65536f * InvTwoPi)) + 1f) * 0.5f;
                 float radial = (yy + xx) * SearchlightFalloff;
                 // Near the vertical axis the beam fades linearly with squared horizontal distance.
@@ -986,14 +986,14 @@ namespace ZALMERA.UEScript
 
         private struct RotorTexel : ITexel
         {
-            public float Local70;
+            public float FalloffScale;
             public float Tf;
             public float[] Table;
 
             public byte At(float px, float py, float pz, int mv, float k, ref long lit)
             {
                 if (!InRange(px * px + py * py + pz * pz, k, mv, out int idx)) return 0;
-                float fall = Falloff(Local70, Table, idx);
+                float fall = Falloff(FalloffScale, Table, idx);
                 float angle = R24(R24(R24(R24(
                     ZALMERA.Core.UEX87Transcendental.Fpatan(ZALMERA.Core.X87Ext.From((double)px), ZALMERA.Core.X87Ext.From((double)py))
                         * ZALMERA.Core.X87Ext.From(6d))
@@ -1014,7 +1014,7 @@ namespace ZALMERA.UEScript
             public byte At(float px, float py, float pz, int mv, float k, ref long lit)
             {
                 if (!InRange(py * py + pz * pz + px * px, k, mv, out int idx)) return 0;
-                // Always uses _tableH and ignores field44. A texel is lit only where the falloff
+                // Always uses _tableH and ignores incidence. A texel is lit only where the falloff
                 // lies within 0.1 of ShellCenter.
                 float d = _tableH[idx] - ShellCenter;
                 if (d < 0f) d = -d;
@@ -1027,7 +1027,7 @@ namespace ZALMERA.UEScript
 
         private struct ShockTexel : ITexel
         {
-            public float Local70;
+            public float FalloffScale;
             public int PhaseT;
             public float[] Table;
 
@@ -1035,7 +1035,7 @@ namespace ZALMERA.UEScript
             {
                 float dist2 = px * px + py * py + pz * pz;
                 if (!InRange(dist2, k, mv, out int idx)) return 0;
-                float fall = Falloff(Local70, Table, idx);
+                float fall = Falloff(FalloffScale, Table, idx);
                 uint ring = UEGlobalRandoms.FtolLow(FogMap.FastSqrt(dist2) * 8f);
                 float a = ShockTerm((((int)ring + 1024) << 4) + PhaseT);
                 float b = ShockTerm(((int)ring << 5) - PhaseT);
@@ -1047,14 +1047,14 @@ namespace ZALMERA.UEScript
 
         private struct DiscoTexel : ITexel
         {
-            public float Local70;
+            public float FalloffScale;
             public float Tf;
             public float[] Table;
 
             public byte At(float px, float py, float pz, int mv, float k, ref long lit)
             {
                 if (!InRange(px * px + py * py + pz * pz, k, mv, out int idx)) return 0;
-                float fall = Falloff(Local70, Table, idx);
+                float fall = Falloff(FalloffScale, Table, idx);
                 ZALMERA.Core.X87Ext eleven = ZALMERA.Core.X87Ext.From(11d);
                 float yaw = R24(ZALMERA.Core.UEX87Transcendental.Fpatan(
                     ZALMERA.Core.X87Ext.From((double)px), ZALMERA.Core.X87Ext.From((double)py)) * eleven).ToFloat();
@@ -1073,7 +1073,7 @@ namespace ZALMERA.UEScript
 
         private struct WaveTexel : ITexel
         {
-            public float Local70;
+            public float FalloffScale;
             public float Tf;
             public float WaveScale;
             public int PhaseT;
@@ -1084,7 +1084,7 @@ namespace ZALMERA.UEScript
             {
                 float dist2 = px * px + py * py + pz * pz;
                 if (!InRange(dist2, k, mv, out int idx)) return 0;
-                float fall = Falloff(Local70, Table, idx);
+                float fall = Falloff(FalloffScale, Table, idx);
                 float wave;
                 if (!Interference)
                     wave = BrushCoords.SinAngle((int)Fistp(FogMap.FastSqrt(dist2) * WaveScale) - PhaseT) * 0.3f + 0.7f;

@@ -20,8 +20,8 @@ namespace ZALMERA.UEScript
         };
 
         public UEInterpreter Interp { get; }
-        public UELevelRuntime Runtime => _n.Runtime;
-        public UEGameEngineNatives Natives => _n;
+        public UELevelRuntime Runtime => _natives.Runtime;
+        public UEGameEngineNatives Natives => _natives;
         public HeadlessBspModel Bsp { get; }
         public string GameRoot { get; }
         public string MapName { get; }
@@ -164,25 +164,25 @@ namespace ZALMERA.UEScript
         public void RunOwedLoadFrame()
         {
             // A load that owes an engine frame runs it once a frame producer exists.
-            if (_n.Runtime.EngineFrameOwedAfterLoad && _n.Runtime.FrameProducer != null)
-                _n.Runtime.RunEngineFrame(Interp, _n.Runtime.NextInsideTickFrameNumber(),
+            if (_natives.Runtime.EngineFrameOwedAfterLoad && _natives.Runtime.FrameProducer != null)
+                _natives.Runtime.RunEngineFrame(Interp, _natives.Runtime.NextInsideTickFrameNumber(),
                                           "load", 0f);
         }
 
         /// <summary>Arm the startup-corpus travel probe before the load frames run</summary>
-        public void SetTravelProbe(int tick, string url, bool items = true) => _n.SetTravelProbe(tick, url, items);
+        public void SetTravelProbe(int tick, string url, bool items = true) => _natives.SetTravelProbe(tick, url, items);
 
         /// <summary>
         /// Counts frames advanced. It is the start tick for the next TickWorld and the tick Frame
         /// reports.
         /// </summary>
         int _tick;
-        readonly UEGameEngineNatives _n;
+        readonly UEGameEngineNatives _natives;
         readonly List<string> _journal;
 
         UEGameEngine(UEGameEngineNatives n, List<string> journal, UEInterpreter interp, HeadlessBspModel bsp, string root, string map)
         {
-            _n = n; _journal = journal; Interp = interp; Bsp = bsp; GameRoot = root; MapName = map;
+            _natives = n; _journal = journal; Interp = interp; Bsp = bsp; GameRoot = root; MapName = map;
         }
 
         /// <summary>Scenario hook: runs the player pawn's KillHarry event.</summary>
@@ -254,13 +254,13 @@ namespace ZALMERA.UEScript
         }
 
         /// <summary>Arm (or clear) the real-run frame pacing through the load frames</summary>
-        public void SetRealFramePacing(bool on) => _n.Runtime.EmulateLoadStutter = on;
+        public void SetRealFramePacing(bool on) => _natives.Runtime.EmulateLoadStutter = on;
 
         /// <summary>Advance the world <paramref name="count"/> frames of
         /// <paramref name="deltaSeconds"/> each; the diagnostic journal is cleared after.</summary>
         public void Tick(int count, float deltaSeconds)
         {
-            _n.TickWorld(Interp, count, deltaSeconds, false, _tick);
+            _natives.TickWorld(Interp, count, deltaSeconds, false, _tick);
             _tick += count;
             // The journal is the boot's diag list, so the bsp and graph count lines are cleared
             // along with per-tick entries.
@@ -268,7 +268,7 @@ namespace ZALMERA.UEScript
         }
 
         /// <summary>The world frame at the current tick.</summary>
-        public WorldFrame Frame(string label) => _n.BuildWorldFrame(_tick, label);
+        public WorldFrame Frame(string label) => _natives.BuildWorldFrame(_tick, label);
 
         /// <summary>Current-world actor graph for frame projection (classes resolve against the
         /// same script registry the run ticked); the loaded actors become the level's actors</summary>

@@ -962,10 +962,10 @@ namespace ZALMERA.UEScript
                     // probe per tick, and a later SetTravelProbe for that tick replaces the
                     // earlier one.
                     var li = interp.GetLevelInfo();
-                    var sft = interp.FindEventFunction(li, "ServerTravel")
+                    var serverTravel = interp.FindEventFunction(li, "ServerTravel")
                         ?? throw new InvalidDataException("LevelInfo.ServerTravel missing");
                     _journal.Add($"travel_probe tick={i} url={probe.url} items={probe.items}");
-                    interp.Invoke(li, sft, new object[] { probe.url, probe.items });
+                    interp.Invoke(li, serverTravel, new object[] { probe.url, probe.items });
                 }
                 BeforeActorsPass?.Invoke(interp, i);
                 TickActorsPass(interp, tickDelta);

@@ -926,18 +926,18 @@ public sealed partial class UELevelRuntime
     // export resolves to a live actor, else the first world actor.
     public (int, int, int) ZoneAmbientHSB(int zone)
     {
-        var zz = Bsp?.RawZoneActors;
+        var zoneActors = Bsp?.RawZoneActors;
         // A zone out of range, an export of 0, or an export with no live actor falls back to
         // Actors[0]. Each value comes back as 0..255.
-        var zex = zz != null && zone >= 0 && zone < zz.Length ? zz[zone] : 0;
-        if (zex > 0)
+        var zoneExport = zoneActors != null && zone >= 0 && zone < zoneActors.Length ? zoneActors[zone] : 0;
+        if (zoneExport > 0)
         {
-            ActorsByExport.TryGetValue(zex, out var ze);
-            if (ze != null)
+            ActorsByExport.TryGetValue(zoneExport, out var zoneActor);
+            if (zoneActor != null)
             {
-                return ((int)UEValue.AsByte(ze.GetProp(PK.AmbientHue)),
-                    (int)UEValue.AsByte(ze.GetProp(PK.AmbientSaturation)),
-                    (int)UEValue.AsByte(ze.GetProp(PK.AmbientBrightness)));
+                return ((int)UEValue.AsByte(zoneActor.GetProp(PK.AmbientHue)),
+                    (int)UEValue.AsByte(zoneActor.GetProp(PK.AmbientSaturation)),
+                    (int)UEValue.AsByte(zoneActor.GetProp(PK.AmbientBrightness)));
             }
         }
 

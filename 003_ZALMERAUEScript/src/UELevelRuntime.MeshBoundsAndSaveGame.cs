@@ -78,31 +78,31 @@ public sealed partial class UELevelRuntime
         bool ru = UEEdition.RuOrder;
         if (UEWorldFrameProducer.FastMathWindow)
         {
-            // ex is the Z extent and ex2 the X extent; each scales its own axis.
-            float ex = b.Max.z - b.Min.z, ey = b.Max.y - b.Min.y, ex2 = b.Max.x - b.Min.x;
-            var v0 = b.Min;
+            // Each extent scales its own axis.
+            float extentZ = b.Max.z - b.Min.z, extentY = b.Max.y - b.Min.y, extentX = b.Max.x - b.Min.x;
+            var min = b.Min;
             return new BrushCoords
             {
-                Origin = new UEVector(v0.y * c.Y.x + v0.z * c.Z.x + v0.x * c.X.x + c.Origin.x,
-                    ru ? v0.y * c.Y.y + v0.z * c.Z.y + v0.x * c.X.y + c.Origin.y : (c.Z.y * v0.z + c.X.y * v0.x + c.Y.y * v0.y) + c.Origin.y,
-                    ru ? v0.y * c.Y.z + v0.z * c.Z.z + v0.x * c.X.z + c.Origin.z : (c.Z.z * v0.z + c.X.z * v0.x + c.Y.z * v0.y) + c.Origin.z),
-                X = new UEVector(ex2 * c.X.x, ex2 * c.X.y, ex2 * c.X.z),
-                Y = new UEVector(ey * c.Y.x, ey * c.Y.y, ey * c.Y.z),
-                Z = new UEVector(ex * c.Z.x, ex * c.Z.y, ex * c.Z.z),
+                Origin = new UEVector(min.y * c.Y.x + min.z * c.Z.x + min.x * c.X.x + c.Origin.x,
+                    ru ? min.y * c.Y.y + min.z * c.Z.y + min.x * c.X.y + c.Origin.y : (c.Z.y * min.z + c.X.y * min.x + c.Y.y * min.y) + c.Origin.y,
+                    ru ? min.y * c.Y.z + min.z * c.Z.z + min.x * c.X.z + c.Origin.z : (c.Z.z * min.z + c.X.z * min.x + c.Y.z * min.y) + c.Origin.z),
+                X = new UEVector(extentX * c.X.x, extentX * c.X.y, extentX * c.X.z),
+                Y = new UEVector(extentY * c.Y.x, extentY * c.Y.y, extentY * c.Y.z),
+                Z = new UEVector(extentZ * c.Z.x, extentZ * c.Z.y, extentZ * c.Z.z),
             };
         }
-        double ez = (double)b.Max.z - (double)b.Min.z;
-        double ey2 = (double)b.Max.y - (double)b.Min.y;
-        double e = (double)b.Max.x - (double)b.Min.x;
-        var vv0 = b.Min;
+        double sizeZ = (double)b.Max.z - (double)b.Min.z;
+        double sizeY = (double)b.Max.y - (double)b.Min.y;
+        double sizeX = (double)b.Max.x - (double)b.Min.x;
+        var corner = b.Min;
         return new BrushCoords
         {
-            Origin = new UEVector((float)((double)vv0.y * (double)c.Y.x + (double)vv0.z * (double)c.Z.x + (double)vv0.x * (double)c.X.x + c.Origin.x),
-                ru ? (float)((double)vv0.y * (double)c.Y.y + (double)vv0.z * (double)c.Z.y + (double)vv0.x * (double)c.X.y + c.Origin.y) : (float)((double)c.Z.y * (double)vv0.z + (double)c.X.y * (double)vv0.x + (double)c.Y.y * (double)vv0.y + c.Origin.y),
-                ru ? (float)((double)vv0.y * (double)c.Y.z + (double)vv0.z * (double)c.Z.z + (double)vv0.x * (double)c.X.z + c.Origin.z) : (float)((double)c.Z.z * (double)vv0.z + (double)c.X.z * (double)vv0.x + (double)c.Y.z * (double)vv0.y + c.Origin.z)),
-            X = new UEVector((float)((double)e * (double)c.X.x), (float)((double)e * (double)c.X.y), (float)((double)e * (double)c.X.z)),
-            Y = new UEVector((float)((double)ey2 * (double)c.Y.x), (float)((double)ey2 * (double)c.Y.y), (float)((double)ey2 * (double)c.Y.z)),
-            Z = new UEVector((float)((double)ez * (double)c.Z.x), (float)((double)ez * (double)c.Z.y), (float)((double)ez * (double)c.Z.z)),
+            Origin = new UEVector((float)((double)corner.y * (double)c.Y.x + (double)corner.z * (double)c.Z.x + (double)corner.x * (double)c.X.x + c.Origin.x),
+                ru ? (float)((double)corner.y * (double)c.Y.y + (double)corner.z * (double)c.Z.y + (double)corner.x * (double)c.X.y + c.Origin.y) : (float)((double)c.Z.y * (double)corner.z + (double)c.X.y * (double)corner.x + (double)c.Y.y * (double)corner.y + c.Origin.y),
+                ru ? (float)((double)corner.y * (double)c.Y.z + (double)corner.z * (double)c.Z.z + (double)corner.x * (double)c.X.z + c.Origin.z) : (float)((double)c.Z.z * (double)corner.z + (double)c.X.z * (double)corner.x + (double)c.Y.z * (double)corner.y + c.Origin.z)),
+            X = new UEVector((float)((double)sizeX * (double)c.X.x), (float)((double)sizeX * (double)c.X.y), (float)((double)sizeX * (double)c.X.z)),
+            Y = new UEVector((float)((double)sizeY * (double)c.Y.x), (float)((double)sizeY * (double)c.Y.y), (float)((double)sizeY * (double)c.Y.z)),
+            Z = new UEVector((float)((double)sizeZ * (double)c.Z.x), (float)((double)sizeZ * (double)c.Z.y), (float)((double)sizeZ * (double)c.Z.z)),
         };
     }
 

@@ -86,7 +86,7 @@ public sealed partial class UELevelRuntime
         public float Time;
     }
 
-    private enum V : byte
+    private enum SaveValueTag : byte
     {
         Null,
         Bool,

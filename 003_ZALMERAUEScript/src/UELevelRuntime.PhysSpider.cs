@@ -90,11 +90,11 @@ public sealed partial class UELevelRuntime
         X87Ext xVel = SwR(SwX(fluid.x) + SwX(velocity.x));
         // xVel at double precision is multiplied by its own float rounding. This mixed product is
         // deliberate.
-        X87Ext x5 = SwR(xVel * SwX(xVel.ToFloat()));
-        float squ = SwSqrt(SwR(SwR(SwR(x5) + SwR(SwX(yVel) * SwX(yVel))) + SwR(SwX(zVel) * SwX(zVel)))).ToFloat();
+        X87Ext xVelSquared = SwR(xVel * SwX(xVel.ToFloat()));
+        float speed = SwSqrt(SwR(SwR(SwR(xVelSquared) + SwR(SwX(yVel) * SwX(yVel))) + SwR(SwX(zVel) * SwX(zVel)))).ToFloat();
         // X and Y scale by the float-rounded reciprocal, Z by the unrounded one. fluidMove ends up
         // as the unit direction of velocity plus fluid.
-        X87Ext xdiv = X87Ext.Div64(SwX(1f), SwX(squ));
+        X87Ext xdiv = X87Ext.Div64(SwX(1f), SwX(speed));
         float xscale = xdiv.ToFloat();
         UEVector fluidMove = new UEVector(SwF(SwX(xscale) * SwX(xVel.ToFloat())), SwF(SwX(xscale) * SwX(yVel)), SwF(xdiv * SwX(zVel)));
         UEVector floor = UEInterpreter.AsVector3(actor.GetProp(PK.Floor));
@@ -144,7 +144,7 @@ public sealed partial class UELevelRuntime
         actor.Props["OldLocation"] = RsLoc(actor);
         actor.Props["bJustTeleported"] = false;
         float remaining = dt;
-        UEVector fluidSpeed = new UEVector(SwF(SwX(fluidMove.x) * SwX(squ)), SwF(SwX(fluidMove.y) * SwX(squ)), SwF(SwX(fluidMove.z) * SwX(squ)));
+        UEVector fluidSpeed = new UEVector(SwF(SwX(fluidMove.x) * SwX(speed)), SwF(SwX(fluidMove.y) * SwX(speed)), SwF(SwX(fluidMove.z) * SwX(speed)));
         // Substeps of half the remaining time, never under 0.05 s. For example, 0.12 s splits into
         // 0.06, 0.05 and 0.01.
         while (RsGt(SwX(remaining), SwX(0f)) && iterations < 8)

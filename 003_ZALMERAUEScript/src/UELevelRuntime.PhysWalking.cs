@@ -103,10 +103,10 @@ namespace ZALMERA.UEScript
                     ProcessHitWall(interp, actor, swimHit.Normal, swimHit.Actor);
                     UEVector sn = swimHit.Normal;
                     ZALMERA.Core.X87Ext it = SwR(SwR(SwR(SwX(delta.y) * SwX(sn.y)) + SwR(SwX(sn.x) * SwX(delta.x))) + SwR(SwX(delta.z) * SwX(sn.z)));
-                    float itn = SwR(it * SwX(sn.z)).ToFloat();
+                    float itnz = SwR(it * SwX(sn.z)).ToFloat();
                     float itny = SwR(SwX(sn.y) * it).ToFloat();
                     ZALMERA.Core.X87Ext itnx = SwR(it * SwX(sn.x));
-                    float vtnzF = SwF(SwX(delta.z) - SwX(itn));
+                    float vtnzF = SwF(SwX(delta.z) - SwX(itnz));
                     float vtnyF = SwF(SwX(delta.y) - SwX(itny));
                     ZALMERA.Core.X87Ext vtnx = SwR(SwX(delta.x) - itnx);
                     // f1 * (1.0 - Time)

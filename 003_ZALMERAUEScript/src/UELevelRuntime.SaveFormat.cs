@@ -135,23 +135,23 @@ public sealed partial class UELevelRuntime
         // are both IList, so they must come before the IList case.
         switch (v)
         {
-            case null:    w.Write((byte)V.Null); break;
-            case bool b:  w.Write((byte)V.Bool); w.Write(b); break;
-            case byte b:  w.Write((byte)V.Byte); w.Write(b); break;
-            case int i:   w.Write((byte)V.Int); w.Write(i); break;
-            case float f: w.Write((byte)V.Float); w.Write(f); break;
-            case double d: w.Write((byte)V.Double); w.Write(d); break;
-            case long l:  w.Write((byte)V.Long); w.Write(l); break;
-            case string s: w.Write((byte)V.String); w.Write(s); break;
+            case null:    w.Write((byte)SaveValueTag.Null); break;
+            case bool b:  w.Write((byte)SaveValueTag.Bool); w.Write(b); break;
+            case byte b:  w.Write((byte)SaveValueTag.Byte); w.Write(b); break;
+            case int i:   w.Write((byte)SaveValueTag.Int); w.Write(i); break;
+            case float f: w.Write((byte)SaveValueTag.Float); w.Write(f); break;
+            case double d: w.Write((byte)SaveValueTag.Double); w.Write(d); break;
+            case long l:  w.Write((byte)SaveValueTag.Long); w.Write(l); break;
+            case string s: w.Write((byte)SaveValueTag.String); w.Write(s); break;
             // A name with a null value is saved as "None".
-            case UEName n: w.Write((byte)V.Name); w.Write(n.Value ?? "None"); break;
-            case UEVector vt: w.Write((byte)V.Vector);
+            case UEName n: w.Write((byte)SaveValueTag.Name); w.Write(n.Value ?? "None"); break;
+            case UEVector vt: w.Write((byte)SaveValueTag.Vector);
                 w.Write(vt.x); w.Write(vt.y); w.Write(vt.z); break;
-            case UERotator rt: w.Write((byte)V.Rotator);
+            case UERotator rt: w.Write((byte)SaveValueTag.Rotator);
                 w.Write(rt.Pitch); w.Write(rt.Yaw); w.Write(rt.Roll); break;
-            case UEPlane pl: w.Write((byte)V.Plane);
+            case UEPlane pl: w.Write((byte)SaveValueTag.Plane);
                 w.Write(pl.X); w.Write(pl.Y); w.Write(pl.Z); w.Write(pl.W); break;
-            case UEResourceRef rr: w.Write((byte)V.Resource);
+            case UEResourceRef rr: w.Write((byte)SaveValueTag.Resource);
                 w.Write(rr.Class ?? ""); w.Write(rr.Name ?? "");
                 w.Write(rr.ObjectPath ?? ""); w.Write(rr.IdentityKey ?? "");
                 break;
@@ -162,38 +162,38 @@ public sealed partial class UELevelRuntime
                     ? UEClassRegistry.Shared.FindForStub(cls) ?? cls
                     : cls;
                 AddSaveDeps(c);
-                w.Write((byte)V.ClassIn);
+                w.Write((byte)SaveValueTag.ClassIn);
                 w.Write(c.Package?.PackageName ?? "");
                 w.Write(c.Name.ToString());
                 break;
             }
-            case UEModelRef mr: w.Write((byte)V.ModelRef);
+            case UEModelRef mr: w.Write((byte)SaveValueTag.ModelRef);
                 w.Write(mr.Name ?? ""); w.Write(mr.ExportIndex); break;
             case UEObject o:
                 if (o.IsStruct)
                 {
-                    w.Write((byte)V.Struct);
+                    w.Write((byte)SaveValueTag.Struct);
                     w.Write(o.Class?.Name?.ToString() ?? "");
                     WriteProps(w, o.Props, index, o, prop);
                 }
                 else
                 {
-                    w.Write((byte)V.ObjRef);
+                    w.Write((byte)SaveValueTag.ObjRef);
                     // Objects outside the index are written as -1. SkipValue only rejects
                     // references at or above the table size, so -1 passes validation.
                     w.Write(index.TryGetValue(o, out int i2) ? i2 : -1);
                 }
                 break;
-            case UELib.Core.UObject uo: w.Write((byte)V.PackageObject);
+            case UELib.Core.UObject uo: w.Write((byte)SaveValueTag.PackageObject);
                 w.Write(uo.GetPath()); break;
             case UEObject[] arr:
-                w.Write((byte)V.ObjArray);
+                w.Write((byte)SaveValueTag.ObjArray);
                 w.Write(arr.Length);
                 foreach (var e in arr) w.Write(e == null ? -1 : index.TryGetValue(e, out int ei) ? ei : -1);
                 break;
-            case List<string> ss: w.Write((byte)V.StringList);
+            case List<string> ss: w.Write((byte)SaveValueTag.StringList);
                 w.Write(ss.Count); foreach (var s in ss) w.Write(s ?? ""); break;
-            case IList list: w.Write((byte)V.List);
+            case IList list: w.Write((byte)SaveValueTag.List);
                 w.Write(list.Count);
                 // Each element carries its own tag, so lists can nest and can mix types.
                 foreach (var e in list) WriteValue(w, e, index, owner, prop);
@@ -406,42 +406,42 @@ public sealed partial class UELevelRuntime
 
     private static void SkipValue(BinaryReader r, int total, int owner, ScriptCheck? sc)
     {
-        var tag = (V)r.ReadByte();
+        var tag = (SaveValueTag)r.ReadByte();
         switch (tag)
         {
-            case V.Null: break;
-            case V.Bool: r.ReadBoolean(); break;
-            case V.Byte: r.ReadByte(); break;
-            case V.Int: r.ReadInt32(); break;
-            case V.Float: r.ReadSingle(); break;
-            case V.Double: r.ReadDouble(); break;
-            case V.Long: r.ReadInt64(); break;
-            case V.String:
-            case V.Name: r.ReadString(); break;
-            case V.Class: { var cn = r.ReadString(); if (sc != null && UEClassRegistry.Shared.Find(cn) == null)
+            case SaveValueTag.Null: break;
+            case SaveValueTag.Bool: r.ReadBoolean(); break;
+            case SaveValueTag.Byte: r.ReadByte(); break;
+            case SaveValueTag.Int: r.ReadInt32(); break;
+            case SaveValueTag.Float: r.ReadSingle(); break;
+            case SaveValueTag.Double: r.ReadDouble(); break;
+            case SaveValueTag.Long: r.ReadInt64(); break;
+            case SaveValueTag.String:
+            case SaveValueTag.Name: r.ReadString(); break;
+            case SaveValueTag.Class: { var cn = r.ReadString(); if (sc != null && UEClassRegistry.Shared.Find(cn) == null)
                     throw new InvalidDataException($"save: #{owner}: class {cn} not found"); break; }
-            case V.PackageObject: { var op = r.ReadString();
+            case SaveValueTag.PackageObject: { var op = r.ReadString();
                 if (sc != null && UEClassRegistry.Shared.FindExport(op) == null)
                     throw new InvalidDataException($"save: #{owner}: package object {op} not found"); break; }
-            case V.ClassIn: { var cp = r.ReadString(); var cn = r.ReadString();
+            case SaveValueTag.ClassIn: { var cp = r.ReadString(); var cn = r.ReadString();
                 if (sc != null) UEActorGraphLoader.ResolveSavedClass(cp, cn, sc.MapPath); break; }
-            case V.Vector: r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); break;
-            case V.Rotator: r.ReadInt32(); r.ReadInt32(); r.ReadInt32(); break;
-            case V.Plane: r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); break;
-            case V.Resource: r.ReadString(); r.ReadString(); r.ReadString(); r.ReadString(); break;
-            case V.ModelRef: r.ReadString(); r.ReadInt32(); break;
-            case V.Struct: r.ReadString(); SkipProps(r, total, owner, sc); break;
-            case V.ObjRef:
+            case SaveValueTag.Vector: r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); break;
+            case SaveValueTag.Rotator: r.ReadInt32(); r.ReadInt32(); r.ReadInt32(); break;
+            case SaveValueTag.Plane: r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); break;
+            case SaveValueTag.Resource: r.ReadString(); r.ReadString(); r.ReadString(); r.ReadString(); break;
+            case SaveValueTag.ModelRef: r.ReadString(); r.ReadInt32(); break;
+            case SaveValueTag.Struct: r.ReadString(); SkipProps(r, total, owner, sc); break;
+            case SaveValueTag.ObjRef:
                 { int ri = r.ReadInt32(); if (ri >= total) throw new InvalidDataException(
                     $"#{owner}: reference to object #{ri} outside the table ({total})"); break; }
-            case V.ObjArray:
+            case SaveValueTag.ObjArray:
                 { int an = r.ReadInt32(); if (an < 0) throw new InvalidDataException($"#{owner}: array length < 0");
                   for (int i = 0; i < an; i++) { int ri = r.ReadInt32(); if (ri >= total) throw new InvalidDataException(
                     $"#{owner}: reference #{ri} outside the table"); } break; }
-            case V.StringList:
+            case SaveValueTag.StringList:
                 { int ln = r.ReadInt32(); if (ln < 0) throw new InvalidDataException($"#{owner}: list length < 0");
                   for (int i = 0; i < ln; i++) r.ReadString(); break; }
-            case V.List:
+            case SaveValueTag.List:
                 { int n = r.ReadInt32(); if (n < 0) throw new InvalidDataException($"#{owner}: list length < 0");
                   for (int i = 0; i < n; i++) SkipValue(r, total, owner, sc); break; }
             default: throw new InvalidDataException($"#{owner}: unknown tag {tag}");

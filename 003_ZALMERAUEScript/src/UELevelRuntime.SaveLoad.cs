@@ -223,32 +223,32 @@ public sealed partial class UELevelRuntime
 
 	private object ReadValue(BinaryReader r, UEObject[] table, UEInterpreter interp, string where)
 	{
-		V tag = (V)r.ReadByte();
+		SaveValueTag tag = (SaveValueTag)r.ReadByte();
 		switch (tag)
 		{
-			case V.Null:
+			case SaveValueTag.Null:
 				return null;
-			case V.Bool:
+			case SaveValueTag.Bool:
 				return r.ReadBoolean();
-			case V.Byte:
+			case SaveValueTag.Byte:
 				return r.ReadByte();
-			case V.Int:
+			case SaveValueTag.Int:
 				return r.ReadInt32();
-			case V.Float:
+			case SaveValueTag.Float:
 				return r.ReadSingle();
-			case V.Double:
+			case SaveValueTag.Double:
 				return r.ReadDouble();
-			case V.Long:
+			case SaveValueTag.Long:
 				return r.ReadInt64();
-			case V.String:
+			case SaveValueTag.String:
 				return r.ReadString();
-			case V.Name:
+			case SaveValueTag.Name:
 				return new UEName(r.ReadString());
-			case V.Vector:
+			case SaveValueTag.Vector:
 				return new UEVector(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-			case V.Rotator:
+			case SaveValueTag.Rotator:
 				return new UERotator(r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
-			case V.Plane:
+			case SaveValueTag.Plane:
 			{
 				float x = r.ReadSingle();
 				float y = r.ReadSingle();
@@ -256,7 +256,7 @@ public sealed partial class UELevelRuntime
 				float w = r.ReadSingle();
 				return new UEPlane(x, y, z, w);
 			}
-			case V.Resource:
+			case SaveValueTag.Resource:
 			{
 				string kind = r.ReadString();
 				string package = r.ReadString();
@@ -265,7 +265,7 @@ public sealed partial class UELevelRuntime
 				// An empty group or name is stored as null.
 				return new UEResourceRef(kind, package, group.Length == 0 ? null : group, name.Length == 0 ? null : name);
 			}
-			case V.ClassIn:
+			case SaveValueTag.ClassIn:
 			{
 				string package = r.ReadString();
 				string name = r.ReadString();
@@ -278,7 +278,7 @@ public sealed partial class UELevelRuntime
 					return new SaveUnresolved("class " + package + "." + name);
 				}
 			}
-			case V.Class:
+			case SaveValueTag.Class:
 			{
 				string name = r.ReadString();
 				UClass cls = UEClassRegistry.Shared.Find(name);
@@ -292,9 +292,9 @@ public sealed partial class UELevelRuntime
 				}
 				throw new InvalidDataException($"LoadSavedWorld: {where}: class {name} not found");
 			}
-			case V.ModelRef:
+			case SaveValueTag.ModelRef:
 				return new UEModelRef(r.ReadString(), r.ReadInt32());
-			case V.Struct:
+			case SaveValueTag.Struct:
 			{
 				string structName = r.ReadString();
 				var value = new UEObject
@@ -309,7 +309,7 @@ public sealed partial class UELevelRuntime
 				}
 				return value;
 			}
-			case V.ObjRef:
+			case SaveValueTag.ObjRef:
 			{
 				int index = r.ReadInt32();
 				// A negative index means a null reference.
@@ -323,7 +323,7 @@ public sealed partial class UELevelRuntime
 				}
 				return table[index];
 			}
-			case V.PackageObject:
+			case SaveValueTag.PackageObject:
 			{
 				string path = r.ReadString();
 				object export = UEClassRegistry.Shared.FindExport(path);
@@ -337,7 +337,7 @@ public sealed partial class UELevelRuntime
 				}
 				throw new InvalidDataException($"LoadSavedWorld: {where}: package object {path} not found");
 			}
-			case V.ObjArray:
+			case SaveValueTag.ObjArray:
 			{
 				int count = r.ReadInt32();
 				var items = new UEObject[count];
@@ -348,7 +348,7 @@ public sealed partial class UELevelRuntime
 				}
 				return items;
 			}
-			case V.StringList:
+			case SaveValueTag.StringList:
 			{
 				int count = r.ReadInt32();
 				var items = new List<string>(count);
@@ -358,7 +358,7 @@ public sealed partial class UELevelRuntime
 				}
 				return items;
 			}
-			case V.List:
+			case SaveValueTag.List:
 			{
 				int count = r.ReadInt32();
 				var items = new List<object>(count);

@@ -231,13 +231,13 @@ public sealed partial class UELevelRuntime
         {
             // The weapon is moved to the pawn's location every tick, including after the
             // non-authority branch.
-            var epw = actor.GetProp(PK.Weapon) as UEObject;
-            if (epw != null)
-                FarMove(interp, epw, UEInterpreter.AsVector3(actor.GetProp(PK.Location)), false, false);
+            var weapon = actor.GetProp(PK.Weapon) as UEObject;
+            if (weapon != null)
+                FarMove(interp, weapon, UEInterpreter.AsVector3(actor.GetProp(PK.Location)), false, false);
         }
 
         // Sight, pain and speech countdowns and tactics run only for role 4 pawns still alive.
-        if (!actor.Destroyed && guardRole == 4
+        if (!actor.Destroyed && guardRole == UEInterpreter.ROLE_Authority
             && UEInterpreter.ClassIsA(actor.Class, "Pawn"))
         {
             PawnSightTick(interp, actor, dt);
@@ -248,7 +248,7 @@ public sealed partial class UELevelRuntime
                 UELifecycle.CallEvent(interp, actor, "UpdateTactics", dt);
         }
 
-        if (!actor.Destroyed && guardRole == 4
+        if (!actor.Destroyed && guardRole == UEInterpreter.ROLE_Authority
             && UEInterpreter.ToBool(actor.GetProp(PK.bAnimMove))
             && actor.GetProp(PK.Mesh) != null)
             TickRootMovement(interp, actor);
@@ -325,7 +325,7 @@ public sealed partial class UELevelRuntime
     {
         if (UEInterpreter.ToInt(actor.GetProp("RemoteRole")) == 3)
         {
-            if (role != 4) return;
+            if (role != UEInterpreter.ROLE_Authority) return;
             if (UEInterpreter.ClassIsA(actor.Class, "PlayerPawn"))
             {
                 var vt = actor.GetProp(PK.ViewTarget) as UEObject;
@@ -546,7 +546,7 @@ public sealed partial class UELevelRuntime
             if (stationary) result.Exit = AutoJumpExit.Stationary;
             return result;
         }
-        float floor = -height; float r44 = floor - 4f;
+        float floor = -height; float probeZ = floor - 4f;
         if (stationary)
         {
             result.Exit = AutoJumpExit.Stationary;
@@ -564,8 +564,8 @@ public sealed partial class UELevelRuntime
             (float)(location.z - accelDir.z * reach));
         // Probes 1.5 radii opposite accelDir, 4 units below the floor. It continues only on no hit
         // and a normal projecting more than 0.25 onto accelDir.
-        var wallH = trace(new UEVector(location.x, location.y, r44 + location.z),
-            new UEVector(wall.x, wall.y, r44 + wall.z), UEVector.zero);
+        var wallH = trace(new UEVector(location.x, location.y, probeZ + location.z),
+            new UEVector(wall.x, wall.y, probeZ + wall.z), UEVector.zero);
         if (wallH.hit) return result;
         float normalProj = (float)((double)accelDir.z * wallH.normal.z
             + (double)accelDir.y * wallH.normal.y

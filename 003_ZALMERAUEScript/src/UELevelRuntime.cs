@@ -33,8 +33,8 @@ namespace ZALMERA.UEScript
         private string _openRequestUrl;
         private bool _openRequestItems;
         private TrackerHost _trackerHost;
-        private Dictionary<(int série, int couple), List<UEVector[]>> _moverCoplanarOfTick;
-        private Dictionary<(int série, int couple), List<UEVector[]>> _cutCache;
+        private Dictionary<(int actorId, int slot), List<UEVector[]>> _moverCoplanarOfTick;
+        private Dictionary<(int actorId, int slot), List<UEVector[]>> _cutCache;
         private HeadlessBspModel.MovingBrushTracker _cutTracker;
         private int _cutUpdates;
         private List<int> _cutMoved;
@@ -659,7 +659,7 @@ namespace ZALMERA.UEScript
                     || UEInterpreter.ClassIsA(actor.Class, "Inventory")
                     || UEInterpreter.ClassIsA(actor.Class, "Pawn");
                 int physics = UEInterpreter.ToInt(actor.GetProp(PK.Physics));
-                if (decorationOrInventory && (physics == 0 || physics == 5))
+                if (decorationOrInventory && (physics == UEInterpreter.PhysNone || physics == UEInterpreter.PhysRotating))
                     FindBase(interp, actor);
             }
             if (tag != null) actor.Props["Tag"] = new UEName(tag);

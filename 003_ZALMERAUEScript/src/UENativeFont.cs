@@ -43,7 +43,7 @@ public sealed class UENativeFont
         LineHeight = Ascent + (int)Math.Round(tt.WinDescent * s);
         var bitmaps = new List<(int Key, bool[] Mask, int W, int H, int X, int Y, int Advance)>();
 
-        void Rasterize2(int key, int g)
+        void AddGlyph(int key, int g)
         {
             var (mask, w, h, x, y) = Rasterize(tt.Outline(g), s);
             // Adding Ascent makes Y relative to the top of the line instead of the baseline.
@@ -52,13 +52,13 @@ public sealed class UENativeFont
 
         // Key -1 cannot clash with a character code. Characters that map to glyph 0 get no entry,
         // so Glyph falls back to this one.
-        Rasterize2(-1, 0); // .notdef
+        AddGlyph(-1, 0); // .notdef
         foreach (int c in Repertoire())
         {
             int g = tt.GlyphIndex(c);
             if (g != 0)
             {
-                Rasterize2(c, g);
+                AddGlyph(c, g);
             }
         }
 

@@ -85,15 +85,15 @@ public class UENativesCore : IUENativeRegistry
         {
             qx = VRandComponent(rng, pc24).ToFloat();
             qy = VRandComponent(rng, pc24).ToFloat();
-            var qzx = VRandComponent(rng, pc24);
-            qz = qzx.ToFloat();
+            var zExt = VRandComponent(rng, pc24);
+            qz = zExt.ToFloat();
             var fx = X87Ext.From(qx);
             var fy = X87Ext.From(qy);
             // The z term multiplies the extended-precision component by its own float-rounded
             // copy, while x and y use float copies only. The sum runs z, then y, then x, with a
             // rounding after every step. Changing either the factors or the order changes the low
             // bits of the result.
-            size2 = R(R(R(qzx * X87Ext.From(qz)) + R(fy * fy)) + R(fx * fx));
+            size2 = R(R(R(zExt * X87Ext.From(qz)) + R(fy * fy)) + R(fx * fx));
         } while (size2.CompareTo(X87Ext.From(1f)) > 0);
 
         // After acceptance, the components are rebuilt from their float values, so the length and

@@ -873,8 +873,8 @@ namespace ZALMERA.UEScript
             UETrace.Warn("[VM] struct default '" + key + "': " + msg);
         }
 
-        private static UEObject MakeFloatParamsBag(float bse, float rnd)
-            => new UEObject(UEPropLayout.ForStructName("FloatParams")) { IsStruct = true, Props = { ["Base"] = bse, ["Rand"] = rnd } };
+        private static UEObject MakeFloatParamsBag(float baseValue, float rand)
+            => new UEObject(UEPropLayout.ForStructName("FloatParams")) { IsStruct = true, Props = { ["Base"] = baseValue, ["Rand"] = rand } };
 
         internal static UEObject MakeColorBag(byte r, byte g, byte bl, byte a)
             => new UEObject(UEPropLayout.ForStructName("Color")) { IsStruct = true, Props = { ["R"] = (int)r, ["G"] = (int)g, ["B"] = (int)bl, ["A"] = (int)a } };

@@ -1092,10 +1092,10 @@ public sealed partial class UEOcclusion
                     if (OtherSideLevel(warpZone) == null || warpZone.GetProp(PK.OtherSideActor) is not UEObject)
                         w.Generate(warpZone);
                     var otherSideLevel = OtherSideLevel(warpZone);
-                    if (otherSideLevel != null && warpZone.GetProp(PK.OtherSideActor) is UEObject osa)
+                    if (otherSideLevel != null && warpZone.GetProp(PK.OtherSideActor) is UEObject otherSide)
                     {
                         Warps++;
-                        Tag(WarpFrame(f, newZone, warpZone, osa, otherSideLevel, iSurf, side,
+                        Tag(WarpFrame(f, newZone, warpZone, otherSide, otherSideLevel, iSurf, side,
                             nx, ny, nz, nw), 3, iSurf);
                         passed = true;
                         if ((polyFlags & PF_Invisible) != 0 && SpanBased(w))
@@ -1405,7 +1405,7 @@ public sealed partial class UEOcclusion
             new UEVector(-nodePlaneX, -nodePlaneY, -nodePlaneZ), -nearClipW, mirrorCoords, bounds);
     }
 
-    private UESceneNode WarpFrame(UESceneNode f, UESpanBuffer ds, UEObject za, UEObject osa, object osl,
+    private UESceneNode WarpFrame(UESceneNode f, UESpanBuffer ds, UEObject warpZone, UEObject otherSide, object otherSideLevel,
         int iSurf, int side, float nx, float ny, float nz, float nw)
     {
         // the portal plane, flipped when seen from behind
@@ -1416,23 +1416,23 @@ public sealed partial class UEOcclusion
             nodePlaneX = -nodePlaneX; nodePlaneY = -nodePlaneY; nodePlaneZ = -nodePlaneZ; nodeDistance = -nodeDistance;
         }
         var baseCoords = f.Coords;
-        var warped = ThroughWarp(baseCoords, za, osa);
+        var warped = ThroughWarp(baseCoords, warpZone, otherSide);
         var rz = baseCoords.Z.y * nodePlaneY + baseCoords.Z.z * nodePlaneZ + baseCoords.Z.x * nodePlaneX;
         var ry = baseCoords.Y.y * nodePlaneY + baseCoords.Y.z * nodePlaneZ + nodePlaneX * baseCoords.Y.x;
         var rx = baseCoords.X.y * nodePlaneY + baseCoords.X.z * nodePlaneZ + nodePlaneX * baseCoords.X.x;
         var renderPlane = new UEVector(rx, ry, rz);
         var viewOrigin = VectorBy(baseCoords.Origin, baseCoords);
         var nearClipW = nodeDistance - Dot(viewOrigin, renderPlane);
-        var osz = UEValue.ToInt(osa.GetProp(PK.iWarpZone)) & 0xFF;
-        return CreateChildFrame(f, ds, osl, iSurf, osz, f.Mirror,
+        var otherSideZone = UEValue.ToInt(otherSide.GetProp(PK.iWarpZone)) & 0xFF;
+        return CreateChildFrame(f, ds, otherSideLevel, iSurf, otherSideZone, f.Mirror,
             renderPlane, nearClipW, warped, null);
     }
 
     /// <summary>Moves coords from the entry warp zone's frame into the exit zone's.</summary>
-    private static BrushCoords ThroughWarp(in BrushCoords c, UEObject za, UEObject osa)
+    private static BrushCoords ThroughWarp(in BrushCoords c, UEObject warpZone, UEObject otherSide)
     {
-        var warpA = WarpCoordsOf(osa);
-        var warpZ = WarpCoordsOf(za);
+        var warpA = WarpCoordsOf(otherSide);
+        var warpZ = WarpCoordsOf(warpZone);
         // inverse of the exit coords
         var b = VectorBy(warpA.Origin, warpA);
         var inv = new BrushCoords
