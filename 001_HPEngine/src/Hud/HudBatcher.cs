@@ -97,13 +97,13 @@ public sealed class HudBatcher
         // The bands cover everything outside the menu region.
         if (consoleRegionOffsetX > 0)
         {
-            // py is the left band's width in pixels and concealed is the region between the bands.
-            // The right band starts at screenW − py and is also py wide. Screen 1920, scale 1,
+            // bandWidth is the left band's width in pixels and concealed is the region between the bands.
+            // The right band starts at screenW − bandWidth and is also bandWidth wide. Screen 1920, scale 1,
             // offset 240: bands 0..240 and 1680..1920.
-            int py = consoleRegionOffsetX * Scale;
-            int concealed = screenW - 2 * py;
-            FillBlack(0, 0, py, screenH);
-            FillBlack(py + concealed, 0, screenW - py - concealed, screenH);
+            int bandWidth = consoleRegionOffsetX * Scale;
+            int concealed = screenW - 2 * bandWidth;
+            FillBlack(0, 0, bandWidth, screenH);
+            FillBlack(bandWidth + concealed, 0, screenW - bandWidth - concealed, screenH);
         }
 
         return _quads;
