@@ -16,7 +16,7 @@ static unsafe class Program
     /// <summary>
     /// Reused each frame instead of allocated per frame.
     /// </summary>
-    static readonly List<HudQuad> _hud2 = new List<HudQuad>();
+    static readonly List<HudQuad> _hudQuads = new List<HudQuad>();
     static readonly List<HudQuad> _coronaQuads = new List<HudQuad>();
     /// <summary>
     /// Wall seconds between the last two window draws. It stays 1/60 until the second draw.
@@ -76,20 +76,20 @@ static unsafe class Program
     /// </summary>
     sealed class Tee : System.IO.TextWriter
     {
-        System.IO.TextWriter ia, ib;
-        public Tee(System.IO.TextWriter a, System.IO.TextWriter b) { ia = a; ib = b; }
+        System.IO.TextWriter _console, _log;
+        public Tee(System.IO.TextWriter a, System.IO.TextWriter b) { _console = a; _log = b; }
         /// <summary>
         /// The encoding is the first writer's, the console.
         /// </summary>
-        public override System.Text.Encoding Encoding => ia.Encoding;
-        public override void Write(char c) { ia.Write(c); ib.Write(c); }
-        public override void Write(string s) { ia.Write(s); ib.Write(s); }
+        public override System.Text.Encoding Encoding => _console.Encoding;
+        public override void Write(char c) { _console.Write(c); _log.Write(c); }
+        public override void Write(string s) { _console.Write(s); _log.Write(s); }
         public override void WriteLine(string s)
         {
-            ia.WriteLine(s);
-            if (!IsLibraryNoise(s)) ib.WriteLine(s);
+            _console.WriteLine(s);
+            if (!IsLibraryNoise(s)) _log.WriteLine(s);
         }
-        public override void Flush() { ia.Flush(); ib.Flush(); }
+        public override void Flush() { _console.Flush(); _log.Flush(); }
     }
 
     static void StartRunLog(string dir)
@@ -1481,8 +1481,8 @@ static unsafe class Program
             var v2 = cd.Vertices[2];
             _coronaQuads.Add(HPEngine.Hud.ScreenEffects.CoronaQuad(v0.X, v0.Y, v2.X, v2.Y, v0.U, v0.V, v2.U, v2.V, v0.R, v0.G, v0.B, cd.Texture, cd.NoSmooth));
         }
-        HPEngine.Hud.ScreenEffects.Overlay(_hud2, _coronaQuads, HPEngine.Hud.ScreenEffects.FlashQuad(in f.ViewFlash, pxw, pxh), hud);
-        r.SetHud(_hud2);
+        HPEngine.Hud.ScreenEffects.Overlay(_hudQuads, _coronaQuads, HPEngine.Hud.ScreenEffects.FlashQuad(in f.ViewFlash, pxw, pxh), hud);
+        r.SetHud(_hudQuads);
         r.GammaExponent = HPEngine.Hud.ScreenEffects.GammaExponent(TickBrightness);
         _built.Clear();
         // Actor draws without indices are left out.
