@@ -50,14 +50,14 @@ namespace HPEngine
 			float X = this.X, Y = this.Y, Z = this.Z;
 			// Each row is the axis times k. Its w term is minus the axis dotted with the camera
 			// position, times k, plus w0. m needs at least 16 floats.
-			void dn(int i, float x, float y, float z, float k, float w0) { m[i * 4] = x * k; m[i * 4 + 1] = y * k; m[i * 4 + 2] = z * k; m[i * 4 + 3] = -(x * X + y * Y + z * Z) * k + w0; }
+			void SetRow(int i, float x, float y, float z, float k, float w0) { m[i * 4] = x * k; m[i * 4 + 1] = y * k; m[i * 4 + 2] = z * k; m[i * 4 + 3] = -(x * X + y * Y + z * Z) * k + w0; }
 			// With n = 1 and f = 32769, a = 32769/32768 and bD = -a, so depth over w is 0 at
 			// distance 1 and 1 at distance 32769.
 			float fcX = 2f * u / w, fcY = 2f * u / h, a = f / (f - n), bD = -n * f / (f - n);
-			dn(0, rx, ry, rz, fcX, 0);
-			dn(1, ux, uy, uz, fcY, 0);
-			dn(2, fx, fy, fz, a, bD);
-			dn(3, fx, fy, fz, 1f, 0);
+			SetRow(0, rx, ry, rz, fcX, 0);
+			SetRow(1, ux, uy, uz, fcY, 0);
+			SetRow(2, fx, fy, fz, a, bD);
+			SetRow(3, fx, fy, fz, 1f, 0);
 		}
 
 		/// <summary>WASD in the view plane: W/S along the facing axis, D/A along the right one, 600 units per second
