@@ -58,7 +58,7 @@ public sealed class MainWindow : Window
     readonly ProgressBar _bar;
     readonly StackPanel _dropIdle;
     readonly Border _warningBanner, _errorBanner;
-    readonly Button _play2, _install;
+    readonly Button _playButton, _install;
     readonly ComboBox _startMap;
     readonly ComboBox _language;
     readonly StackPanel _languageRow;
@@ -112,7 +112,7 @@ public sealed class MainWindow : Window
         _bar = new ProgressBar { Name = "ProgressBar", Maximum = 1, Height = 4, Foreground = Th.Gold,
             Background = new SolidColorBrush(Colors.White, 0.08) };
         _dropIdle = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-        _play2 = new Button { Name = "PlayButton" };
+        _playButton = new Button { Name = "PlayButton" };
         _install = new Button { Name = "InstallButton" };
         _startMap = new ComboBox { Name = "StartMap", MinWidth = 180, MaxWidth = 300,
             MaxDropDownHeight = 320, VerticalAlignment = VerticalAlignment.Center };
@@ -216,19 +216,19 @@ public sealed class MainWindow : Window
             }
             Refresh();
         };
-        _play2.Classes.Add("gold");
+        _playButton.Classes.Add("gold");
         _install.Classes.Add("gold");
-        _play2.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
+        _playButton.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
             Children = { new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse("M0,0 L9,5.5 L0,11 Z"), Fill = Th.OnGold, VerticalAlignment = VerticalAlignment.Center },
                 new TextBlock { Text = "Play", MinWidth = 60, TextAlignment = TextAlignment.Left } } };
         _install.Content = _installText;
-        _play2.Click += (_, _) => Play();
+        _playButton.Click += (_, _) => Play();
         _install.Click += (_, _) => Install();
         var more = new Button { Name = "MoreButton", Content = "More…", Background = Brushes.Transparent, Foreground = Th.Dim };
         more.Flyout = BuildMoreMenu();
         _startMapBox.Children.Add(new TextBlock { Text = "Start map", FontSize = 12, Foreground = Th.Dim, VerticalAlignment = VerticalAlignment.Center });
         _startMapBox.Children.Add(_startMap);
-        var playRow = new StackPanel { Orientation = Orientation.Horizontal, Children = { _startMapBox, _play2, _install } };
+        var playRow = new StackPanel { Orientation = Orientation.Horizontal, Children = { _startMapBox, _playButton, _install } };
         var controls = new DockPanel { Margin = new Thickness(0, 6, 0, 0), Children = { Dock(playRow, Avalonia.Controls.Dock.Right), more } };
         var column = new StackPanel { Margin = new Thickness(20), Spacing = 12, Children = { _setupPanel, _readyPanel, _warningBanner, _errorBanner, controls } };
         Content = new StackPanel { Children = { header, _updateBanner, column } };
@@ -577,8 +577,8 @@ public sealed class MainWindow : Window
         _bar.Value = _progress;
         // Play is offered only when nothing is waiting to be installed.
         var ready = Installed && !_running && _inputs.Count == 0;
-        _play2.IsVisible = ready;
-        _play2.IsEnabled = !_playing;
+        _playButton.IsVisible = ready;
+        _playButton.IsEnabled = !_playing;
         _install.IsVisible = !ready;
         _installText.Text = Installed ? "Install Again" : "Install";
         // Install needs at least one input, and no setup or game may be running.
@@ -662,7 +662,7 @@ public sealed class MainWindow : Window
         // list that is current.
         var chosen = SelectedMap;
         // Start maps are listed only while Play is offered.
-        _addedMaps = _play2.IsVisible ? StartMap.Added(_game) : [];
+        _addedMaps = _playButton.IsVisible ? StartMap.Added(_game) : [];
         _startMap.ItemsSource = StartMap.Labels(_addedMaps).Prepend("Game (normal start)").ToList();
         // Entry 0 is the normal start. A map that is gone gets index -1 + 1 = 0, so it falls back
         // to the normal start.
