@@ -37,13 +37,13 @@ internal static class InstallShield
             : (ver >> 24) is 2 or 4 ? (int)(ver & 0xFFFF) / 100 : 0;
         if (descOff == 0) throw new InvalidDataException("no cabinet descriptor");
 
-        // Offsets in the header are relative to h2, not to the start of h.
-        int h2 = (int)head;
-        uint off32 = U32(h, h2 + 12);
-        uint dirCount = U32(h, h2 + 28);
-        uint fileCount = U32(h, h2 + 40);
-        uint fto2 = U32(h, h2 + 44);
-        int table = h2 + (int)off32;
+        // Offsets in the header are relative to descriptor, not to the start of h.
+        int descriptor = (int)head;
+        uint fileTableOffset = U32(h, descriptor + 12);
+        uint dirCount = U32(h, descriptor + 28);
+        uint fileCount = U32(h, descriptor + 40);
+        uint fileEntriesOffset = U32(h, descriptor + 44);
+        int table = descriptor + (int)fileTableOffset;
         // every file entry takes at least four bytes of the header
         if (fileCount > (uint)h.Length / 4)
             throw new InvalidDataException($"{fileCount} files do not fit in {Path.GetFileName(hdr)}");
@@ -57,13 +57,13 @@ internal static class InstallShield
         // word at +8, and a zero link ends the chain.
         for (int t = 0; t < 71; t++)
         {
-            uint n = U32(h, h2 + 62 + t * 4);
+            uint n = U32(h, descriptor + 62 + t * 4);
             while (n != 0)
             {
-                int tt = h2 + (int)n;
-                int d0 = h2 + (int)U32(h, tt + 4);
+                int tt = descriptor + (int)n;
+                int d0 = descriptor + (int)U32(h, tt + 4);
                 n = U32(h, tt + 8);
-                string group = Text(h2 + (int)U32(h, d0));
+                string group = Text(descriptor + (int)U32(h, d0));
                 // The first and last file index of a group sit 72 bytes after the name offset up
                 // to major 5, and 18 bytes after it later.
                 int l0 = d0 + 4 + (major <= 5 ? 72 : 18);
@@ -138,8 +138,8 @@ internal static class InstallShield
             }
             else
             {
-                // Newer entries are fixed 87-byte records starting fto2 bytes into the table.
-                int e = table + (int)fto2 + i * 87;
+                // Newer entries are fixed 87-byte records starting fileEntriesOffset bytes into the table.
+                int e = table + (int)fileEntriesOffset + i * 87;
                 o.Flags = U16(h, e);
                 o.Expanded = U64(h, e + 2);
                 o.CompressedSize = U64(h, e + 10);
