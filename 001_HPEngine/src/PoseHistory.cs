@@ -16,12 +16,12 @@ public sealed class PoseHistory
     public int Tick = int.MinValue, PrevTick = int.MinValue, PrevPrevTick = int.MinValue;
   }
 
-  private readonly Dictionary<int, Entry> _e = new Dictionary<int, Entry> ();
+  private readonly Dictionary<int, Entry> _entries = new Dictionary<int, Entry> ();
 
   public bool Has(int key, int tick)
   {
     Entry E;
-    return _e.TryGetValue (key, out E) && E.Tick == tick;
+    return _entries.TryGetValue (key, out E) && E.Tick == tick;
   }
 
   /// <summary>Records a body's pose of a tick: the previous recordings shift down before the new one is captured.
@@ -30,9 +30,9 @@ public sealed class PoseHistory
   {
 
     Entry E;
-    if (!_e.TryGetValue (key, out E))
+    if (!_entries.TryGetValue (key, out E))
     {
-      _e[key] = E = new Entry ();
+      _entries[key] = E = new Entry ();
     }
     if (E.Tick == tick)
     {
@@ -54,7 +54,7 @@ public sealed class PoseHistory
   public bool Lerps(int key, float t)
   {
 
-    Entry E = _e [key];
+    Entry E = _entries [key];
     return !(t >= 1) && E.Prev != null && E.PrevTick == E.Tick - 1 && E.Prev.Length == E.Cur.Length
         && !Interp.IsCut (E.PrevAt, E.CurAt)
         && (E.PrevPrevTick != E.Tick - 2 || !Interp.IsJerk (E.PrevPrevAt, E.PrevAt, E.CurAt));
@@ -62,7 +62,7 @@ public sealed class PoseHistory
 
   public UEVector[] Get(int key, float t, Func<int, bool> lerpsPoint = null)
   {
-    Entry E = _e [key];
+    Entry E = _entries [key];
     if (!Lerps (key, t))
     {
       return E.Cur;
@@ -83,11 +83,11 @@ public sealed class PoseHistory
 
   public void Forget(int key)
   {
-    _e.Remove (key);
+    _entries.Remove (key);
   }
 
   public void Clear()
   {
-    _e.Clear ();
+    _entries.Clear ();
   }
 }
