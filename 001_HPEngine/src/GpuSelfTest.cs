@@ -844,12 +844,12 @@ static class GpuSelfTest
         var s = new Scene(4);
         // Every translucent and modulated world quad in this scene, and the movers, share this
         // group.
-        int zwx = RenderRules.WorldGroup(4);
-        var wx = new Batch { Blend = Blend.Translucent, NoSmooth = true, Unlit = true, Group = zwx };
+        int blendedGroup = RenderRules.WorldGroup(4);
+        var wx = new Batch { Blend = Blend.Translucent, NoSmooth = true, Unlit = true, Group = blendedGroup };
         s.World(wx, 0, RA, 100f, 1f, 0f, 0f, 0f, 0f, new[] { (1, 1, Fill(1, 1, OrdW)) });
         s.World(new Batch { Blend = Blend.Opaque, NoSmooth = true, Unlit = true }, 1, RFull, 200f, 1f,
             0f, 0f, 0f, 0f, new[] { (1, 1, Fill(1, 1, OrdBg)) });
-        s.World(new Batch { Blend = Blend.Translucent, NoSmooth = true, Unlit = true, Group = zwx }, 1, RA, 100f, 1f,
+        s.World(new Batch { Blend = Blend.Translucent, NoSmooth = true, Unlit = true, Group = blendedGroup }, 1, RA, 100f, 1f,
             0f, 0f, 0f, 0f, new[] { (1, 1, Fill(1, 1, OrdW)) });
         // Nearer than anything else on panel 1, but left out of the drawn list below. Panel 1 is
         // expected never to show OrdA0.
@@ -859,25 +859,25 @@ static class GpuSelfTest
             new[] { (1, 1, Fill(1, 1, OrdBg)) });
         s.World(new Batch { Blend = Blend.Opaque, NoSmooth = true, Unlit = true }, 3, RFull, 250f, 1f,
             0f, 0f, 0f, 0f, new[] { (1, 1, Fill(1, 1, OrdBg)) });
-        s.World(new Batch { Blend = Blend.Translucent, NoSmooth = true, Unlit = true, Group = zwx }, 3, RA, 150f, 1f,
+        s.World(new Batch { Blend = Blend.Translucent, NoSmooth = true, Unlit = true, Group = blendedGroup }, 3, RA, 150f, 1f,
             0f, 0f, 0f, 0f, new[] { (1, 1, Fill(1, 1, OrdW)) });
         // An all-zero texture under an alpha test. Panel 3 expects plain bg at RD, so this quad
         // must leave no trace.
-        s.World(new Batch { Blend = Blend.Modulated, NoSmooth = true, Unlit = true, Group = zwx,
+        s.World(new Batch { Blend = Blend.Modulated, NoSmooth = true, Unlit = true, Group = blendedGroup,
             AlphaTest = RenderRules.AlphaTest(66) }, 3, RD, 150f, 1f,
             0f, 0f, 0f, 0f, new[] { (1, 1, Fill(1, 1, new byte[4])) });
         // Lightmap coordinates (0.25,0.25) give LA.
-        s.World(new Batch { Blend = Blend.Modulated, NoSmooth = true, Group = zwx }, 2, RD, 150f, 1f,
+        s.World(new Batch { Blend = Blend.Modulated, NoSmooth = true, Group = blendedGroup }, 2, RD, 150f, 1f,
             0.25f, 0.25f, 0f, 0f, new[] { (1, 1, Fill(1, 1, OrdWm)) });
         // Fog coordinates (0.75,0.25) reach the Fog block of this scene's fog atlas.
-        s.World(new Batch { Blend = Blend.Modulated, NoSmooth = true, Group = zwx,
+        s.World(new Batch { Blend = Blend.Modulated, NoSmooth = true, Group = blendedGroup,
             FogPass = true }, 2, RB, 150f, 1f,
             0.25f, 0.25f, 0.75f, 0.25f, new[] { (1, 1, Fill(1, 1, OrdWm)) });
         s.ActorTex["order/MM"] = (1, 1, Fill(1, 1, OrdMm));
         var am = new ActorDraw
         {
             Texture = "order/MM", WorldMode = 3, Lightmapped = true, MoverAtlas = true,
-            NoSmooth = true, Group = zwx
+            NoSmooth = true, Group = blendedGroup
         };
         var vm = new List<Vertex>(); var im = new List<uint>();
         s.Quad(vm, im, 3, RB, 150f, 1f, 0.75f, 0.25f, 0f, 0f, null, out _, out _);
@@ -891,7 +891,7 @@ static class GpuSelfTest
             s.ActorTex[masked ? Renderer.TexKey(name, Renderer.TexDraw.Masked) : name] =
                 (1, 1, Fill(1, 1, masked ? OrdMk : OrdMt));
             var a = new ActorDraw { Texture = name, WorldMode = mode, Unlit = true,
-                MoverAtlas = true, NoSmooth = true, AlphaTest = masked, Group = zwx };
+                MoverAtlas = true, NoSmooth = true, AlphaTest = masked, Group = blendedGroup };
             var v = new List<Vertex>(); var idx = new List<uint>();
             s.Quad(v, idx, 1, RB, depth, 1f, 0f, 0f, 0f, 0f, null, out _, out _);
             a.Vertices.AddRange(v); a.Indices.AddRange(idx);
