@@ -882,9 +882,9 @@ sealed unsafe partial class Renderer
         _atlasH = atlas.Height;
         // The atlas is always 1024 texels wide. UpdateTiles uses that width as its row stride into
         // atlas.Rgba.
-        _atlas = Tex(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM, 1024, atlas.Height, 1,
+        _atlas = Tex(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM, LightmapAtlas.Width, atlas.Height, 1,
                      SDL_GPUTextureUsageFlags.SDL_GPU_TEXTUREUSAGE_SAMPLER);
-        UploadLevels(_atlas, new[] { (1024, atlas.Height, atlas.Rgba) }, 0, 0);
+        UploadLevels(_atlas, new[] { (LightmapAtlas.Width, atlas.Height, atlas.Rgba) }, 0, 0);
         foreach (Batch b in mesh.Batches)
             _draws.Add((b, TextureFor(b.Material, b.AlphaTest ? TexDraw.Masked : TexDraw.Normal,
                                       TexLod.Client)));
@@ -1142,9 +1142,9 @@ sealed unsafe partial class Renderer
 
     public void CreateMoverAtlas(LightmapAtlas atlas)
     {
-        _atlas2 = Tex(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM, 1024, atlas.Height, 1,
+        _atlas2 = Tex(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM, LightmapAtlas.Width, atlas.Height, 1,
                       SDL_GPUTextureUsageFlags.SDL_GPU_TEXTUREUSAGE_SAMPLER);
-        UploadLevels(_atlas2, new[] { (1024, atlas.Height, atlas.Rgba) }, 0, 0);
+        UploadLevels(_atlas2, new[] { (LightmapAtlas.Width, atlas.Height, atlas.Rgba) }, 0, 0);
     }
 
     public void UpdateTiles(LightmapAtlas atlas, LevelSurfLightmapRuntime? lm, bool moverAtlas = false)
@@ -1182,7 +1182,7 @@ sealed unsafe partial class Renderer
                 // Rows are copied out of the 1024-wide atlas into a packed staging buffer.
                 // Example: a 16-wide tile at (40, 10) reads row r from byte ((10 + r) * 1024 + 40)
                 // * 4.
-                new ReadOnlySpan<byte>(atlas.Rgba, ((y + r) * 1024 + x) * 4, w * 4)
+                new ReadOnlySpan<byte>(atlas.Rgba, ((y + r) * LightmapAtlas.Width + x) * 4, w * 4)
                     .CopyTo(new Span<byte>(map + at, w * 4));
                 at += w * 4;
             }

@@ -73,7 +73,7 @@ public sealed class MoverScene
             ?? throw new InvalidOperationException("MoverScene: Core has no mover lightmaps for this world")).Geo;
         Atlas = new LightmapAtlas(Geo.Geometry, nearBack: false);  // Core's V is unflipped too
         Mesh = WorldMesh.Build(Geo.Geometry, tex, new WorldMesh.Placement(Atlas.Place),
-            1024, Atlas.Height, coplanarPieces: null, zonePan, fogOf: null, defaultTexture,
+            LightmapAtlas.Width, Atlas.Height, coplanarPieces: null, zonePan, fogOf: null, defaultTexture,
             warpZones: null, "mover", false, null, null);
         foreach (Batch b in Mesh.Batches)
         {

@@ -668,7 +668,7 @@ static unsafe class Program
         var fogMaps = level.FogMaps;
         var fogZones = LevelFogMaps.Zones(geo, frame);
         var warpZones = Warp.ZoneSet(geo, frame);
-        var mesh = WorldMesh.Build(geo, texInfo, atlas.Place, 1024, atlas.Height,
+        var mesh = WorldMesh.Build(geo, texInfo, atlas.Place, LightmapAtlas.Width, atlas.Height,
             Host.Runtime.LevelCoplanarPieces,
             pans, (node, zone, pf) => fogMaps?.FogRecord(node, zone, pf) ?? -1, fractalFallback, warpZones, "bsp",
             true, Host.Runtime.LevelCoplanarBackPieces, Host.Runtime.LevelCoplanarNearBackPieces);
