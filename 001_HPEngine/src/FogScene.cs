@@ -80,9 +80,9 @@ public sealed class FogScene
                 for (int k = 0; k < Count; k++)
                 {
                     Vertex val = mesh.Vertices[First + k];
-                    // 512f is W. Example: TileX 10 and U3 3.5 give 13.5/512. A second FogScene on
-                    // the same mesh would offset these values again.
-                    val.U3 = (s.TileX + val.U3) / 512f;
+                    // Example: TileX 10 and U3 3.5 give 13.5/512. A second FogScene on the same
+                    // mesh would offset these values again.
+                    val.U3 = (s.TileX + val.U3) / W;
                     val.V3 = (s.TileY + val.V3) / H;
                     mesh.Vertices[First + k] = val;
                 }

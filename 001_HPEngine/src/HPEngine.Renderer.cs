@@ -1108,7 +1108,7 @@ sealed unsafe partial class Renderer
         foreach (nint t in _fogs) SDL_ReleaseGPUTexture(_dev, (SDL_GPUTexture*)t);
         _fogs.Clear();
         // The fog atlas is 512 wide. Textures are released here and recreated lazily by FogTex.
-        _fogW = 512;
+        _fogW = FogScene.W;
         _fogH = fog.H;
     }
 
