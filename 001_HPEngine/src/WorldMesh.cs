@@ -186,11 +186,11 @@ namespace HPEngine
                     // display is drawn unlit.
                     if (atlased && (lm.UClamp <= 0 || lm.VClamp <= 0 || !place(s.LightMap, zone, out whiteX, out whiteY)))
                         atlased = false;
-                    int panFlags = s.PolyFlags & 9728;
+                    int panFlags = s.PolyFlags & (SurfacePan.PF_AutoUPan | SurfacePan.PF_AutoVPan | SurfacePan.PF_SmallWavy);
                     float speedU = 0, speedV = 0;
-                    // A surface whose pan bits include 1536 must have its zone's speed resolved.
-                    // Otherwise the build fails instead of drawing it static.
-                    if ((panFlags & 1536) != 0)
+                    // A surface whose pan bits include PF_AutoUPan or PF_AutoVPan must have its zone's
+                    // speed resolved. Otherwise the build fails instead of drawing it static.
+                    if ((panFlags & (SurfacePan.PF_AutoUPan | SurfacePan.PF_AutoVPan)) != 0)
                         if (zonePan is null || !zonePan(zone, out speedU, out speedV))
                             throw new InvalidOperationException(
                                 $"surface {node.Surf} pans with the clock, but the speed of zone {zone} is not resolved");
@@ -198,7 +198,7 @@ namespace HPEngine
                     // tuple means updating those reads too.
                     var key = (material, b, unlit || !atlased, (passFlags & PF_NoSmooth) != 0,
                         (s.PolyFlags & (PF_Portal | PF_TwoSided)) != 0, fake,
-                        panFlags, (speedU, speedV, passMirror, (s.PolyFlags & 1048576) != 0,
+                        panFlags, (speedU, speedV, passMirror, (s.PolyFlags & SurfacePan.PF_SpecialLit) != 0,
                         RenderRules.AlphaTest(passFlags), pass));
                     if (!byKey.TryGetValue(key, out var batch))
                     {
@@ -206,7 +206,7 @@ namespace HPEngine
                             Unlit = unlit || !atlased, NoSmooth = key.Item4, Backdrop = fake,
                             PanFlags = panFlags, PanSpeedU = speedU, PanSpeedV = speedV,
                             TexW = tw, TexH = th, MirrorPlane = passMirror,
-                            SpecialLit = (s.PolyFlags & 1048576) != 0, Group = group,
+                            SpecialLit = (s.PolyFlags & SurfacePan.PF_SpecialLit) != 0, Group = group,
                             AlphaTest = key.Item8.Item5, PolyFlags = passFlags };
                         byKey[key] = batch; mesh.Batches.Add(batch);
                     }
