@@ -1234,7 +1234,7 @@ static unsafe class Program
                     if (Script != null && tick >= Script.QuitTick) { running = false; break; }
                     // A scripted run always ticks 1/60 s. Otherwise dt is the wall time since the
                     // previous tick.
-                    float dt = Script != null ? 1f / 60 : (float)(now2 - last);
+                    float dt = Script != null ? WindowScript.Dt : (float)(now2 - last);
                     last = now2;
                     long tickStart = Stopwatch.GetTimestamp();
                     var (pxw, pxh) = r.PixelSize();
@@ -1279,7 +1279,7 @@ static unsafe class Program
                 }
                 if (start && running)
                 {
-                    float dt = Script != null ? 1f / 60 : (float)(now2 - last);
+                    float dt = Script != null ? WindowScript.Dt : (float)(now2 - last);
                     last = now2;
                     // LogicDone is marked at dispatch, before the job runs, so the pacer schedules
                     // the next tick from its start.
