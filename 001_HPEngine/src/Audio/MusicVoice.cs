@@ -99,8 +99,8 @@ public sealed class MusicVoice
         {
             // Stereo: channel 0 hard left, channel 1 hard right.
             GalaxyMixGain.Gains(voiceVolume, 0, masterLevel, out _gL0, out _gR0);
-            // Pan 0 is hard left and 32767 hard right; MonoPan, 0x4000, is the centre.
-            GalaxyMixGain.Gains(voiceVolume, 32767, masterLevel, out _gL1, out _gR1);
+            // Pan 0 is hard left and Full, 32767, hard right; MonoPan, 0x4000, is the centre.
+            GalaxyMixGain.Gains(voiceVolume, GalaxyMixGain.Full, masterLevel, out _gL1, out _gR1);
         }
         else
         {
