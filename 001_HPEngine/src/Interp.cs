@@ -58,7 +58,6 @@ public static class Interp
   /// <summary>A turn of more than <c>CutAngle</c> on any axis is a cut.</summary>
   private static bool IsCut(UERotator a, UERotator b)
   {
-    const int CutAngle = 8192;
     return Math.Abs (AngleDelta (a.Pitch, b.Pitch)) > CutAngle
         || Math.Abs (AngleDelta (a.Yaw, b.Yaw)) > CutAngle
         || Math.Abs (AngleDelta (a.Roll, b.Roll)) > CutAngle;
