@@ -1,11 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Text;
-using ZALMERA.Core;
-using UELib;
-using UELib.Core;
 
 namespace ZALMERA.UEScript;
 
