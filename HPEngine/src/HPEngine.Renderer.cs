@@ -30,6 +30,11 @@ sealed unsafe partial class Renderer
     int _hudVertCount;
     readonly Dictionary<string, nint> _hudTex =
         new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Runtime textures by key, with the version they were expanded from.</summary>
+    readonly Dictionary<string, (int Version, nint Tex)> _hudRt =
+        new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Runtime textures replaced by a newer version, released at the next SetHud.</summary>
+    readonly List<nint> _hudStale = new();
     /// <summary>
     /// First and Count are vertex positions in _hudVerts, six per quad.
     /// </summary>
@@ -222,11 +227,15 @@ sealed unsafe partial class Renderer
         if (UERuntimeTextures.TryGet(path, out UERuntimeTexture rt))
         {
             bool glyph = source == HudQuadSource.Glyph;
-            // Version is part of the key, so a changed runtime texture is expanded again under a
-            // new key instead of being served from the cache. Glyph and non-glyph uses get
-            // separate keys because they expand differently.
-            string key = (glyph ? "rtfont|" : "rt|") + path + "|" + rt.Version;
-            if (_hudTex.TryGetValue(key, out nint ready)) return ready;
+            // A changed runtime texture is expanded again; the older version's texture is released
+            // at the next SetHud, when no run of this frame uses it any more. Glyph and non-glyph
+            // uses get separate keys because they expand differently.
+            string key = (glyph ? "rtfont|" : "rt|") + path;
+            if (_hudRt.TryGetValue(key, out var ready))
+            {
+                if (ready.Version == rt.Version) return ready.Tex;
+                _hudStale.Add(ready.Tex);
+            }
             byte[] texels = new byte[rt.USize * rt.VSize * 4];
             for (int s = 0; s < rt.USize * rt.VSize; s++)
             {
@@ -254,7 +263,7 @@ sealed unsafe partial class Renderer
             var texture = Tex(SDL_GPUTextureFormat.SDL_GPU_TEXTUREFORMAT_R8G8B8A8_UNORM,
                 rt.USize, rt.VSize, 1, SDL_GPUTextureUsageFlags.SDL_GPU_TEXTUREUSAGE_SAMPLER);
             UploadLevels(texture, new[] { (rt.USize, rt.VSize, texels) }, 0, 0);
-            _hudTex[key] = (nint)texture;
+            _hudRt[key] = (rt.Version, (nint)texture);
             return (nint)texture;
         }
         string cacheKey = (source == HudQuadSource.Glyph ? "font|" : "hud|") + path;
@@ -308,6 +317,8 @@ sealed unsafe partial class Renderer
     {
         _hudRuns.Clear();
         _hudVertCount = 0;
+        foreach (nint t in _hudStale) SDL_ReleaseGPUTexture(_dev, (SDL_GPUTexture*)t);
+        _hudStale.Clear();
         if (!EnsureHud()) return;
         int n = quads.Count;
         HudQuads = n;
